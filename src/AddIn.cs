@@ -79,10 +79,11 @@ namespace OblaRo.SolidWorks.AddIn
             try { _pane?.Dispose(); } catch (Exception e) { Log.Write("pane dispose: " + e.Message); }
             try { _ui?.Dispose(); } catch { }
             _watcher = null; _pipe = null; _taskpane = null; _pane = null; _ui = null;
-            // Releasing the host object and collecting twice lets the runtime wrappers of host
+            // Releasing the host object (only a COM wrapper can be released, as in
+            // AssemblyReader.Release) and collecting twice lets the runtime wrappers of host
             // objects be finalized before unload. The second pass frees objects whose finalizers
             // ran in the first.
-            if (_sw != null) Marshal.ReleaseComObject(_sw);
+            if (_sw != null && Marshal.IsComObject(_sw)) Marshal.ReleaseComObject(_sw);
             _sw = null;
             GC.Collect();
             GC.WaitForPendingFinalizers();

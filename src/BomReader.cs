@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace OblaRo.SolidWorks.AddIn
 {
@@ -173,7 +174,7 @@ namespace OblaRo.SolidWorks.AddIn
             return result;
         }
 
-        private static Dictionary<string, string> Properties(IModelDoc2 model, string config)
+        internal static Dictionary<string, string> Properties(IModelDoc2 model, string config)
         {
             var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 

@@ -29,10 +29,10 @@ namespace OblaRo.SolidWorks.AddIn
             string full = Path.GetFullPath(path);
             foreach (string root in roots)
             {
-                // The trailing backslash makes the test match whole folders only. A root of C:\s
+                // The trailing separator makes the test match whole folders only. A root of C:\s
                 // accepts C:\s\a.sldprt but not C:\s2\a.sldprt. TrimEnd keeps a root given as
                 // C:\s\ from ending in two separators.
-                string rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+                string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase)) return true;
             }
             return false;
