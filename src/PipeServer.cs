@@ -19,7 +19,7 @@ namespace OblaRo.SolidWorks.AddIn
         private readonly Func<string, Dictionary<string, object>, object> _handler;
         private readonly Action<bool> _clientChanged;
         private readonly object _writeGate = new object();
-        private NamedPipeServerStream _stream;
+        private NamedPipeServerStream _stream, _next;
         private StreamWriter _writer;
         private volatile bool _disposed;
 
@@ -37,6 +37,11 @@ namespace OblaRo.SolidWorks.AddIn
             new Thread(Serve) { IsBackground = true, Name = "oblaro pipe" }.Start();
         }
 
+        private NamedPipeServerStream Listen()
+        {
+            return new NamedPipeServerStream(_name, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        }
+
         private void Serve()
         {
             var utf8 = new UTF8Encoding(false);
@@ -45,11 +50,16 @@ namespace OblaRo.SolidWorks.AddIn
                 bool connected = false;
                 try
                 {
-                    using (var stream = new NamedPipeServerStream(_name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                    using (var stream = _next ?? Listen())
                     {
                         _stream = stream;
+                        _next = null;
                         if (_disposed) return;
                         stream.WaitForConnection();
+                        // The next instance is made before this client is served, so the name
+                        // stays served: a client that comes while this one is still here waits
+                        // for it to leave, and is not lost between the two.
+                        _next = Listen();
                         var reader = new StreamReader(stream, utf8);
                         lock (_writeGate) _writer = new StreamWriter(stream, utf8) { AutoFlush = true, NewLine = "\n" };
                         connected = true;
@@ -135,6 +145,7 @@ namespace OblaRo.SolidWorks.AddIn
             // Closing the stream ends a wait for a client or a read, so the serving thread stops
             // and the pipe name is free again.
             _stream?.Dispose();
+            _next?.Dispose();
         }
     }
 }
