@@ -1,12 +1,54 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
 
 namespace OblaRo.SolidWorks.AddIn
 {
-    /// <summary>Exports of a document to a neutral format (filled by the documents issue).</summary>
+    /// <summary>Writes a document to a neutral format through the host's save-as.</summary>
     internal static class Exporter
     {
-        public static Dictionary<string, object> Export(ISldWorks sw, Dictionary<string, object> p, List<string> warnings) => throw new NotImplementedException();
+        // format name -> the extension the host's save-as reads the format from
+        private static readonly Dictionary<string, string> Formats = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["step"] = ".STEP", ["stp"] = ".STEP", ["iges"] = ".IGS", ["igs"] = ".IGS", ["stl"] = ".STL", ["pdf"] = ".PDF",
+        };
+
+        /// <summary>Export the named or active document to path, in format or else the path's extension.</summary>
+        public static Dictionary<string, object> Export(ISldWorks sw, Dictionary<string, object> p, List<string> warnings)
+        {
+            var doc = Modeler.Doc(sw, Modeler.Str(p, "document"));
+            var path = Modeler.Str(p, "path") ?? throw new ArgumentException("path is required");
+            // Relative paths resolve against the document's folder, or else the scratch folder,
+            // as document.save_as does.
+            string docFolder = string.IsNullOrEmpty(doc.GetPathName()) ? null : Path.GetDirectoryName(doc.GetPathName());
+            string full = Path.GetFullPath(Path.IsPathRooted(path) ? path
+                : Path.Combine(docFolder ?? Path.Combine(Path.GetTempPath(), "oblaro-scratch"), path));
+            string format = Modeler.Str(p, "format") ?? Path.GetExtension(full).TrimStart('.');
+            if (!Formats.TryGetValue(format, out var extension))
+                throw new ArgumentException("format must be step, iges, stl, or pdf for a drawing (not " + (format.Length == 0 ? "blank" : format) + ")");
+            if (extension == ".PDF" && doc.GetType() != (int)swDocumentTypes_e.swDocDRAWING)
+                throw new ArgumentException("only a drawing exports to pdf");
+            // The host reads the format from the extension, so a path without it gets it.
+            if (!string.Equals(Path.GetExtension(full), extension, StringComparison.OrdinalIgnoreCase)
+                && !(Formats.TryGetValue(Path.GetExtension(full).TrimStart('.'), out var given) && given == extension))
+                full += extension.ToLowerInvariant();
+            if (!ComponentEditor.IsInside(full, ComponentEditor.AllowedRoots()))
+                throw new InvalidOperationException("refused: " + full + " is outside the OblaRo scratch folders (OBLARO_SAVE_ROOTS adds more)");
+
+            int error = 0, warning = 0;
+            if (!doc.Extension.SaveAs3(full, (int)swSaveAsVersion_e.swSaveAsCurrentVersion,
+                                       (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, null, ref error, ref warning))
+                throw new InvalidOperationException("SOLIDWORKS did not export " + doc.GetTitle() + " to " + full + " (error " + error + ")");
+            if (warning != 0) warnings.Add("SOLIDWORKS warned while exporting (warning code " + warning + ")");
+            return new Dictionary<string, object>
+            {
+                ["document"] = string.IsNullOrEmpty(doc.GetPathName()) ? doc.GetTitle() : doc.GetPathName(),
+                ["path"] = full,
+                ["format"] = extension.TrimStart('.'),
+                ["bytes"] = new FileInfo(full).Length,
+            };
+        }
     }
 }

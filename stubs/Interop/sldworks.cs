@@ -43,8 +43,13 @@ namespace SolidWorks.Interop.sldworks
 
     public interface IDocumentSpecification
     {
+        string FileName { get; }
+        int DocumentType { get; set; }
         bool Silent { get; set; }
         bool ReadOnly { get; set; }
+        bool Visible { get; set; }
+        int Error { get; }
+        int Warning { get; }
     }
 
     public interface IModelDoc2
@@ -54,6 +59,7 @@ namespace SolidWorks.Interop.sldworks
         string GetPathName();
         bool GetSaveFlag();
         bool IsOpenedReadOnly();
+        bool Visible { get; set; }
         bool Save3(int Options, ref int Errors, ref int Warnings);
         IModelDocExtension Extension { get; }
         ISelectionMgr SelectionManager { get; }

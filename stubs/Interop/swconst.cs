@@ -5,8 +5,9 @@ namespace SolidWorks.Interop.swconst
     public enum swDocumentTypes_e { swDocNONE = 0, swDocPART = 1, swDocASSEMBLY = 2, swDocDRAWING = 3 }
     public enum swComponentSuppressionState_e { swComponentSuppressed = 0, swComponentLightweight = 1, swComponentFullyResolved = 2 }
     public enum swSuppressionError_e { swSuppressionBadComponent = 0, swSuppressionBadState = 1, swSuppressionChangeOk = 2, swSuppressionChangeFailed = 3 }
-    public enum swFileSaveError_e { swGenericSaveError = 1, swReadOnlySaveError = 2, swFileNameEmpty = 4, swFileLockError = 16 }
+    public enum swFileSaveError_e { swGenericSaveError = 1, swReadOnlySaveError = 2, swFileNameEmpty = 4, swFileLockError = 16, swFileSaveFormatNotAvailable = 256 }
     public enum swFileLoadError_e { swGenericError = 1, swFileNotFoundError = 2, swInvalidFileTypeError = 1024 }
+    public enum swFileLoadWarning_e { swFileLoadWarning_ReadOnly = 2, swFileLoadWarning_AlreadyOpen = 128 }
     public enum swAddComponentConfigOptions_e { swAddComponentConfigOptions_CurrentSelectedConfig = 0 }
     public enum swAddMateError_e
     {

@@ -1,0 +1,215 @@
+// Stand-in for the host's documents: a part, assembly or drawing held in memory, with its title,
+// path, unsaved-changes and read-only flags, visibility, custom properties, feature tree and
+// selection. Members that a later piece of work fills throw NotImplementedException until then.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
+
+namespace OblaRo.StandIn.Host
+{
+    public abstract class HostDoc : ModelDoc2, IModelDocExtension, ISelectionMgr
+    {
+        public readonly HostApp App;
+        public string Title = "";
+        public string Path = "";
+        public bool Dirty;
+        public bool ReadOnly;
+        public bool Visible { get; set; } = true;
+        public readonly List<HostFeature> Features = new List<HostFeature>();
+        /// <summary>Custom properties by configuration; "" holds the document's own.</summary>
+        public readonly Dictionary<string, Dictionary<string, string>> Properties =
+            new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+        public readonly List<(object Item, int Type, Component2 Component)> Selection = new List<(object, int, Component2)>();
+
+        public event DModelDocEvents_NewSelectionNotifyEventHandler NewSelectionNotify;
+        public event DModelDocEvents_RegenPostNotifyEventHandler RegenPostNotify;
+        public event DModelDocEvents_DestroyNotify2EventHandler DestroyNotify2;
+
+        protected HostDoc(HostApp app) { App = app; }
+
+        public abstract swDocumentTypes_e Type { get; }
+        public abstract string NativeExtension { get; }
+
+        public new int GetType() => (int)Type;
+        public string GetTitle() => Title;
+        public string GetPathName() => Path;
+        public bool GetSaveFlag() => Dirty;
+        public bool IsOpenedReadOnly() => ReadOnly;
+        IModelDocExtension IModelDoc2.Extension => this;
+        public ISelectionMgr SelectionManager => this;
+        public virtual FeatureManager FeatureManager => throw new NotImplementedException();
+        public virtual SketchManager SketchManager => throw new NotImplementedException();
+        public virtual object ActiveView => throw new NotImplementedException();
+        public object FirstFeature() => Features.FirstOrDefault(f => f.Owner == null);
+        public virtual object AddDimension2(double X, double Y, double Z) => throw new NotImplementedException();
+        public virtual void SketchAddConstraints(string Relation) => throw new NotImplementedException();
+        public void GraphicsRedraw2() { }
+
+        public bool Save3(int Options, ref int Errors, ref int Warnings)
+        {
+            Warnings = 0;
+            Errors = Path.Length == 0 ? (int)swFileSaveError_e.swFileNameEmpty
+                   : ReadOnly ? (int)swFileSaveError_e.swReadOnlySaveError : Write(Path);
+            if (Errors == 0) Dirty = false;
+            return Errors == 0;
+        }
+
+        public bool SaveAs3(string Name, int Version, int Options, object ExportData, object AdvancedOptions, ref int Errors, ref int Warnings)
+        {
+            Warnings = 0;
+            var full = System.IO.Path.GetFullPath(Name);
+            var extension = System.IO.Path.GetExtension(full);
+            if (!string.Equals(extension, NativeExtension, StringComparison.OrdinalIgnoreCase))
+                Errors = DocFile.Export(this, full);
+            else if ((Errors = Write(full)) == 0)
+            {
+                Path = full;
+                Title = System.IO.Path.GetFileName(full);
+                Dirty = false;
+            }
+            return Errors == 0;
+        }
+
+        /// <summary>Writes the document file; 0, or the host's save error code.</summary>
+        private int Write(string full)
+        {
+            if (!Directory.Exists(System.IO.Path.GetDirectoryName(full))) return (int)swFileSaveError_e.swGenericSaveError;
+            if (File.Exists(full) && (File.GetAttributes(full) & FileAttributes.ReadOnly) != 0)
+                return (int)swFileSaveError_e.swReadOnlySaveError;
+            DocFile.Write(this, full);
+            return 0;
+        }
+
+        public void ClearSelection2(bool All)
+        {
+            if (Selection.Count == 0) return;
+            Selection.Clear();
+            NewSelectionNotify?.Invoke();
+        }
+
+        public bool Select(object item, bool append, Component2 component = null)
+        {
+            if (!append) Selection.Clear();
+            Selection.Add((item, TypeOf(item), component));
+            NewSelectionNotify?.Invoke();
+            return true;
+        }
+
+        protected virtual int TypeOf(object item)
+        {
+            if (item is HostFeature f && f.Specific is RefPlane) return (int)swSelectType_e.swSelDATUMPLANES;
+            return item is HostFeature ? (int)swSelectType_e.swSelBODYFEATURES : (int)swSelectType_e.swSelNOTHING;
+        }
+
+        public bool EditRebuild3() => ForceRebuild3(true);
+
+        public virtual bool ForceRebuild3(bool TopOnly)
+        {
+            RegenPostNotify?.Invoke();
+            return Features.All(f => f.ErrorCode == 0);
+        }
+
+        /// <summary>Called by the host when the document closes.</summary>
+        public void Destroyed() => DestroyNotify2?.Invoke(0);
+
+        // --- the document's extension ---
+
+        public CustomPropertyManager this[string Configuration] => new PropertyManager(this, Configuration ?? "");
+        public int ToolboxPartType => 0;
+        public int GetWhatsWrongCount() => Features.Count(f => f.ErrorCode != 0);
+
+        public bool SelectByID2(string Name, string Type, double X, double Y, double Z, bool Append, int Mark, object Callout, int SelectOption)
+        {
+            var feature = Features.FirstOrDefault(f => string.Equals(f.Name, Name, StringComparison.OrdinalIgnoreCase)
+                && (Type != "PLANE" || f.Specific is RefPlane) && (Type != "SKETCH" || f.TypeName == "ProfileFeature"));
+            return feature != null && Select(feature, Append);
+        }
+
+        public virtual MassProperty CreateMassProperty() => throw new NotImplementedException();
+        public virtual object CreateMassProperty2() => throw new NotImplementedException();
+        public virtual object CreateMeasure() => throw new NotImplementedException();
+        public virtual bool DeleteSelection2(int Options) => throw new NotImplementedException();
+        public virtual object GetPersistReference3(object Entity) => throw new NotImplementedException();
+        public virtual object GetObjectByPersistReference3(object PersistId, out int ErrorCode) => throw new NotImplementedException();
+
+        // --- the selection manager ---
+
+        public int GetSelectedObjectCount2(int Mark) => Selection.Count;
+        public object GetSelectedObject6(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Item : null;
+        public int GetSelectedObjectType3(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Type : 0;
+        public object GetSelectedObjectsComponent4(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Component : null;
+    }
+
+    public class HostPart : HostDoc, IPartDoc
+    {
+        public HostPart(HostApp app) : base(app) { }
+        public override swDocumentTypes_e Type => swDocumentTypes_e.swDocPART;
+        public override string NativeExtension => ".SLDPRT";
+        public object FeatureByName(string Name) => Features.FirstOrDefault(f => f.Name == Name);
+        public object GetBodies2(int BodyType, bool VisibleOnly) => throw new NotImplementedException();
+        public string GetMaterialPropertyName2(string Configuration, out string Database) => throw new NotImplementedException();
+        public void SetMaterialPropertyName2(string Configuration, string Database, string Name) => throw new NotImplementedException();
+    }
+
+    public class HostAssembly : HostDoc, AssemblyDoc
+    {
+        public HostAssembly(HostApp app) : base(app) { }
+        public override swDocumentTypes_e Type => swDocumentTypes_e.swDocASSEMBLY;
+        public override string NativeExtension => ".SLDASM";
+        public object FeatureByName(string Name) => Features.FirstOrDefault(f => f.Name == Name);
+        public object GetComponents(bool TopLevelOnly) => throw new NotImplementedException();
+        public int GetLightWeightComponentCount() => throw new NotImplementedException();
+        public int ResolveAllLightWeightComponents(bool WarnUser) => throw new NotImplementedException();
+        public Component2 AddComponent5(string FileName, int ConfigOption, string NewConfigName, bool UseConfigForPartReferences, string ConfigName, double X, double Y, double Z) => throw new NotImplementedException();
+        public object AddMate5(int MateType, int Alignment, bool Flip, double Distance, double DistanceMax, double DistanceMin, double GearNumerator, double GearDenominator, double Angle, double AngleMax, double AngleMin, bool ForPositioningOnly, bool LockRotation, int WidthOption, out int ErrorStatus) => throw new NotImplementedException();
+        public bool ReplaceComponents2(string FileName, string ConfigName, bool AllInstances, int ConfigOption, bool ReattachMates) => throw new NotImplementedException();
+        public object GetDragOperator() => throw new NotImplementedException();
+        public InterferenceDetectionMgr InterferenceDetectionManager => throw new NotImplementedException();
+    }
+
+    public class HostDrawing : HostDoc
+    {
+        public HostDrawing(HostApp app) : base(app) { }
+        public override swDocumentTypes_e Type => swDocumentTypes_e.swDocDRAWING;
+        public override string NativeExtension => ".SLDDRW";
+    }
+
+    /// <summary>Custom properties of one configuration of a document ("" for the document's own).</summary>
+    public sealed class PropertyManager : CustomPropertyManager
+    {
+        private readonly HostDoc _doc;
+        private readonly string _configuration;
+
+        public PropertyManager(HostDoc doc, string configuration) { _doc = doc; _configuration = configuration; }
+
+        private Dictionary<string, string> Values =>
+            _doc.Properties.TryGetValue(_configuration, out var values) ? values : new Dictionary<string, string>();
+
+        public object GetNames() => Values.Count == 0 ? null : Values.Keys.Cast<object>().ToArray();
+
+        public int Get6(string Name, bool UseCached, out string Value, out string ResolvedValue, out bool WasResolved, out bool Linked)
+        {
+            Linked = false;
+            WasResolved = Values.TryGetValue(Name, out Value);
+            ResolvedValue = Value ?? "";
+            Value = Value ?? "";
+            return WasResolved ? 0 : 1;
+        }
+    }
+
+    /// <summary>What to open and how; the host fills in the error and warning codes.</summary>
+    public sealed class DocSpec : IDocumentSpecification
+    {
+        public DocSpec(string fileName) { FileName = fileName; }
+        public string FileName { get; }
+        public int DocumentType { get; set; }
+        public bool Silent { get; set; }
+        public bool ReadOnly { get; set; }
+        public bool Visible { get; set; } = true;
+        public int Error { get; set; }
+        public int Warning { get; set; }
+    }
+}
