@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 
@@ -41,6 +42,42 @@ namespace OblaRo.SolidWorks.AddIn
             };
         }
 
-        public static Dictionary<string, object> Measure(ISldWorks sw, List<string> warnings, string document) => throw new NotImplementedException();
+        /// <summary>The named or active document's mass properties: mass (kg), volume (mm³), surface
+        /// area (mm²), centre of mass and bounding box (mm), and a part's material.</summary>
+        public static Dictionary<string, object> Measure(ISldWorks sw, List<string> warnings, string document)
+        {
+            const double M2Mm = 1000.0;
+            var doc = Modeler.Doc(sw, document);
+            var mass = doc.Extension.CreateMassProperty2() as IMassProperty2
+                       ?? throw new InvalidOperationException("SOLIDWORKS gave no mass properties for " + doc.GetTitle());
+            var result = new Dictionary<string, object>
+            {
+                ["document"] = string.IsNullOrEmpty(doc.GetPathName()) ? doc.GetTitle() : doc.GetPathName(),
+                ["massKg"] = Json.Finite(Math.Round(mass.Mass, 6)),
+                ["volumeMm3"] = Json.Finite(Math.Round(mass.Volume * 1e9, 3)),
+                ["surfaceAreaMm2"] = Json.Finite(Math.Round(mass.SurfaceArea * 1e6, 3)),
+                ["centreOfMassMm"] = (mass.CenterOfMass as double[])?.Select(v => Math.Round(v * M2Mm, 4)).ToArray(),
+            };
+            // The box covers the part's solid bodies, or the assembly's visible components.
+            var boxes = new List<double[]>();
+            if (doc is IPartDoc part)
+            {
+                foreach (var body in (part.GetBodies2((int)swBodyType_e.swSolidBody, true) as object[] ?? new object[0]).OfType<IBody2>())
+                    if (body.GetBodyBox() is double[] b && b.Length >= 6) boxes.Add(b);
+                string database;
+                var material = part.GetMaterialPropertyName2("", out database);
+                result["material"] = string.IsNullOrEmpty(material) ? null : material;
+                if (string.IsNullOrEmpty(material)) warnings.Add("no material is set; the mass uses the default density");
+            }
+            else if (doc is IAssemblyDoc asm)
+                foreach (var c in (asm.GetComponents(false) as object[] ?? new object[0]).OfType<IComponent2>())
+                    if (!c.IsSuppressed() && !c.IsHidden(true) && c.GetBox(false, false) is double[] b && b.Length >= 6) boxes.Add(b);
+            result["boxMm"] = boxes.Count == 0 ? null : new Dictionary<string, object>
+            {
+                ["min"] = new[] { boxes.Min(b => b[0]), boxes.Min(b => b[1]), boxes.Min(b => b[2]) }.Select(v => Math.Round(v * M2Mm, 4)).ToArray(),
+                ["max"] = new[] { boxes.Max(b => b[3]), boxes.Max(b => b[4]), boxes.Max(b => b[5]) }.Select(v => Math.Round(v * M2Mm, 4)).ToArray(),
+            };
+            return result;
+        }
     }
 }

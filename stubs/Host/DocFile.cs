@@ -12,7 +12,16 @@
 //   property <configuration> <name> <value>   a custom property; configuration "" is the document's own
 //   feature <type> <name> <numbers...>        a feature, in tree order; a RefPlane carries 12 numbers:
 //                                             its rotation rows (x axis, y axis, normal) and its
-//                                             origin in metres
+//                                             origin in metres; so does a sketch (ProfileFeature),
+//                                             whose records follow it:
+//     point <x> <y> [fixed]                   a sketch point in metres, numbered from 1
+//     line <point> <point> [horizontal] [vertical]
+//     circle <centre point> <radius>          lines and circles are segments, numbered from 1
+//     dimension <name> <length|diameter|distance|centres> <segment> [<segment>] [driven]
+//   feature Extrusion|Cut <name> <sketch> <end type> <depth> <reverse> <both directions>
+//                                             end type 0 blind, 1 through all, 6 mid-plane; depth
+//                                             in metres; the flags 0 or 1
+//   material <name>                           a part's material
 //
 // Example, the default part template:
 //
@@ -67,17 +76,46 @@ namespace OblaRo.StandIn.Host
                             doc.Properties[t[1]] = values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                         values[t[2]] = t[3];
                         break;
+                    case "feature" when t[1] == "Extrusion" || t[1] == "Cut":
+                        var sketch = doc.Features.OfType<HostSketch>().First(f => f.Name == t[3]);
+                        var extrusion = new HostExtrusion((HostPart)doc, t[2], sketch, t[1] == "Cut", int.Parse(t[4], Inv), Num(t[5]), t[6] == "1", t[7] == "1");
+                        extrusion.Parents.Add(sketch);
+                        sketch.Owner = extrusion;
+                        doc.Features.Add(extrusion);
+                        break;
                     case "feature":
-                        var numbers = t.Skip(3).Select(v => double.Parse(v, Inv)).ToArray();
-                        var feature = new HostFeature(doc, t[1], t[2]);
+                        var numbers = t.Skip(3).Select(Num).ToArray();
+                        var feature = t[1] == "ProfileFeature" ? new HostSketch(doc, t[2], new Transform(numbers)) : new HostFeature(doc, t[1], t[2]);
                         if (t[1] == "RefPlane") feature.Specific = new RefPlane(new Transform(numbers));
                         doc.Features.Add(feature);
+                        break;
+                    case "point":
+                        var last = (HostSketch)doc.Features.Last();
+                        last.Point(Num(t[1]), Num(t[2])).Fixed = t.Contains("fixed");
+                        break;
+                    case "line":
+                        last = (HostSketch)doc.Features.Last();
+                        last.Segments.Add(new SketchLine(last, last.Points[int.Parse(t[1]) - 1], last.Points[int.Parse(t[2]) - 1])
+                            { Horizontal = t.Contains("horizontal"), Vertical = t.Contains("vertical") });
+                        break;
+                    case "circle":
+                        last = (HostSketch)doc.Features.Last();
+                        last.Segments.Add(new SketchCircle(last, last.Points[int.Parse(t[1]) - 1], Num(t[2])));
+                        break;
+                    case "dimension":
+                        last = (HostSketch)doc.Features.Last();
+                        var items = t.Skip(3).Where(v => v != "driven").Select(v => (object)last.Segments[int.Parse(v) - 1]).ToArray();
+                        last.Dimensions.Add(new HostDimension(last, t[1], t[2], items, !t.Contains("driven")));
+                        break;
+                    case "material":
+                        ((HostPart)doc).Material = t[1];
                         break;
                     default:
                         throw new InvalidDataException(path + ": unknown record " + t[0]);
                 }
             }
             if (doc == null) throw new InvalidDataException(path + " is empty");
+            doc.ForceRebuild3(false);
             doc.Path = Path.GetFullPath(path);
             doc.Title = Path.GetFileName(path);
             return doc;
@@ -88,10 +126,24 @@ namespace OblaRo.StandIn.Host
             var lines = new List<string> { doc.Type == swDocumentTypes_e.swDocPART ? "part" : doc.Type == swDocumentTypes_e.swDocASSEMBLY ? "assembly" : "drawing" };
             foreach (var scope in doc.Properties)
                 foreach (var p in scope.Value) lines.Add(Line("property", scope.Key, p.Key, p.Value));
+            if (doc is HostPart part && part.Material.Length > 0) lines.Add(Line("material", part.Material));
             foreach (var f in doc.Features)
             {
-                var numbers = f.Specific is RefPlane plane ? ((Transform)plane.Transform).Data.Take(12) : Enumerable.Empty<double>();
-                lines.Add(Line(new[] { "feature", f.TypeName, f.Name }.Concat(numbers.Select(n => n.ToString("R", Inv))).ToArray()));
+                if (f is HostExtrusion e)
+                {
+                    lines.Add(Line("feature", f.TypeName, f.Name, e.Sketch.Name, e.EndType.ToString(Inv), Text(e.Depth), e.Reverse ? "1" : "0", e.Both ? "1" : "0"));
+                    continue;
+                }
+                var frame = f.Specific is RefPlane plane ? (Transform)plane.Transform : (f as HostSketch)?.ToModel;
+                lines.Add(Line(new[] { "feature", f.TypeName, f.Name }.Concat((frame?.Data.Take(12) ?? Enumerable.Empty<double>()).Select(Text)).ToArray()));
+                if (!(f is HostSketch sketch)) continue;
+                foreach (var p in sketch.Points) lines.Add(Line("point", Text(p.X), Text(p.Y)) + (p.Fixed ? " fixed" : ""));
+                foreach (var segment in sketch.Segments)
+                    lines.Add(segment is SketchLine l
+                        ? Line("line", Number(sketch.Points, l.Start), Number(sketch.Points, l.End)) + (l.Horizontal ? " horizontal" : "") + (l.Vertical ? " vertical" : "")
+                        : Line("circle", Number(sketch.Points, ((SketchCircle)segment).Centre), Text(((SketchCircle)segment).Radius)));
+                foreach (var d in sketch.Dimensions)
+                    lines.Add(Line(new[] { "dimension", d.Name, d.Kind }.Concat(d.Items.Select(i => Number(sketch.Segments, i))).ToArray()) + (d.Driving ? "" : " driven"));
             }
             File.WriteAllLines(path, lines);
         }
@@ -118,7 +170,13 @@ namespace OblaRo.StandIn.Host
                            "S" + records.Count.ToString().PadLeft(7) + "G      0D      0P      0".PadRight(72) + "T      1\n";
                     break;
                 case ".stl":
-                    text = "solid " + doc.Title + "\n" + string.Concat(data.Select(d => "  # " + d + "\n")) + "endsolid " + doc.Title + "\n";
+                    var solid = (doc as HostPart)?.Body ?? Solid.Empty;
+                    var facets = new StringBuilder();
+                    foreach (var polygon in solid.Polygons)
+                        foreach (var tri in Solid.Fan(polygon))
+                            facets.Append("  facet normal " + string.Join(" ", polygon.Normal.Select(Text)) + "\n    outer loop\n" +
+                                          string.Concat(tri.Select(v => "      vertex " + string.Join(" ", v.Select(Text)) + "\n")) + "    endloop\n  endfacet\n");
+                    text = "solid " + doc.Title + "\n" + facets + "endsolid " + doc.Title + "\n";
                     break;
                 default:
                     return (int)swFileSaveError_e.swFileSaveFormatNotAvailable;
@@ -131,9 +189,15 @@ namespace OblaRo.StandIn.Host
         private static IEnumerable<string> Describe(HostDoc doc)
         {
             foreach (var f in doc.Features) yield return f.TypeName + " " + f.Name;
+            if (doc is HostPart part && !part.Body.IsEmpty)
+                yield return "body volume " + Text(part.Body.Volume()) + " m3, box " + string.Join(" ", part.Body.Box().Select(Text)) + " m";
             foreach (var scope in doc.Properties)
                 foreach (var p in scope.Value) yield return "property " + scope.Key + " " + p.Key + "=" + p.Value;
         }
+
+        private static double Num(string v) => double.Parse(v, Inv);
+        private static string Text(double v) => v.ToString("R", Inv);
+        private static string Number<T>(List<T> list, object item) => (list.IndexOf((T)item) + 1).ToString(Inv);
 
         private static string Line(params string[] tokens) =>
             string.Join(" ", tokens.Select(t => t.Length > 0 && t.IndexOfAny(new[] { ' ', '"', '\t' }) < 0 ? t : "\"" + t.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""));

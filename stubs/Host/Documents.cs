@@ -46,6 +46,7 @@ namespace OblaRo.StandIn.Host
         public object FirstFeature() => Features.FirstOrDefault(f => f.Owner == null);
         public virtual object AddDimension2(double X, double Y, double Z) => throw new NotImplementedException();
         public virtual void SketchAddConstraints(string Relation) => throw new NotImplementedException();
+        public virtual object Parameter(string Name) => null;
         public void GraphicsRedraw2() { }
 
         public bool Save3(int Options, ref int Errors, ref int Warnings)
@@ -141,17 +142,6 @@ namespace OblaRo.StandIn.Host
         public object GetSelectedObject6(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Item : null;
         public int GetSelectedObjectType3(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Type : 0;
         public object GetSelectedObjectsComponent4(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Component : null;
-    }
-
-    public class HostPart : HostDoc, IPartDoc
-    {
-        public HostPart(HostApp app) : base(app) { }
-        public override swDocumentTypes_e Type => swDocumentTypes_e.swDocPART;
-        public override string NativeExtension => ".SLDPRT";
-        public object FeatureByName(string Name) => Features.FirstOrDefault(f => f.Name == Name);
-        public object GetBodies2(int BodyType, bool VisibleOnly) => throw new NotImplementedException();
-        public string GetMaterialPropertyName2(string Configuration, out string Database) => throw new NotImplementedException();
-        public void SetMaterialPropertyName2(string Configuration, string Database, string Name) => throw new NotImplementedException();
     }
 
     public class HostAssembly : HostDoc, AssemblyDoc

@@ -54,6 +54,7 @@ namespace OblaRo.StandIn.Host
         public virtual object GetDefinition() => null;
         public virtual bool ModifyDefinition(object Definition, object TopDoc, object Component) => false;
         public virtual object GetFirstDisplayDimension() => null;
+        public virtual object GetNextDisplayDimension(object DisplayDimension) => null;
     }
 
     /// <summary>A reference plane: its transform's rotation rows are the plane's x, y and normal.</summary>

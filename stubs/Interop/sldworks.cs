@@ -73,6 +73,7 @@ namespace SolidWorks.Interop.sldworks
         void GraphicsRedraw2();
         object AddDimension2(double X, double Y, double Z);
         void SketchAddConstraints(string Relation);
+        object Parameter(string Name);
     }
 
     public interface ModelDoc2 : IModelDoc2
@@ -120,6 +121,8 @@ namespace SolidWorks.Interop.sldworks
     {
         double Mass { get; }
         double Volume { get; }
+        double SurfaceArea { get; }
+        object CenterOfMass { get; }
     }
 
     public interface IMeasure
@@ -239,6 +242,7 @@ namespace SolidWorks.Interop.sldworks
         object GetDefinition();
         bool ModifyDefinition(object Definition, object TopDoc, object Component);
         object GetFirstDisplayDimension();
+        object GetNextDisplayDimension(object DisplayDimension);
     }
 
     public interface Feature : IFeature { }

@@ -1,0 +1,353 @@
+// Stand-in for the host's part documents: features replayed in order into one solid (extruded
+// boxes, cylinders and prisms, cuts taken away), mass properties from that solid and the
+// material's density, and the part's feature, sketch and material operations.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SolidWorks.Interop.sldworks;
+using SolidWorks.Interop.swconst;
+
+namespace OblaRo.StandIn.Host
+{
+    public class HostPart : HostDoc, IPartDoc
+    {
+        /// <summary>The material table: names and densities in kg/m³, in the one database the add-in names.</summary>
+        public const string MaterialDatabase = "SOLIDWORKS Materials";
+        public static readonly Dictionary<string, double> Materials = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["6061 Alloy"] = 2700, ["1060 Alloy"] = 2700, ["AISI 304"] = 8000, ["Plain Carbon Steel"] = 7800,
+            ["Brass"] = 8500, ["Copper"] = 8900, ["ABS"] = 1020, ["Nylon 6/10"] = 1400,
+        };
+        /// <summary>The density of a part with no material, as the host assumes.</summary>
+        public const double DefaultDensity = 1000;
+
+        public HostSketch OpenSketch;
+        public Solid Body = Solid.Empty;
+        public string Material = "";
+        private SketchMgr _sketches;
+        private FeatureMgr _features;
+
+        public HostPart(HostApp app) : base(app) { }
+        public override swDocumentTypes_e Type => swDocumentTypes_e.swDocPART;
+        public override string NativeExtension => ".SLDPRT";
+        public override SketchManager SketchManager => _sketches ?? (_sketches = new SketchMgr(this));
+        public override FeatureManager FeatureManager => _features ?? (_features = new FeatureMgr(this));
+        public double Density => Materials.TryGetValue(Material, out var d) ? d : DefaultDensity;
+
+        public object FeatureByName(string Name) => Features.FirstOrDefault(f => f.Name == Name);
+        public object GetBodies2(int BodyType, bool VisibleOnly) => Body.IsEmpty ? null : new object[] { new HostBody(Body) };
+
+        public string GetMaterialPropertyName2(string Configuration, out string Database)
+        {
+            Database = Material.Length > 0 ? MaterialDatabase : "";
+            return Material;
+        }
+
+        public void SetMaterialPropertyName2(string Configuration, string Database, string Name)
+        {
+            if (Database != MaterialDatabase || !Materials.ContainsKey(Name ?? "")) return;
+            Material = Materials.Keys.First(k => string.Equals(k, Name, StringComparison.OrdinalIgnoreCase));
+            Dirty = true;
+        }
+
+        /// <summary>The sketch frame that a selected plane gives.</summary>
+        public Transform PlaneOf(object item) =>
+            item is HostFeature f && f.Specific is RefPlane plane ? new Transform(((Transform)plane.Transform).Data) : null;
+
+        public override bool ForceRebuild3(bool TopOnly)
+        {
+            Body = Solid.Empty;
+            foreach (var e in Features.OfType<HostExtrusion>().Where(f => !f.Suppressed))
+            {
+                var tool = e.Tool(Body);
+                e.ErrorCode = tool.IsEmpty ? 1 : 0;
+                Body = e.Cut ? Body.Subtract(tool) : Body.Union(tool);
+            }
+            return base.ForceRebuild3(TopOnly);
+        }
+
+        public override void SketchAddConstraints(string Relation)
+        {
+            var points = Selection.Select(s => s.Item).OfType<SketchPoint>().ToList();
+            var lines = Selection.Select(s => s.Item).OfType<SketchLine>().ToList();
+            switch (Relation)
+            {
+                case "sgMERGEPOINTS" when points.Count == 2 && points[0].Sketch == points[1].Sketch:
+                    var (keep, gone) = (points[0], points[1]);
+                    foreach (var line in keep.Sketch.Segments.OfType<SketchLine>())
+                    {
+                        if (line.Start == gone) line.Start = keep;
+                        if (line.End == gone) line.End = keep;
+                    }
+                    foreach (var circle in keep.Sketch.Segments.OfType<SketchCircle>().Where(c => c.Centre == gone)) circle.Centre = keep;
+                    keep.Fixed |= gone.Fixed;
+                    keep.Sketch.Points.Remove(gone);
+                    break;
+                case "sgHORIZONTAL2D":
+                    foreach (var line in lines) { line.Horizontal = true; line.End.Y = line.Start.Y; }
+                    break;
+                case "sgVERTICAL2D":
+                    foreach (var line in lines) { line.Vertical = true; line.End.X = line.Start.X; }
+                    break;
+                case "sgFIXED":
+                    foreach (var p in points.Concat(lines.SelectMany(l => l.Points))) p.Fixed = true;
+                    break;
+            }
+            Dirty = true;
+        }
+
+        /// <summary>A dimension on the selected sketch segments: a line's length, a circle's
+        /// diameter, the distance between two parallel lines or a line and a centre, or between
+        /// two centres. On geometry that others already fix it is driven.</summary>
+        public override object AddDimension2(double X, double Y, double Z)
+        {
+            var items = Selection.Select(s => s.Item).OfType<SketchSegment>().ToList();
+            if (items.Count == 0 || items.Count > 2 || items.Any(i => i.Sketch != items[0].Sketch)) return null;
+            string kind;
+            if (items.Count == 1) kind = items[0] is SketchLine ? "length" : "diameter";
+            else if (items.All(i => i is SketchCircle)) kind = "centres";
+            else
+            {
+                if (items[0] is SketchCircle) items.Reverse();
+                if (items[1] is SketchLine second)
+                {
+                    var first = (SketchLine)items[0];
+                    double cross = (first.End.X - first.Start.X) * (second.End.Y - second.Start.Y) - (first.End.Y - first.Start.Y) * (second.End.X - second.Start.X);
+                    if (Math.Abs(cross) > 1e-9 * first.Length * second.Length) return null;
+                }
+                kind = "distance";
+            }
+            var sketch = items[0].Sketch;
+            bool driving = sketch.FreeDegrees() > 0 && !items.SelectMany(i => i.Points).All(p => p.Fixed);
+            int n = sketch.Dimensions.Count + 1;
+            var dimension = new HostDimension(sketch, "D" + n, kind, items.Cast<object>().ToArray(), driving);
+            sketch.Dimensions.Add(dimension);
+            Dirty = true;
+            return dimension.Display;
+        }
+
+        public override object Parameter(string Name) =>
+            Features.SelectMany(Dimensions).FirstOrDefault(d => string.Equals(d.FullName, Name, StringComparison.OrdinalIgnoreCase));
+
+        public static IEnumerable<HostDimension> Dimensions(HostFeature f) =>
+            f is HostSketch s ? s.Dimensions : f is HostExtrusion e && e.DepthDimension != null ? new[] { e.DepthDimension } : Enumerable.Empty<HostDimension>();
+
+        /// <summary>Deletes the selected features, with their absorbed features and their children as the options ask.</summary>
+        public override bool DeleteSelection2(int Options)
+        {
+            var doomed = new HashSet<HostFeature>();
+            void Doom(HostFeature f)
+            {
+                if (!doomed.Add(f)) return;
+                if ((Options & (int)swDeleteSelectionOptions_e.swDelete_Absorbed) != 0)
+                    foreach (var sub in Features.Where(s => s.Owner == f).ToList()) Doom(sub);
+                if ((Options & (int)swDeleteSelectionOptions_e.swDelete_Children) != 0)
+                    foreach (var child in Features.Where(c => c.Parents.Contains(f)).ToList()) Doom(child);
+            }
+            foreach (var f in Selection.Select(s => s.Item).OfType<HostFeature>().Where(f => !(f.Specific is RefPlane)).ToList()) Doom(f);
+            if (doomed.Count == 0) return false;
+            foreach (var f in Features.Where(f => f.Owner != null && doomed.Contains(f.Owner))) f.Owner = null;
+            Features.RemoveAll(doomed.Contains);
+            if (doomed.Contains(OpenSketch)) OpenSketch = null;
+            ClearSelection2(true);
+            Dirty = true;
+            ForceRebuild3(false);
+            return true;
+        }
+
+        public override object CreateMassProperty2() => new HostMass(Body, Density);
+        public override MassProperty CreateMassProperty() => new HostMass(Body, Density);
+    }
+
+    /// <summary>An extrusion or cut of a sketch's closed regions along its normal.</summary>
+    public sealed class HostExtrusion : HostFeature
+    {
+        public readonly HostSketch Sketch;
+        public readonly bool Cut;
+        public readonly int EndType;
+        public double Depth;
+        public readonly bool Reverse, Both;
+        public readonly HostDimension DepthDimension;
+        private const int Sides = 64;
+
+        public HostExtrusion(HostPart doc, string name, HostSketch sketch, bool cut, int endType, double depth, bool reverse, bool both)
+            : base(doc, cut ? "Cut" : "Extrusion", name)
+        {
+            Sketch = sketch; Cut = cut; EndType = endType; Depth = depth; Reverse = reverse; Both = both;
+            if (endType != (int)swEndConditions_e.swEndCondThroughAll) DepthDimension = new HostDimension(this, "D1", "depth", new object[0], true);
+        }
+
+        public override object GetFirstDisplayDimension() => DepthDimension?.Display;
+
+        /// <summary>The solid this feature adds or takes away, given the body so far.</summary>
+        public Solid Tool(Solid body)
+        {
+            double length = Depth;
+            if (EndType == (int)swEndConditions_e.swEndCondThroughAll)
+            {
+                var box = body.Box();
+                length = Geo.Length(Geo.Sub(new[] { box[3], box[4], box[5] }, new[] { box[0], box[1], box[2] }))
+                         + Geo.Length(Geo.Sub(Sketch.Origin, new[] { box[0], box[1], box[2] })) + 1;
+            }
+            double sign = (Cut ? -1 : 1) * (Reverse ? -1 : 1);
+            double z0 = EndType == (int)swEndConditions_e.swEndCondMidPlane ? -length / 2 : Both ? -length : 0;
+            double z1 = EndType == (int)swEndConditions_e.swEndCondMidPlane ? length / 2 : Both ? length : sign * length;
+
+            int index = 0;
+            var outlines = Sketch.Loops().Select(l => l.Select(p => new[] { p.X, p.Y }).ToList()).ToList();
+            var circles = Sketch.Segments.OfType<SketchCircle>().ToList();
+            // The region between an outline and the outlines inside it is what is extruded.
+            var regions = outlines.Select(o => (Outline: (IList<double[]>)o, Face: (Func<int, object>)null, Inside: (Func<double[], bool>)(q => Contains(o, q)), Probe: o[0]))
+                .Concat(circles.Select(c => (Outline: (IList<double[]>)Polygon(c), Face: (Func<int, object>)null,
+                    Inside: (Func<double[], bool>)(q => Math.Pow(q[0] - c.Centre.X, 2) + Math.Pow(q[1] - c.Centre.Y, 2) < c.Radius * c.Radius),
+                    Probe: new[] { c.Centre.X + c.Radius, c.Centre.Y }))).ToList();
+            var solid = Solid.Empty;
+            var holes = Solid.Empty;
+            for (int r = 0; r < regions.Count; r++)
+            {
+                int depth = regions.Where((o, k) => k != r && o.Inside(regions[r].Probe)).Count();
+                var circle = r >= outlines.Count ? circles[r - outlines.Count] : null;
+                int first = index;
+                index += regions[r].Outline.Count + 2;
+                var cylinder = circle == null ? null : new FaceTag(this, first + 2, Sketch.ToModel.Apply(new[] { circle.Centre.X, circle.Centre.Y, 0 }), Sketch.Normal, circle.Radius);
+                var prism = Solid.Prism(Sketch.Origin, Sketch.XAxis, Sketch.YAxis, Sketch.Normal, regions[r].Outline, z0, z1,
+                    k => k < 0 ? new FaceTag(this, first - k - 1) : (object)cylinder ?? new FaceTag(this, first + 2 + k));
+                if (depth % 2 == 0) solid = solid.Union(prism); else holes = holes.Union(prism);
+            }
+            return solid.Subtract(holes);
+        }
+
+        /// <summary>A circle as a polygon of the same area, so volumes come out right.</summary>
+        private static List<double[]> Polygon(SketchCircle c)
+        {
+            double r = c.Radius * Math.Sqrt(2 * Math.PI / (Sides * Math.Sin(2 * Math.PI / Sides)));
+            return Enumerable.Range(0, Sides).Select(i => new[] { c.Centre.X + r * Math.Cos(2 * Math.PI * i / Sides), c.Centre.Y + r * Math.Sin(2 * Math.PI * i / Sides) }).ToList();
+        }
+
+        private static bool Contains(List<double[]> outline, double[] q)
+        {
+            bool inside = false;
+            for (int i = 0, j = outline.Count - 1; i < outline.Count; j = i++)
+                if ((outline[i][1] > q[1]) != (outline[j][1] > q[1]) &&
+                    q[0] < (outline[j][0] - outline[i][0]) * (q[1] - outline[i][1]) / (outline[j][1] - outline[i][1]) + outline[i][0])
+                    inside = !inside;
+            return inside;
+        }
+    }
+
+    /// <summary>Which feature face a polygon of a solid came from; a cylinder's faces carry its axis and radius.</summary>
+    public sealed class FaceTag
+    {
+        public readonly HostFeature Feature;
+        public readonly int Index;
+        public readonly double[] AxisPoint, Axis;
+        public readonly double Radius;
+
+        public FaceTag(HostFeature feature, int index, double[] axisPoint = null, double[] axis = null, double radius = 0)
+        {
+            Feature = feature; Index = index; AxisPoint = axisPoint; Axis = axis; Radius = radius;
+        }
+
+        public bool IsCylinder => Axis != null;
+    }
+
+    public sealed class FeatureMgr : FeatureManager
+    {
+        private readonly HostPart _doc;
+        public FeatureMgr(HostPart doc) { _doc = doc; }
+        public bool EnableFeatureTree { get; set; } = true;
+
+        public Feature FeatureExtrusion3(bool SingleDirection, bool Flip, bool Reverse, int EndType1, int EndType2, double Depth1, double Depth2,
+            bool Draft1, bool Draft2, bool DraftOutward1, bool DraftOutward2, double DraftAngle1, double DraftAngle2,
+            bool OffsetReverse1, bool OffsetReverse2, bool TranslateSurface1, bool TranslateSurface2,
+            bool Merge, bool UseFeatureScope, bool AutoSelect, int StartCondition, double StartOffset, bool FlipStartOffset) =>
+            Extrude(false, Reverse, EndType1, Depth1, false);
+
+        public Feature FeatureCut4(bool SingleDirection, bool Flip, bool Reverse, int EndType1, int EndType2, double Depth1, double Depth2,
+            bool Draft1, bool Draft2, bool DraftOutward1, bool DraftOutward2, double DraftAngle1, double DraftAngle2,
+            bool OffsetReverse1, bool OffsetReverse2, bool TranslateSurface1, bool TranslateSurface2, bool NormalCut,
+            bool UseFeatureScope, bool AutoSelect, bool AssemblyScope, bool AutoSelectComponents, bool PropagateToParts,
+            int StartCondition, double StartOffset, bool FlipStartOffset, bool OptimizeGeometry) =>
+            Extrude(true, Reverse, EndType1, Depth1, !SingleDirection);
+
+        /// <summary>A feature from the selected sketch's closed regions; none when it would change nothing.</summary>
+        private Feature Extrude(bool cut, bool reverse, int endType, double depth, bool both)
+        {
+            var sketch = _doc.Selection.Select(s => s.Item).OfType<HostSketch>().FirstOrDefault();
+            if (sketch == null || sketch.Owner != null || sketch.GetSketchRegionCount() == 0) return null;
+            string stem = cut ? "Cut-Extrude" : "Boss-Extrude";
+            int n = 1;
+            while (_doc.Features.Any(f => f.Name == stem + n)) n++;
+            var feature = new HostExtrusion(_doc, stem + n, sketch, cut, endType, depth, reverse, both);
+            double before = _doc.Body.Volume();
+            feature.Parents.Add(sketch);
+            sketch.Owner = feature;
+            _doc.Features.Add(feature);
+            _doc.ForceRebuild3(false);
+            if (feature.ErrorCode != 0 || Math.Abs(_doc.Body.Volume() - before) < 1e-15)
+            {
+                _doc.Features.Remove(feature);
+                sketch.Owner = null;
+                _doc.ForceRebuild3(false);
+                return null;
+            }
+            _doc.ClearSelection2(true);
+            _doc.Dirty = true;
+            return feature;
+        }
+
+        public object InsertFeatureChamfer(int Options, int ChamferType, double Width, double Angle, double OtherDistance,
+            double VertexDistance1, double VertexDistance2, double VertexDistance3) => throw new NotImplementedException();
+
+        public object FeatureFillet3(int Options, double Radius, int FilletType, int VariableType, int SetbackType, int OverflowType,
+            int ConicType, object Radii, object Distances2, object Rhos, object Setbacks, object PointRadii,
+            object PointDistances2, object PointRhos) => throw new NotImplementedException();
+    }
+
+    /// <summary>Mass properties of a solid at a density.</summary>
+    public sealed class HostMass : IMassProperty2, MassProperty
+    {
+        private readonly Solid _solid;
+        private readonly double _density;
+        public HostMass(Solid solid, double density) { _solid = solid; _density = density; }
+        public double Volume => _solid.Volume();
+        public double Mass => Volume * _density;
+        public double SurfaceArea => _solid.Area();
+        public object CenterOfMass => _solid.Centroid();
+    }
+
+    /// <summary>A solid body of a part, or a copy of one.</summary>
+    public sealed class HostBody : Body2
+    {
+        public Solid Solid;
+        public HostBody(Solid solid) { Solid = solid; }
+        public object GetFaces() => throw new NotImplementedException();
+        public object GetEdges() => throw new NotImplementedException();
+        public object Copy() => new HostBody(Solid);
+
+        public bool ApplyTransform(MathTransform Transform)
+        {
+            Solid = Solid.Transformed((Transform)Transform);
+            return true;
+        }
+
+        public object GetBodyBox() => Solid.Box();
+
+        /// <summary>Centre of mass (3), volume, surface area, mass.</summary>
+        public object GetMassProperties(double Density)
+        {
+            var c = Solid.Centroid();
+            double v = Solid.Volume();
+            return new[] { c[0], c[1], c[2], v, Solid.Area(), v * Density };
+        }
+
+        public object Operations2(int Operation, Body2 Tool, out int ErrorCode)
+        {
+            ErrorCode = 0;
+            var tool = ((HostBody)Tool).Solid;
+            var result = Operation == (int)swBodyOperationType_e.SWBODYINTERSECT ? Solid.Intersect(tool)
+                       : Operation == (int)swBodyOperationType_e.SWBODYCUT ? Solid.Subtract(tool) : Solid.Union(tool);
+            return result.IsEmpty || result.Volume() <= 0 ? null : new object[] { new HostBody(result) };
+        }
+    }
+}
