@@ -17,13 +17,8 @@ namespace OblaRo.Tests
             Directory.CreateDirectory(Outside);
         }
 
-        private static string Unique(string stem) => stem + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        private static Dictionary<string, object> P(params object[] pairs)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
-            return d;
-        }
+        private static string Unique(string stem) => Req.Unique(stem);
+        private static Dictionary<string, object> P(params object[] pairs) => Req.P(pairs);
 
         private static IEnumerable<string> Titles(Dictionary<string, object> state) =>
             ((object[])state["documents"]).Cast<Dictionary<string, object>>().Select(d => (string)d["title"]);
@@ -72,6 +67,12 @@ namespace OblaRo.Tests
                 var result = client.Result("document.save");
                 Assert.Equal(true, result["saved"]);
                 Assert.True(File.Exists(path));
+
+                var other = Req.Box(client, 10, 10, 10);
+                client.Result("part.new", P("name", Unique("active")));
+                var both = client.Result("document.save");
+                Assert.Contains(Path.GetFileName(other), ((object[])both["documentsSaved"]).Cast<string>());
+                Assert.Contains("Boss-Extrude1", File.ReadAllText(other));
 
                 var outside = Path.Combine(Outside, Unique("outside") + ".SLDPRT");
                 File.Copy(path, outside);

@@ -144,6 +144,34 @@ namespace OblaRo.Tests
         public void Dispose() => _pipe.Dispose();
     }
 
+    /// <summary>Request parameters and scratch names.</summary>
+    public static class Req
+    {
+        public static readonly string Scratch = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "oblaro-scratch");
+
+        public static Dictionary<string, object> P(params object[] pairs)
+        {
+            var d = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
+            return d;
+        }
+
+        public static string Unique(string stem) => stem + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        /// <summary>A new part in the scratch folder holding a box of x by y (Front Plane) by z mm.</summary>
+        public static string Box(PipeClient client, double x, double y, double z, string name = null)
+        {
+            Directory.CreateDirectory(Scratch);
+            var path = (string)client.Result("part.new", P("name", name ?? Unique("box")))["path"];
+            var sketch = (string)client.Result("sketch.create", P("plane", "Front Plane",
+                "entities", new object[] { P("id", "r", "type", "rect", "x1", 0, "y1", 0, "x2", x, "y2", y) }))["sketch"];
+            client.Result("feature.extrude", P("sketch", sketch, "depth", z));
+            return path;
+        }
+
+        public static double Volume(PipeClient client) => Convert.ToDouble(client.Result("part.measure")["volumeMm3"]);
+    }
+
     public sealed class HostFixture : IDisposable
     {
         public RunningHost Host { get; } = new RunningHost();
