@@ -232,9 +232,9 @@ namespace OblaRo.SolidWorks.AddIn {
                 double t = d[0] * ax[0] + d[1] * ax[1] + d[2] * ax[2];
                 var r = new[] { d[0] - t * ax[0], d[1] - t * ax[1], d[2] - t * ax[2] }; // axis → point
                 double dot = n[0] * r[0] + n[1] * r[1] + n[2] * r[2];
-                // Positive when the normal points away from the axis. A zero dot product returns
-                // false.
-                return dot > 0;
+                // A hole's face normal points towards the axis, so the dot product is negative. A
+                // zero dot product returns false.
+                return dot < 0;
             }
             catch { return null; }
         }

@@ -21,6 +21,8 @@
 //   feature Extrusion|Cut <name> <sketch> <end type> <depth> <reverse> <both directions>
 //                                             end type 0 blind, 1 through all, 6 mid-plane; depth
 //                                             in metres; the flags 0 or 1
+//   feature Fillet|Chamfer <name> <size> <edge...>
+//                                             size in metres; each edge as its reference names it
 //   material <name>                           a part's material
 //
 // Example, the default part template:
@@ -83,6 +85,9 @@ namespace OblaRo.StandIn.Host
                         sketch.Owner = extrusion;
                         doc.Features.Add(extrusion);
                         break;
+                    case "feature" when t[1] == "Fillet" || t[1] == "Chamfer":
+                        doc.Features.Add(new HostFillet((HostPart)doc, t[2], t[1] == "Chamfer", Num(t[3]), t.Skip(4).ToList()));
+                        break;
                     case "feature":
                         var numbers = t.Skip(3).Select(Num).ToArray();
                         var feature = t[1] == "ProfileFeature" ? new HostSketch(doc, t[2], new Transform(numbers)) : new HostFeature(doc, t[1], t[2]);
@@ -129,6 +134,11 @@ namespace OblaRo.StandIn.Host
             if (doc is HostPart part && part.Material.Length > 0) lines.Add(Line("material", part.Material));
             foreach (var f in doc.Features)
             {
+                if (f is HostFillet r)
+                {
+                    lines.Add(Line(new[] { "feature", f.TypeName, f.Name, Text(r.Size) }.Concat(r.Edges).ToArray()));
+                    continue;
+                }
                 if (f is HostExtrusion e)
                 {
                     lines.Add(Line("feature", f.TypeName, f.Name, e.Sketch.Name, e.EndType.ToString(Inv), Text(e.Depth), e.Reverse ? "1" : "0", e.Both ? "1" : "0"));

@@ -102,7 +102,8 @@ namespace OblaRo.StandIn.Host
         protected virtual int TypeOf(object item)
         {
             if (item is HostFeature f && f.Specific is RefPlane) return (int)swSelectType_e.swSelDATUMPLANES;
-            return item is HostFeature ? (int)swSelectType_e.swSelBODYFEATURES : (int)swSelectType_e.swSelNOTHING;
+            return (int)(item is HostFeature ? swSelectType_e.swSelBODYFEATURES : item is HostFace ? swSelectType_e.swSelFACES
+                : item is HostEdge ? swSelectType_e.swSelEDGES : item is HostVertex ? swSelectType_e.swSelVERTICES : swSelectType_e.swSelNOTHING);
         }
 
         public bool EditRebuild3() => ForceRebuild3(true);

@@ -35,7 +35,11 @@ namespace OblaRo.StandIn.Host
         public double Density => Materials.TryGetValue(Material, out var d) ? d : DefaultDensity;
 
         public object FeatureByName(string Name) => Features.FirstOrDefault(f => f.Name == Name);
-        public object GetBodies2(int BodyType, bool VisibleOnly) => Body.IsEmpty ? null : new object[] { new HostBody(Body) };
+        public object GetBodies2(int BodyType, bool VisibleOnly) => Body.IsEmpty ? null : new object[] { new HostBody(Body, this) };
+
+        private Topology _topology;
+        /// <summary>The faces and edges of the body as it is now.</summary>
+        public Topology Topology => _topology ?? (_topology = new Topology(Body, this));
 
         public string GetMaterialPropertyName2(string Configuration, out string Database)
         {
@@ -51,18 +55,56 @@ namespace OblaRo.StandIn.Host
         }
 
         /// <summary>The sketch frame that a selected plane gives.</summary>
-        public Transform PlaneOf(object item) =>
-            item is HostFeature f && f.Specific is RefPlane plane ? new Transform(((Transform)plane.Transform).Data) : null;
+        public Transform PlaneOf(object item)
+        {
+            if (item is HostFeature f && f.Specific is RefPlane plane) return new Transform(((Transform)plane.Transform).Data);
+            if (!(item is HostFace face) || face.Tag.IsCylinder) return null;
+            // A planar face: its normal, x along a model axis that lies in it, the origin projected onto it.
+            var n = face.PlaneNormal;
+            var x = Geo.Unit(new[] { new double[] { 1, 0, 0 }, new double[] { 0, 1, 0 }, new double[] { 0, 0, 1 } }
+                .Select(a => Geo.Sub(a, Geo.Scale(n, Geo.Dot(a, n)))).OrderByDescending(Geo.Length).First());
+            var y = Geo.Cross(n, x);
+            var o = Geo.Scale(n, face.Polygons[0].W);
+            return new Transform(new[] { x[0], x[1], x[2], y[0], y[1], y[2], n[0], n[1], n[2], o[0], o[1], o[2], 1 });
+        }
+
+        /// <summary>Face, edge and vertex references: what they are and their keys, as text.</summary>
+        public override object GetPersistReference3(object Entity)
+        {
+            string text = Entity is HostFace face ? "face|" + face.Key
+                        : Entity is HostEdge edge ? "edge|" + edge.Key
+                        : Entity is HostVertex vertex ? "vertex|" + (vertex.Edge.Points[0] == (double[])vertex.GetPoint() ? "0|" : "1|") + vertex.Edge.Key
+                        : Entity is HostFeature feature ? "feature|" + feature.Name : null;
+            return text == null ? null : System.Text.Encoding.UTF8.GetBytes(text);
+        }
+
+        public override object GetObjectByPersistReference3(object PersistId, out int ErrorCode)
+        {
+            var text = System.Text.Encoding.UTF8.GetString((byte[])PersistId);
+            int bar = text.IndexOf('|');
+            string kind = bar < 0 ? "" : text.Substring(0, bar), key = text.Substring(bar + 1);
+            object found = kind == "face" ? Topology.Faces.FirstOrDefault(f => f.Key == key)
+                : kind == "edge" ? Topology.Edges.FirstOrDefault(e => e.Key == key)
+                : kind == "feature" ? Features.FirstOrDefault(f => f.Name == key)
+                : kind == "vertex" ? Topology.Edges.Where(e => e.Key == key.Substring(2)).Select(e => (key[0] == '0' ? e.GetStartVertex() : e.GetEndVertex())).FirstOrDefault()
+                : null;
+            ErrorCode = (int)(found != null ? swPersistReferencedObjectStates_e.swPersistReferencedObject_Ok : swPersistReferencedObjectStates_e.swPersistReferencedObject_Deleted);
+            return found;
+        }
+
+        public override object CreateMeasure() => new HostMeasure(this);
 
         public override bool ForceRebuild3(bool TopOnly)
         {
             Body = Solid.Empty;
-            foreach (var e in Features.OfType<HostExtrusion>().Where(f => !f.Suppressed))
+            foreach (var f in Features.Where(f => !f.Suppressed))
             {
-                var tool = e.Tool(Body);
-                e.ErrorCode = tool.IsEmpty ? 1 : 0;
-                Body = e.Cut ? Body.Subtract(tool) : Body.Union(tool);
+                var tool = f is HostExtrusion e ? e.Tool(Body) : f is HostFillet r ? r.Tool(Body, this) : null;
+                if (tool == null) continue;
+                f.ErrorCode = tool.IsEmpty ? 1 : 0;
+                Body = f is HostExtrusion x && !x.Cut ? Body.Union(tool) : Body.Subtract(tool);
             }
+            _topology = null;
             return base.ForceRebuild3(TopOnly);
         }
 
@@ -275,33 +317,51 @@ namespace OblaRo.StandIn.Host
         {
             var sketch = _doc.Selection.Select(s => s.Item).OfType<HostSketch>().FirstOrDefault();
             if (sketch == null || sketch.Owner != null || sketch.GetSketchRegionCount() == 0) return null;
-            string stem = cut ? "Cut-Extrude" : "Boss-Extrude";
-            int n = 1;
-            while (_doc.Features.Any(f => f.Name == stem + n)) n++;
-            var feature = new HostExtrusion(_doc, stem + n, sketch, cut, endType, depth, reverse, both);
-            double before = _doc.Body.Volume();
+            var feature = new HostExtrusion(_doc, Next(cut ? "Cut-Extrude" : "Boss-Extrude"), sketch, cut, endType, depth, reverse, both);
             feature.Parents.Add(sketch);
             sketch.Owner = feature;
-            _doc.Features.Add(feature);
-            _doc.ForceRebuild3(false);
-            if (feature.ErrorCode != 0 || Math.Abs(_doc.Body.Volume() - before) < 1e-15)
-            {
-                _doc.Features.Remove(feature);
-                sketch.Owner = null;
-                _doc.ForceRebuild3(false);
-                return null;
-            }
-            _doc.ClearSelection2(true);
-            _doc.Dirty = true;
-            return feature;
+            return Add(feature);
         }
 
         public object InsertFeatureChamfer(int Options, int ChamferType, double Width, double Angle, double OtherDistance,
-            double VertexDistance1, double VertexDistance2, double VertexDistance3) => throw new NotImplementedException();
+            double VertexDistance1, double VertexDistance2, double VertexDistance3) => Round(true, Width);
 
         public object FeatureFillet3(int Options, double Radius, int FilletType, int VariableType, int SetbackType, int OverflowType,
             int ConicType, object Radii, object Distances2, object Rhos, object Setbacks, object PointRadii,
-            object PointDistances2, object PointRhos) => throw new NotImplementedException();
+            object PointDistances2, object PointRhos) => Round(false, Radius);
+
+        /// <summary>A fillet or chamfer of the selected straight edges; none when it would remove nothing.</summary>
+        private Feature Round(bool chamfer, double size)
+        {
+            var edges = _doc.Selection.Select(s => s.Item).OfType<HostEdge>().Select(e => e.Key).ToList();
+            if (edges.Count == 0 || size <= 0) return null;
+            return Add(new HostFillet(_doc, Next(chamfer ? "Chamfer" : "Fillet"), chamfer, size, edges));
+        }
+
+        private string Next(string stem)
+        {
+            int n = 1;
+            while (_doc.Features.Any(f => f.Name == stem + n)) n++;
+            return stem + n;
+        }
+
+        /// <summary>Adds the feature and rebuilds; takes it back when the body did not change.</summary>
+        private Feature Add(HostFeature feature)
+        {
+            double before = _doc.Body.Volume();
+            _doc.Features.Add(feature);
+            _doc.ForceRebuild3(false);
+            if (feature.ErrorCode == 0 && Math.Abs(_doc.Body.Volume() - before) >= 1e-15)
+            {
+                _doc.ClearSelection2(true);
+                _doc.Dirty = true;
+                return feature;
+            }
+            _doc.Features.Remove(feature);
+            foreach (var f in _doc.Features.Where(f => f.Owner == feature)) f.Owner = null;
+            _doc.ForceRebuild3(false);
+            return null;
+        }
     }
 
     /// <summary>Mass properties of a solid at a density.</summary>
@@ -320,14 +380,20 @@ namespace OblaRo.StandIn.Host
     public sealed class HostBody : Body2
     {
         public Solid Solid;
-        public HostBody(Solid solid) { Solid = solid; }
-        public object GetFaces() => throw new NotImplementedException();
-        public object GetEdges() => throw new NotImplementedException();
-        public object Copy() => new HostBody(Solid);
+        private readonly HostDoc _owner;
+        private readonly Component2 _component;
+        private Topology _topology;
+
+        public HostBody(Solid solid, HostDoc owner, Component2 component = null) { Solid = solid; _owner = owner; _component = component; }
+        private Topology Topology => _topology ?? (_topology = _owner is HostPart part && _component == null && part.Body == Solid ? part.Topology : new Topology(Solid, _owner, _component));
+        public object GetFaces() => Topology.Faces.Cast<object>().ToArray();
+        public object GetEdges() => Topology.Edges.Cast<object>().ToArray();
+        public object Copy() => new HostBody(Solid, _owner, _component);
 
         public bool ApplyTransform(MathTransform Transform)
         {
             Solid = Solid.Transformed((Transform)Transform);
+            _topology = null;
             return true;
         }
 
@@ -347,7 +413,122 @@ namespace OblaRo.StandIn.Host
             var tool = ((HostBody)Tool).Solid;
             var result = Operation == (int)swBodyOperationType_e.SWBODYINTERSECT ? Solid.Intersect(tool)
                        : Operation == (int)swBodyOperationType_e.SWBODYCUT ? Solid.Subtract(tool) : Solid.Union(tool);
-            return result.IsEmpty || result.Volume() <= 0 ? null : new object[] { new HostBody(result) };
+            return result.IsEmpty || result.Volume() <= 0 ? null : new object[] { new HostBody(result, _owner) };
+        }
+    }
+}
+
+namespace OblaRo.StandIn.Host
+{
+    /// <summary>A fillet or chamfer of straight edges between two planar faces: the corner
+    /// material along each edge is taken away, to a round of the radius or a bevel of the distance.</summary>
+    public sealed class HostFillet : HostFeature
+    {
+        public readonly bool Chamfer;
+        public readonly double Size;
+        public readonly List<string> Edges;
+        private const int ArcSteps = 16;
+
+        public HostFillet(HostPart doc, string name, bool chamfer, double size, List<string> edges)
+            : base(doc, chamfer ? "Chamfer" : "Fillet", name)
+        {
+            Chamfer = chamfer; Size = size; Edges = edges;
+        }
+
+        public Solid Tool(Solid body, HostPart part)
+        {
+            var topology = new Topology(body, part);
+            var tool = Solid.Empty;
+            int index = 0;
+            foreach (var edge in Edges.Select(k => topology.Edges.FirstOrDefault(e => e.Key == k)))
+            {
+                index++;
+                if (edge == null || !edge.IsLine() || edge.A.Tag.IsCylinder || edge.B.Tag.IsCylinder) continue;
+                var c = edge.Points[0];
+                var d = Geo.Sub(edge.Points[edge.Points.Count - 1], c);
+                double length = Geo.Length(d);
+                d = Geo.Scale(d, 1 / length);
+                double[] n1 = edge.A.PlaneNormal, n2 = edge.B.PlaneNormal;
+                // Each face runs away from the edge, in its own plane, against the other face's normal.
+                var wa = Geo.Unit(Geo.Add(Geo.Scale(n2, -1), Geo.Scale(n1, Geo.Dot(n1, n2))));
+                var wb = Geo.Unit(Geo.Add(Geo.Scale(n1, -1), Geo.Scale(n2, Geo.Dot(n1, n2))));
+                double half = Math.Acos(Math.Max(-1, Math.Min(1, Geo.Dot(wa, wb)))) / 2;
+                double reach = Chamfer ? Size : Size / Math.Tan(half);
+                var corner = new List<double[]> { c, Geo.Add(c, Geo.Scale(wa, reach)) };
+                double[] centre = null;
+                if (!Chamfer)
+                {
+                    centre = Geo.Add(c, Geo.Scale(Geo.Unit(Geo.Add(wa, wb)), Size / Math.Sin(half)));
+                    var from = Geo.Sub(corner[1], centre);
+                    var to = Geo.Sub(Geo.Add(c, Geo.Scale(wb, reach)), centre);
+                    double sweep = Math.Acos(Math.Max(-1, Math.Min(1, Geo.Dot(from, to) / (Size * Size))));
+                    var axis = Geo.Unit(Geo.Cross(from, to));
+                    for (int i = 1; i < ArcSteps; i++)
+                    {
+                        double a = sweep * i / ArcSteps;
+                        corner.Add(Geo.Add(centre, Geo.Add(Geo.Scale(from, Math.Cos(a)), Geo.Scale(Geo.Cross(axis, from), Math.Sin(a)))));
+                    }
+                }
+                corner.Add(Geo.Add(c, Geo.Scale(wb, reach)));
+                // With y towards the second face the outline runs counter-clockwise, so side 0 lies
+                // on the first face, the last on the second, and those between are the new faces.
+                var y = Geo.Unit(Geo.Sub(wb, Geo.Scale(wa, Geo.Dot(wa, wb))));
+                var normal = Geo.Cross(wa, y);
+                double z = Geo.Dot(normal, d) > 0 ? length : -length;
+                var outline = corner.Select(p => new[] { Geo.Dot(Geo.Sub(p, c), wa), Geo.Dot(Geo.Sub(p, c), y) }).ToList();
+                int first = index * 100;
+                var round = centre == null ? null : new FaceTag(this, first, centre, d, Size);
+                tool = tool.Union(Solid.Prism(c, wa, y, normal, outline, 0, z,
+                    k => round != null && k > 0 && k < corner.Count - 1 ? round : new FaceTag(this, first + k + 3)));
+            }
+            return tool;
+        }
+    }
+
+    /// <summary>A measurement between the two entities selected in the document: -1 where a value does not apply.</summary>
+    public sealed class HostMeasure : IMeasure
+    {
+        private readonly HostDoc _doc;
+        public HostMeasure(HostDoc doc) { _doc = doc; }
+        public int ArcOption { get; set; }
+        public double Distance { get; private set; } = -1;
+        public double NormalDistance { get; private set; } = -1;
+        public double CenterDistance { get; private set; } = -1;
+        public double Angle { get; private set; } = -1;
+        public bool IsParallel { get; private set; }
+        public bool IsPerpendicular { get; private set; }
+
+        private static List<double[]> Points(object e) =>
+            e is HostFace f ? f.Polygons.SelectMany(p => p.Vertices).Concat(new[] { f.Centre() }).ToList()
+            : e is HostEdge g ? g.Points : e is HostVertex v ? new List<double[]> { (double[])v.GetPoint() } : null;
+
+        private static double[] Centre(object e) =>
+            e is HostFace f ? (f.Tag.IsCylinder ? f.Centre() : f.Centre())
+            : e is HostEdge g ? (g.IsCircle() ? ((double[])g.CircleParams).Take(3).ToArray() : Geo.Scale(Geo.Add(g.Points[0], g.Points[g.Points.Count - 1]), 0.5))
+            : (double[])((HostVertex)e).GetPoint();
+
+        /// <summary>The direction that angles compare: a plane's normal or a line's direction.</summary>
+        private static double[] Direction(object e) =>
+            e is HostFace f && !f.Tag.IsCylinder ? f.PlaneNormal : e is HostEdge g && g.IsLine() ? ((double[])g.LineParams).Skip(3).ToArray() : null;
+
+        public bool Calculate(object Entities)
+        {
+            var items = _doc.Selection.Select(s => s.Item).ToList();
+            if (items.Count != 2 || Points(items[0]) == null || Points(items[1]) == null) return false;
+            var a = Points(items[0]); var b = Points(items[1]);
+            Distance = a.SelectMany(p => b.Select(q => Geo.Length(Geo.Sub(p, q)))).Min();
+            CenterDistance = Geo.Length(Geo.Sub(Centre(items[0]), Centre(items[1])));
+            var da = Direction(items[0]); var db = Direction(items[1]);
+            if (da != null && db != null)
+            {
+                double cos = Math.Abs(Geo.Dot(da, db));
+                Angle = Math.Acos(Math.Min(1, cos));
+                IsParallel = cos > 1 - 1e-9;
+                IsPerpendicular = cos < 1e-9;
+                if (IsParallel && items.All(i => i is HostFace))
+                    NormalDistance = Math.Abs(Geo.Dot(Geo.Sub(Centre(items[1]), Centre(items[0])), da));
+            }
+            return true;
         }
     }
 }
