@@ -24,6 +24,18 @@
 //   feature Fillet|Chamfer <name> <size> <edge...>
 //                                             size in metres; each edge as its reference names it
 //   material <name>                           a part's material
+//   component <file> <name> <numbers> [flags] an assembly's component: the part or assembly file
+//                                             (relative to the assembly's folder, or absolute), its
+//                                             instance name (<file stem>-<n>), then 3 numbers (its
+//                                             translation in metres) or 12 (rotation rows and
+//                                             translation), then any of fixed, suppressed, hidden,
+//                                             excluded (from the bill of materials), virtual,
+//                                             lightweight, config=<configuration>
+//   mate <type> <name> <alignment> <flip> <value> <component> <face|edge> <key> <component> <face|edge> <key> [limit <min> <max>] [suppressed]
+//                                             a mate in the assembly's mate folder: type 0 coincident,
+//                                             1 concentric, 2 perpendicular, 3 parallel, 4 tangent,
+//                                             5 distance, 6 angle; value in metres or radians; keys
+//                                             as the component's face and edge references name them
 //
 // Example, the default part template:
 //
@@ -112,6 +124,30 @@ namespace OblaRo.StandIn.Host
                         var items = t.Skip(3).Where(v => v != "driven").Select(v => (object)last.Segments[int.Parse(v) - 1]).ToArray();
                         last.Dimensions.Add(new HostDimension(last, t[1], t[2], items, !t.Contains("driven")));
                         break;
+                    case "component":
+                        var assembly = (HostAssembly)doc;
+                        var file = Path.IsPathRooted(t[1]) ? t[1] : Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), t[1]);
+                        var numbers2 = t.Skip(3).TakeWhile(v => double.TryParse(v, NumberStyles.Float, Inv, out _)).Select(Num).ToArray();
+                        var place = numbers2.Length == 3 ? Transform.Identity : new Transform(numbers2.Concat(new double[] { 1 }).ToArray());
+                        if (numbers2.Length == 3) { place.Data[9] = numbers2[0]; place.Data[10] = numbers2[1]; place.Data[11] = numbers2[2]; }
+                        var flags = t.Skip(3 + numbers2.Length).ToList();
+                        assembly.Components.Add(new HostComponent(assembly, null, app.Load(file), t[2], place)
+                        {
+                            Fixed = flags.Contains("fixed"), Suppressed = flags.Contains("suppressed"), Hidden = flags.Contains("hidden"),
+                            ExcludeFromBOM = flags.Contains("excluded"), IsVirtual = flags.Contains("virtual"), Lightweight = flags.Contains("lightweight"),
+                            ReferencedConfiguration = flags.FirstOrDefault(f => f.StartsWith("config="))?.Substring(7) ?? "Default",
+                        });
+                        break;
+                    case "mate":
+                        var asm = (HostAssembly)doc;
+                        var mate = new HostMate(asm, t[2], int.Parse(t[1], Inv), int.Parse(t[3], Inv), t[4] == "1", Num(t[5]),
+                            new[] { new MateRef(t[6], t[7], t[8]), new MateRef(t[9], t[10], t[11]) });
+                        int limit = t.IndexOf("limit");
+                        if (limit > 0) { mate.IsAdvancedMate = true; mate.MinimumDistance = Num(t[limit + 1]); mate.MaximumDistance = Num(t[limit + 2]); }
+                        mate.Suppressed = t.Contains("suppressed");
+                        mate.Owner = asm.MateFolder();
+                        asm.Features.Add(mate);
+                        break;
                     case "material":
                         ((HostPart)doc).Material = t[1];
                         break;
@@ -132,8 +168,25 @@ namespace OblaRo.StandIn.Host
             foreach (var scope in doc.Properties)
                 foreach (var p in scope.Value) lines.Add(Line("property", scope.Key, p.Key, p.Value));
             if (doc is HostPart part && part.Material.Length > 0) lines.Add(Line("material", part.Material));
+            if (doc is HostAssembly assemblyDoc)
+                foreach (var c in assemblyDoc.Components)
+                {
+                    var folder = Path.GetDirectoryName(Path.GetFullPath(path)) + Path.DirectorySeparatorChar;
+                    var file = c.Doc.Path.StartsWith(folder, StringComparison.OrdinalIgnoreCase) ? c.Doc.Path.Substring(folder.Length) : c.Doc.Path;
+                    lines.Add(Line(new[] { "component", file, c.Name }.Concat(c.Local.Data.Take(12).Select(Text)).ToArray())
+                        + (c.Fixed ? " fixed" : "") + (c.Suppressed ? " suppressed" : "") + (c.Hidden ? " hidden" : "") + (c.ExcludeFromBOM ? " excluded" : "")
+                        + (c.IsVirtual ? " virtual" : "") + (c.Lightweight ? " lightweight" : "") + " " + Line("config=" + c.ReferencedConfiguration));
+                }
             foreach (var f in doc.Features)
             {
+                if (f is HostMate m)
+                {
+                    lines.Add(Line(new[] { "mate", m.Type.ToString(Inv), m.Name, m.Alignment.ToString(Inv), m.Flip ? "1" : "0", Text(m.Value) }
+                        .Concat(m.Entities.SelectMany(e => new[] { e.Component, e.Kind, e.Key }))
+                        .Concat(m.IsAdvancedMate ? new[] { "limit", Text(m.MinimumDistance), Text(m.MaximumDistance) } : new string[0]).ToArray())
+                        + (m.Suppressed ? " suppressed" : ""));
+                    continue;
+                }
                 if (f is HostFillet r)
                 {
                     lines.Add(Line(new[] { "feature", f.TypeName, f.Name, Text(r.Size) }.Concat(r.Edges).ToArray()));

@@ -114,6 +114,9 @@ namespace OblaRo.StandIn.Host
             return Features.All(f => f.ErrorCode == 0);
         }
 
+        /// <summary>The document's motion studies, reached by late binding: the stand-in stores none.</summary>
+        public MotionStudies GetMotionStudyManager() => new MotionStudies();
+
         /// <summary>Called by the host when the document closes.</summary>
         public void Destroyed() => DestroyNotify2?.Invoke(0);
 
@@ -145,27 +148,16 @@ namespace OblaRo.StandIn.Host
         public object GetSelectedObjectsComponent4(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Component : null;
     }
 
-    public class HostAssembly : HostDoc, AssemblyDoc
-    {
-        public HostAssembly(HostApp app) : base(app) { }
-        public override swDocumentTypes_e Type => swDocumentTypes_e.swDocASSEMBLY;
-        public override string NativeExtension => ".SLDASM";
-        public object FeatureByName(string Name) => Features.FirstOrDefault(f => f.Name == Name);
-        public object GetComponents(bool TopLevelOnly) => throw new NotImplementedException();
-        public int GetLightWeightComponentCount() => throw new NotImplementedException();
-        public int ResolveAllLightWeightComponents(bool WarnUser) => throw new NotImplementedException();
-        public Component2 AddComponent5(string FileName, int ConfigOption, string NewConfigName, bool UseConfigForPartReferences, string ConfigName, double X, double Y, double Z) => throw new NotImplementedException();
-        public object AddMate5(int MateType, int Alignment, bool Flip, double Distance, double DistanceMax, double DistanceMin, double GearNumerator, double GearDenominator, double Angle, double AngleMax, double AngleMin, bool ForPositioningOnly, bool LockRotation, int WidthOption, out int ErrorStatus) => throw new NotImplementedException();
-        public bool ReplaceComponents2(string FileName, string ConfigName, bool AllInstances, int ConfigOption, bool ReattachMates) => throw new NotImplementedException();
-        public object GetDragOperator() => throw new NotImplementedException();
-        public InterferenceDetectionMgr InterferenceDetectionManager => throw new NotImplementedException();
-    }
-
     public class HostDrawing : HostDoc
     {
         public HostDrawing(HostApp app) : base(app) { }
         public override swDocumentTypes_e Type => swDocumentTypes_e.swDocDRAWING;
         public override string NativeExtension => ".SLDDRW";
+    }
+
+    public sealed class MotionStudies
+    {
+        public string[] GetMotionStudyNames() => new string[0];
     }
 
     /// <summary>Custom properties of one configuration of a document ("" for the document's own).</summary>

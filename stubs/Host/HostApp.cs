@@ -111,6 +111,18 @@ namespace OblaRo.StandIn.Host
             return doc;
         }
 
+        /// <summary>A document that an assembly names: the open one, or the file read and kept open unseen.</summary>
+        public HostDoc Load(string path)
+        {
+            var full = Path.GetFullPath(path);
+            var doc = Find(full);
+            if (doc != null) return doc;
+            doc = DocFile.Read(this, full);
+            doc.Visible = false;
+            Documents.Add(doc);
+            return doc;
+        }
+
         public string GetUserPreferenceStringValue(int UserPreferenceValue)
         {
             var template = UserPreferenceValue == (int)swUserPreferenceStringValue_e.swDefaultTemplatePart ? "Part.prtdot" : null;

@@ -498,18 +498,26 @@ namespace OblaRo.StandIn.Host
         public bool IsParallel { get; private set; }
         public bool IsPerpendicular { get; private set; }
 
-        private static List<double[]> Points(object e) =>
-            e is HostFace f ? f.Polygons.SelectMany(p => p.Vertices).Concat(new[] { f.Centre() }).ToList()
-            : e is HostEdge g ? g.Points : e is HostVertex v ? new List<double[]> { (double[])v.GetPoint() } : null;
+        /// <summary>Where a component's entity is placed in the assembly; a part's stays as it is.</summary>
+        private static Transform Placement(object e) =>
+            ((e as HostFace)?.Topology ?? (e as HostEdge)?.Topology ?? (e as HostVertex)?.Edge.Topology)?.Component is HostComponent c ? c.World : Transform.Identity;
 
-        private static double[] Centre(object e) =>
-            e is HostFace f ? (f.Tag.IsCylinder ? f.Centre() : f.Centre())
+        private static List<double[]> Points(object e) =>
+            (e is HostFace f ? f.Polygons.SelectMany(p => p.Vertices).Concat(new[] { f.Centre() }).ToList()
+            : e is HostEdge g ? g.Points : e is HostVertex v ? new List<double[]> { (double[])v.GetPoint() } : null)
+            ?.Select(p => Placement(e).Apply(p)).ToList();
+
+        private static double[] Centre(object e) => Placement(e).Apply(
+            e is HostFace f ? f.Centre()
             : e is HostEdge g ? (g.IsCircle() ? ((double[])g.CircleParams).Take(3).ToArray() : Geo.Scale(Geo.Add(g.Points[0], g.Points[g.Points.Count - 1]), 0.5))
-            : (double[])((HostVertex)e).GetPoint();
+            : (double[])((HostVertex)e).GetPoint());
 
         /// <summary>The direction that angles compare: a plane's normal or a line's direction.</summary>
-        private static double[] Direction(object e) =>
-            e is HostFace f && !f.Tag.IsCylinder ? f.PlaneNormal : e is HostEdge g && g.IsLine() ? ((double[])g.LineParams).Skip(3).ToArray() : null;
+        private static double[] Direction(object e)
+        {
+            var d = e is HostFace f && !f.Tag.IsCylinder ? f.PlaneNormal : e is HostEdge g && g.IsLine() ? ((double[])g.LineParams).Skip(3).ToArray() : null;
+            return d == null ? null : Placement(e).Apply(d, true);
+        }
 
         public bool Calculate(object Entities)
         {

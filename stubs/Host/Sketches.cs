@@ -156,7 +156,8 @@ namespace OblaRo.StandIn.Host
             Display = new DisplayDim(this);
         }
 
-        public new int GetType() => Linear;
+        public const int Angular = 1;
+        public new int GetType() => Kind == "angle" ? Angular : Linear;
         public string FullName => Name + "@" + Owner.Name;
         public int DrivenState => (int)(Driving ? swDimensionDrivenState_e.swDimensionDriving : swDimensionDrivenState_e.swDimensionDriven);
 
@@ -169,6 +170,7 @@ namespace OblaRo.StandIn.Host
                     case "length": return ((SketchLine)Items[0]).Length;
                     case "diameter": return ((SketchCircle)Items[0]).Radius * 2;
                     case "depth": return ((HostExtrusion)Owner).Depth;
+                    case "angle": case "mate": return ((HostMate)Owner).Value;
                     case "centres":
                         var a = ((SketchCircle)Items[0]).Centre; var b = ((SketchCircle)Items[1]).Centre;
                         return Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2));
@@ -194,7 +196,7 @@ namespace OblaRo.StandIn.Host
 
         public int SetSystemValue3(double Value, int WhichConfigurations, object ConfigNames)
         {
-            if (!Driving || Value <= 0) return 1;
+            if (!Driving || Value < 0 || Value == 0 && Kind != "mate" && Kind != "angle") return 1;
             var sketch = Owner as HostSketch;
             switch (Kind)
             {
@@ -209,6 +211,9 @@ namespace OblaRo.StandIn.Host
                     break;
                 case "depth":
                     ((HostExtrusion)Owner).Depth = Value;
+                    break;
+                case "angle": case "mate":
+                    ((HostMate)Owner).Value = Value;
                     break;
                 case "centres":
                     var a = ((SketchCircle)Items[0]).Centre; var b = ((SketchCircle)Items[1]).Centre;
