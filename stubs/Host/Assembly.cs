@@ -369,8 +369,11 @@ namespace OblaRo.StandIn.Host
                 case swMateType_e.swMateDISTANCE:
                     if (cos < 1 - 1e-9) return null;
                     double now = Geo.Dot(gap, a.Direction);
-                    double want = Type == (int)swMateType_e.swMateCOINCIDENT ? 0 : (now < 0 ? -1 : 1) * Value;
-                    if (IsAdvancedMate) want = (now < 0 ? -1 : 1) * Math.Max(MinimumDistance, Math.Min(MaximumDistance, Math.Abs(now)));
+                    // A distance is kept along the first face's normal, against it when flipped;
+                    // with limits, anywhere between them.
+                    double side = Flip ? -1 : 1;
+                    double want = Type == (int)swMateType_e.swMateCOINCIDENT ? 0
+                        : side * (IsAdvancedMate ? Math.Max(MinimumDistance, Math.Min(MaximumDistance, side * now)) : Value);
                     return Geo.Scale(a.Direction, want - now);
                 case swMateType_e.swMateCONCENTRIC:
                     if (cos < 1 - 1e-9) return null;
