@@ -159,7 +159,60 @@ namespace OblaRo.StandIn.Host
         public override MassProperty CreateMassProperty() => new AssemblyMass(this);
         public override object CreateMeasure() => new HostMeasure(this);
 
-        public object GetDragOperator() => throw new NotImplementedException();
+        public object GetDragOperator() => new DragOp(this);
+
+        /// <summary>Exploded views by name: each a list of steps that move components along a direction.</summary>
+        public readonly Dictionary<string, List<(HostComponent[] Components, double[] Offset)>> Explosions =
+            new Dictionary<string, List<(HostComponent[], double[])>>();
+        public string ExplodedView { get; private set; }
+
+        public string CreateExplodedView(string Name)
+        {
+            int n = 1;
+            while (string.IsNullOrEmpty(Name) && Explosions.ContainsKey("ExplView" + n)) n++;
+            var name = string.IsNullOrEmpty(Name) ? "ExplView" + n : Name;
+            Explosions[name] = new List<(HostComponent[], double[])>();
+            Dirty = true;
+            return name;
+        }
+
+        public bool AddExplodeStep(string View, object ComponentNames, object Direction, double Distance)
+        {
+            var components = ((string[])ComponentNames).Select(Component).ToArray();
+            var direction = Geo.Unit((double[])Direction);
+            if (!Explosions.TryGetValue(View ?? "", out var steps) || components.Any(c => c == null || c.Parent != null) || Geo.Length(direction) == 0) return false;
+            steps.Add((components, Geo.Scale(direction, Distance)));
+            if (ExplodedView == View) ShowExploded(View, true);
+            return true;
+        }
+
+        /// <summary>Pushes every free top-level component out from the assembly's centre.</summary>
+        public bool AutoExplode(string View)
+        {
+            var boxes = Components.Select(c => c.GetBox(false, false) as double[]).ToList();
+            var all = boxes.Where(b => b != null).ToList();
+            if (!Explosions.ContainsKey(View ?? "") || all.Count == 0) return false;
+            var centre = new[] { (all.Min(b => b[0]) + all.Max(b => b[3])) / 2, (all.Min(b => b[1]) + all.Max(b => b[4])) / 2, (all.Min(b => b[2]) + all.Max(b => b[5])) / 2 };
+            double reach = Geo.Length(new[] { all.Max(b => b[3]) - all.Min(b => b[0]), all.Max(b => b[4]) - all.Min(b => b[1]), all.Max(b => b[5]) - all.Min(b => b[2]) });
+            for (int i = 0; i < Components.Count; i++)
+            {
+                if (Components[i].Fixed || boxes[i] == null) continue;
+                var away = Geo.Sub(new[] { (boxes[i][0] + boxes[i][3]) / 2, (boxes[i][1] + boxes[i][4]) / 2, (boxes[i][2] + boxes[i][5]) / 2 }, centre);
+                AddExplodeStep(View, new[] { Components[i].Name2 }, Geo.Length(away) < 1e-9 ? new double[] { 0, 0, 1 } : away, reach);
+            }
+            return true;
+        }
+
+        public bool ShowExploded(string View, bool Show)
+        {
+            if (Show && !Explosions.ContainsKey(View ?? "")) return false;
+            foreach (var c in Components) c.Offset = new double[3];
+            ExplodedView = Show ? View : null;
+            if (Show)
+                foreach (var (components, offset) in Explosions[View])
+                    foreach (var c in components) c.Offset = Geo.Add(c.Offset, offset);
+            return true;
+        }
         public InterferenceDetectionMgr InterferenceDetectionManager => new InterferenceMgr(this);
 
         /// <summary>The placed part components that count for interference and mass: shown, not suppressed.</summary>
@@ -190,15 +243,27 @@ namespace OblaRo.StandIn.Host
 
         public IEnumerable<HostComponent> Descendants => Children.SelectMany(c => new[] { c }.Concat(c.Descendants));
         public string Name2 => Parent == null ? Name : Parent.Name2 + "/" + Name;
-        public Transform World => Parent == null ? Local : (Transform)Local.Multiply(Parent.World);
+        /// <summary>Where an exploded view shows the component, on top of its placement.</summary>
+        public double[] Offset = new double[3];
+
+        public Transform World
+        {
+            get
+            {
+                var world = Parent == null ? new Transform(Local.Data) : (Transform)Local.Multiply(Parent.World);
+                for (int i = 0; i < 3; i++) world.Data[9 + i] += Offset[i];
+                return world;
+            }
+        }
 
         public MathTransform Transform2
         {
             get => World;
             set
             {
-                var world = (Transform)value;
-                Local = Parent == null ? new Transform(world.Data) : (Transform)world.Multiply(Parent.World.IInverse());
+                var world = new Transform(((Transform)value).Data);
+                for (int i = 0; i < 3; i++) world.Data[9 + i] -= Offset[i];
+                Local = Parent == null ? world : (Transform)world.Multiply(Parent.World.IInverse());
                 Assembly.Dirty = true;
             }
         }
@@ -493,6 +558,45 @@ namespace OblaRo.StandIn.Host
                 foreach (var p in _parts) c = Geo.Add(c, Geo.Scale(p.Solid.Centroid(), p.Solid.Volume() * p.Density));
                 return m == 0 ? c : Geo.Scale(c, 1 / m);
             }
+        }
+    }
+}
+
+namespace OblaRo.StandIn.Host
+{
+    /// <summary>Drags the components it holds: each drag turns or moves them by the transform given.</summary>
+    public sealed class DragOp : DragOperator
+    {
+        private readonly HostAssembly _assembly;
+        private readonly List<HostComponent> _held = new List<HostComponent>();
+        private bool _dragging;
+        public DragOp(HostAssembly assembly) { _assembly = assembly; }
+        public bool CollisionDetectionEnabled { get; set; }
+        public bool DynamicClearanceEnabled { get; set; }
+        public bool GraphicsRedrawEnabled { get; set; }
+        public int TransformType { get; set; }
+        public int DragMode { get; set; }
+
+        public bool AddComponent(Component2 Component, bool AddChildren)
+        {
+            if (!(Component is HostComponent c) || c.Fixed) return false;
+            _held.Add(c);
+            return true;
+        }
+
+        public bool BeginDrag() => _dragging = _held.Count > 0;
+
+        public bool Drag(MathTransform Transform)
+        {
+            if (!_dragging) return false;
+            foreach (var c in _held) c.Transform2 = (MathTransform)c.World.Multiply(Transform);
+            return true;
+        }
+
+        public bool EndDrag()
+        {
+            _dragging = false;
+            return true;
         }
     }
 }

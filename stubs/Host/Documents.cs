@@ -40,9 +40,11 @@ namespace OblaRo.StandIn.Host
         public bool IsOpenedReadOnly() => ReadOnly;
         IModelDocExtension IModelDoc2.Extension => this;
         public ISelectionMgr SelectionManager => this;
-        public virtual FeatureManager FeatureManager => throw new NotImplementedException();
-        public virtual SketchManager SketchManager => throw new NotImplementedException();
-        public virtual object ActiveView => throw new NotImplementedException();
+        private FeatureMgr _features;
+        public FeatureManager FeatureManager => _features ?? (_features = new FeatureMgr(this));
+        public virtual SketchManager SketchManager => null;
+        public HostView View = new HostView();
+        public object ActiveView => View;
         public object FirstFeature() => Features.FirstOrDefault(f => f.Owner == null);
         public virtual object AddDimension2(double X, double Y, double Z) => throw new NotImplementedException();
         public virtual void SketchAddConstraints(string Relation) => throw new NotImplementedException();
@@ -153,6 +155,12 @@ namespace OblaRo.StandIn.Host
         public HostDrawing(HostApp app) : base(app) { }
         public override swDocumentTypes_e Type => swDocumentTypes_e.swDocDRAWING;
         public override string NativeExtension => ".SLDDRW";
+    }
+
+    /// <summary>The document's view: nothing renders, it keeps its settings as values.</summary>
+    public sealed class HostView : ModelView
+    {
+        public bool EnableGraphicsUpdate { get; set; } = true;
     }
 
     public sealed class MotionStudies

@@ -25,13 +25,11 @@ namespace OblaRo.StandIn.Host
         public Solid Body = Solid.Empty;
         public string Material = "";
         private SketchMgr _sketches;
-        private FeatureMgr _features;
 
         public HostPart(HostApp app) : base(app) { }
         public override swDocumentTypes_e Type => swDocumentTypes_e.swDocPART;
         public override string NativeExtension => ".SLDPRT";
         public override SketchManager SketchManager => _sketches ?? (_sketches = new SketchMgr(this));
-        public override FeatureManager FeatureManager => _features ?? (_features = new FeatureMgr(this));
         public double Density => Materials.TryGetValue(Material, out var d) ? d : DefaultDensity;
 
         public object FeatureByName(string Name) => Features.FirstOrDefault(f => f.Name == Name);
@@ -293,10 +291,11 @@ namespace OblaRo.StandIn.Host
         public bool IsCylinder => Axis != null;
     }
 
+    /// <summary>Makes the features of a part; other documents have none to make.</summary>
     public sealed class FeatureMgr : FeatureManager
     {
         private readonly HostPart _doc;
-        public FeatureMgr(HostPart doc) { _doc = doc; }
+        public FeatureMgr(HostDoc doc) { _doc = doc as HostPart; }
         public bool EnableFeatureTree { get; set; } = true;
 
         public Feature FeatureExtrusion3(bool SingleDirection, bool Flip, bool Reverse, int EndType1, int EndType2, double Depth1, double Depth2,
@@ -315,7 +314,7 @@ namespace OblaRo.StandIn.Host
         /// <summary>A feature from the selected sketch's closed regions; none when it would change nothing.</summary>
         private Feature Extrude(bool cut, bool reverse, int endType, double depth, bool both)
         {
-            var sketch = _doc.Selection.Select(s => s.Item).OfType<HostSketch>().FirstOrDefault();
+            var sketch = _doc?.Selection.Select(s => s.Item).OfType<HostSketch>().FirstOrDefault();
             if (sketch == null || sketch.Owner != null || sketch.GetSketchRegionCount() == 0) return null;
             var feature = new HostExtrusion(_doc, Next(cut ? "Cut-Extrude" : "Boss-Extrude"), sketch, cut, endType, depth, reverse, both);
             feature.Parents.Add(sketch);
@@ -333,8 +332,8 @@ namespace OblaRo.StandIn.Host
         /// <summary>A fillet or chamfer of the selected straight edges; none when it would remove nothing.</summary>
         private Feature Round(bool chamfer, double size)
         {
-            var edges = _doc.Selection.Select(s => s.Item).OfType<HostEdge>().Select(e => e.Key).ToList();
-            if (edges.Count == 0 || size <= 0) return null;
+            var edges = _doc?.Selection.Select(s => s.Item).OfType<HostEdge>().Select(e => e.Key).ToList();
+            if (edges == null || edges.Count == 0 || size <= 0) return null;
             return Add(new HostFillet(_doc, Next(chamfer ? "Chamfer" : "Fillet"), chamfer, size, edges));
         }
 

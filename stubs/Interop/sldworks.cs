@@ -164,6 +164,15 @@ namespace SolidWorks.Interop.sldworks
         bool ReplaceComponents2(string FileName, string ConfigName, bool AllInstances, int ConfigOption, bool ReattachMates);
         object GetDragOperator();
         InterferenceDetectionMgr InterferenceDetectionManager { get; }
+        /// <summary>A new exploded view; a blank name takes the host's default. Its name, or null.</summary>
+        string CreateExplodedView(string Name);
+        /// <summary>Moves the named components along the direction by the distance (m) in the view.</summary>
+        bool AddExplodeStep(string View, object ComponentNames, object Direction, double Distance);
+        bool AutoExplode(string View);
+        /// <summary>Shows the view exploded, or collapses it.</summary>
+        bool ShowExploded(string View, bool Show);
+        /// <summary>The view shown exploded, or null.</summary>
+        string ExplodedView { get; }
     }
 
     public interface AssemblyDoc : IAssemblyDoc { }
