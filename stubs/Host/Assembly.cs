@@ -17,6 +17,12 @@ namespace OblaRo.StandIn.Host
         public override swDocumentTypes_e Type => swDocumentTypes_e.swDocASSEMBLY;
         public override string NativeExtension => ".SLDASM";
 
+        public override double[] ModelBox()
+        {
+            var boxes = Components.Where(c => !c.IsSuppressed()).Select(c => c.GetBox(false, false) as double[]).Where(b => b != null).ToList();
+            return boxes.Count == 0 ? null : new[] { boxes.Min(b => b[0]), boxes.Min(b => b[1]), boxes.Min(b => b[2]), boxes.Max(b => b[3]), boxes.Max(b => b[4]), boxes.Max(b => b[5]) };
+        }
+
         public IEnumerable<HostComponent> All => Components.SelectMany(c => new[] { c }.Concat(c.Descendants));
         public HostComponent Component(string name) => All.FirstOrDefault(c => string.Equals(c.Name2, name, StringComparison.OrdinalIgnoreCase));
         public IEnumerable<HostMate> Mates => Features.OfType<HostMate>();
@@ -315,6 +321,9 @@ namespace OblaRo.StandIn.Host
         }
 
         public bool Select4(bool Append, object Data, bool ShowPopup) => Assembly.Select(this, Append, this);
+
+        /// <summary>Red, green, blue, ambient, diffuse, specular, shininess, transparency, emission.</summary>
+        public object MaterialPropertyValues { get; set; } = new[] { 0.8, 0.8, 0.8, 1, 1, 0.5, 0.3, 0, 0 };
     }
 
     /// <summary>A face or edge of a component, by the component's name and the entity's key.</summary>

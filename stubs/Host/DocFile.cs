@@ -157,6 +157,7 @@ namespace OblaRo.StandIn.Host
             }
             if (doc == null) throw new InvalidDataException(path + " is empty");
             doc.ForceRebuild3(false);
+            doc.Dirty = false;
             doc.Path = Path.GetFullPath(path);
             doc.Title = Path.GetFileName(path);
             return doc;

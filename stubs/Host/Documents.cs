@@ -49,7 +49,23 @@ namespace OblaRo.StandIn.Host
         public virtual object AddDimension2(double X, double Y, double Z) => throw new NotImplementedException();
         public virtual void SketchAddConstraints(string Relation) => throw new NotImplementedException();
         public virtual object Parameter(string Name) => null;
-        public void GraphicsRedraw2() { }
+        public void GraphicsRedraw2() => View.Redraws++;
+
+        public void ShowNamedView2(string ViewName, int ViewId)
+        {
+            var view = HostView.NamedView(ViewName);
+            if (view != null) View.Orientation3 = view;
+        }
+
+        /// <summary>The box of the whole model, or null when it has no geometry.</summary>
+        public abstract double[] ModelBox();
+        public void ViewZoomtofit2() => View.Fit(ModelBox());
+
+        public void ViewZoomToSelection()
+        {
+            var boxes = Selection.Select(s => s.Item is Component2 c ? c.GetBox(false, false) as double[] : s.Item is HostFace f ? f.GetBox() : null).Where(b => b != null).ToList();
+            if (boxes.Count > 0) View.Fit(new[] { boxes.Min(b => b[0]), boxes.Min(b => b[1]), boxes.Min(b => b[2]), boxes.Max(b => b[3]), boxes.Max(b => b[4]), boxes.Max(b => b[5]) });
+        }
 
         public bool Save3(int Options, ref int Errors, ref int Warnings)
         {
@@ -155,12 +171,47 @@ namespace OblaRo.StandIn.Host
         public HostDrawing(HostApp app) : base(app) { }
         public override swDocumentTypes_e Type => swDocumentTypes_e.swDocDRAWING;
         public override string NativeExtension => ".SLDDRW";
+        public override double[] ModelBox() => null;
     }
 
     /// <summary>The document's view: nothing renders, it keeps its settings as values.</summary>
     public sealed class HostView : ModelView
     {
         public bool EnableGraphicsUpdate { get; set; } = true;
+        public MathTransform Orientation3 { get; set; } = NamedView("*Isometric");
+        public double Scale2 { get; set; } = 1;
+        /// <summary>The model point at the middle of the screen, in metres.</summary>
+        public double[] Centre = new double[3];
+        public int Redraws;
+
+        /// <summary>The standard views: rotation rows are the screen's right, up and towards-the-viewer directions.</summary>
+        public static Transform NamedView(string name)
+        {
+            double[] right, up;
+            switch (name)
+            {
+                case "*Back": right = new double[] { -1, 0, 0 }; up = new double[] { 0, 1, 0 }; break;
+                case "*Top": right = new double[] { 1, 0, 0 }; up = new double[] { 0, 0, -1 }; break;
+                case "*Bottom": right = new double[] { 1, 0, 0 }; up = new double[] { 0, 0, 1 }; break;
+                case "*Right": right = new double[] { 0, 0, -1 }; up = new double[] { 0, 1, 0 }; break;
+                case "*Left": right = new double[] { 0, 0, 1 }; up = new double[] { 0, 1, 0 }; break;
+                case "*Isometric":
+                    right = Geo.Unit(new double[] { 1, 0, -1 }); up = Geo.Unit(new double[] { -1, 2, -1 }); break;
+                case "*Front": right = new double[] { 1, 0, 0 }; up = new double[] { 0, 1, 0 }; break;
+                default: return null;
+            }
+            var toward = Geo.Cross(right, up);
+            return new Transform(right.Concat(up).Concat(toward).Concat(new double[] { 0, 0, 0, 1 }).ToArray());
+        }
+
+        /// <summary>Centres the view on the box and scales it to fit.</summary>
+        public void Fit(double[] box)
+        {
+            if (box == null) return;
+            Centre = new[] { (box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2 };
+            double size = Geo.Length(new[] { box[3] - box[0], box[4] - box[1], box[5] - box[2] });
+            Scale2 = size > 0 ? 1 / size : 1;
+        }
     }
 
     public sealed class MotionStudies

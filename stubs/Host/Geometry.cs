@@ -106,6 +106,12 @@ namespace OblaRo.StandIn.Host
         }
 
         public double GetArea() => Polygons.Sum(p => p.Area());
+
+        public object GetTessTriangles(bool NoConversion) =>
+            Polygons.SelectMany(p => Solid.Fan(p).SelectMany(tri => tri.SelectMany(v => v))).Select(v => (float)v).ToArray();
+
+        public object GetTessNorms() =>
+            Polygons.SelectMany(p => Solid.Fan(p).SelectMany(tri => tri.SelectMany(v => p.Normal))).Select(v => (float)v).ToArray();
         public object GetSurface() => this;
         public object Normal => Tag.IsCylinder ? new double[3] : PlaneNormal;
 

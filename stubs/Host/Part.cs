@@ -29,6 +29,7 @@ namespace OblaRo.StandIn.Host
         public HostPart(HostApp app) : base(app) { }
         public override swDocumentTypes_e Type => swDocumentTypes_e.swDocPART;
         public override string NativeExtension => ".SLDPRT";
+        public override double[] ModelBox() => Body.IsEmpty ? null : Body.Box();
         public override SketchManager SketchManager => _sketches ?? (_sketches = new SketchMgr(this));
         public double Density => Materials.TryGetValue(Material, out var d) ? d : DefaultDensity;
 

@@ -74,6 +74,10 @@ namespace SolidWorks.Interop.sldworks
         object AddDimension2(double X, double Y, double Z);
         void SketchAddConstraints(string Relation);
         object Parameter(string Name);
+        /// <summary>Turns the active view to a named view, such as *Front or *Isometric.</summary>
+        void ShowNamedView2(string ViewName, int ViewId);
+        void ViewZoomtofit2();
+        void ViewZoomToSelection();
     }
 
     public interface ModelDoc2 : IModelDoc2
@@ -140,6 +144,9 @@ namespace SolidWorks.Interop.sldworks
     public interface ModelView
     {
         bool EnableGraphicsUpdate { get; set; }
+        /// <summary>Rotation rows: the screen's right, up and towards-the-viewer directions in model coordinates.</summary>
+        MathTransform Orientation3 { get; set; }
+        double Scale2 { get; set; }
     }
 
     public interface IPartDoc
@@ -232,6 +239,8 @@ namespace SolidWorks.Interop.sldworks
         object GetBodies3(int BodyType, out object BodyTypes);
         int GetConstrainedStatus();
         bool Select4(bool Append, object Data, bool ShowPopup);
+        /// <summary>Appearance: red, green, blue, ambient, diffuse, specular, shininess, transparency, emission.</summary>
+        object MaterialPropertyValues { get; set; }
     }
 
     public interface Component2 : IComponent2 { }
@@ -387,6 +396,10 @@ namespace SolidWorks.Interop.sldworks
         object Normal { get; }
         object GetUVBounds();
         bool FaceInSurfaceSense();
+        /// <summary>The face's triangles, three corners of three numbers each, in metres.</summary>
+        object GetTessTriangles(bool NoConversion);
+        /// <summary>A normal for each corner that GetTessTriangles gives.</summary>
+        object GetTessNorms();
     }
 
     public interface ISurface
