@@ -94,7 +94,7 @@ namespace OblaRo.Tests
                 Assert.NotNull(List(client.Result("geometry.get", P("mode", "boxes"))["components"])[0]["boxMm"]);
 
                 client.Result("document.open", P("path", Path.Combine(_dir, "pin.SLDPRT")));
-                Assert.Equal(1, ((Dictionary<string, object>)client.Result("geometry.get")["parts"]).Count);
+                Assert.Single((Dictionary<string, object>)client.Result("geometry.get")["parts"]);
             }
         }
 

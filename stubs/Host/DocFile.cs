@@ -31,6 +31,12 @@
 //                                             translation), then any of fixed, suppressed, hidden,
 //                                             excluded (from the bill of materials), virtual,
 //                                             lightweight, config=<configuration>
+//   sheet <name> <width> <height> <scale>    a drawing's sheet, its size in metres; its views and notes follow it
+//     view <name> <orientation> <model file> <scale> <x> <y> [dimensions]
+//                                             a view of a model (*Front, *Top, *Right, *Isometric ...)
+//                                             centred at x, y on the sheet (m); dimensions: it shows
+//                                             the model's dimensions
+//     note <view> <x> <y> <text>              a note at x, y on the sheet (m), in a view or ("") on the sheet
 //   mate <type> <name> <alignment> <flip> <value> <component> <face|edge> <key> <component> <face|edge> <key> [limit <min> <max>] [suppressed]
 //                                             a mate in the assembly's mate folder: type 0 coincident,
 //                                             1 concentric, 2 perpendicular, 3 parallel, 4 tangent,
@@ -148,6 +154,19 @@ namespace OblaRo.StandIn.Host
                         mate.Owner = asm.MateFolder();
                         asm.Features.Add(mate);
                         break;
+                    case "sheet":
+                        ((HostDrawing)doc).Sheets.Add(new HostSheet(t[1], Num(t[2]), Num(t[3]), Num(t[4])));
+                        break;
+                    case "view":
+                        var drawing = (HostDrawing)doc;
+                        drawing.Current.Views.Add(new HostView2D(drawing, t[1], t[2], t[3], Num(t[4]), Num(t[5]), Num(t[6])) { ShowsDimensions = t.Contains("dimensions") });
+                        break;
+                    case "note":
+                        var sheet = ((HostDrawing)doc).Current;
+                        var note = new HostNote(t[4]);
+                        note.SetTextPoint(Num(t[2]), Num(t[3]), 0);
+                        (sheet.Views.FirstOrDefault(v => v.Name == t[1])?.Notes ?? sheet.Notes).Add(note);
+                        break;
                     case "material":
                         ((HostPart)doc).Material = t[1];
                         break;
@@ -169,6 +188,18 @@ namespace OblaRo.StandIn.Host
             foreach (var scope in doc.Properties)
                 foreach (var p in scope.Value) lines.Add(Line("property", scope.Key, p.Key, p.Value));
             if (doc is HostPart part && part.Material.Length > 0) lines.Add(Line("material", part.Material));
+            if (doc is HostDrawing drawingDoc)
+                foreach (var sheet in drawingDoc.Sheets)
+                {
+                    lines.Add(Line("sheet", sheet.Name, Text(sheet.Width), Text(sheet.Height), Text(sheet.Scale)));
+                    foreach (var v in sheet.Views)
+                        lines.Add(Line("view", v.Name, v.Orientation, v.ModelPath, Text(v.ScaleDecimal), Text(v.X), Text(v.Y)) + (v.ShowsDimensions ? " dimensions" : ""));
+                    foreach (var (view, n) in sheet.Notes.Select(n => ("", n)).Concat(sheet.Views.SelectMany(v => v.Notes.Select(n => (v.Name, n)))))
+                    {
+                        var at = (double[])n.GetTextPoint2();
+                        lines.Add(Line("note", view, Text(at[0]), Text(at[1]), n.GetText()));
+                    }
+                }
             if (doc is HostAssembly assemblyDoc)
                 foreach (var c in assemblyDoc.Components)
                 {
@@ -242,11 +273,91 @@ namespace OblaRo.StandIn.Host
                                           string.Concat(tri.Select(v => "      vertex " + string.Join(" ", v.Select(Text)) + "\n")) + "    endloop\n  endfacet\n");
                     text = "solid " + doc.Title + "\n" + facets + "endsolid " + doc.Title + "\n";
                     break;
+                case ".pdf" when doc is HostDrawing d:
+                    File.WriteAllBytes(path, Pdf(d));
+                    return 0;
+                case ".dxf" when doc is HostDrawing d:
+                    text = Dxf(d);
+                    break;
                 default:
                     return (int)swFileSaveError_e.swFileSaveFormatNotAvailable;
             }
             File.WriteAllText(path, text, new UTF8Encoding(false));
             return 0;
+        }
+
+        /// <summary>What a drawing's sheet shows: each view's outline and name, its dimensions, and the notes (all in metres).</summary>
+        private static IEnumerable<(double[] Box, string Text, double X, double Y)> Marks(HostSheet sheet)
+        {
+            foreach (var v in sheet.Views)
+            {
+                var box = (double[])v.GetOutline();
+                yield return (box, v.Name + " (" + v.Orientation.TrimStart('*') + ", 1:" + Text(Math.Round(1 / v.ScaleDecimal, 3)) + ")", box[0], box[1] - 0.005);
+                int k = 0;
+                foreach (var d in v.Dimensions.Cast<DisplayDim>())
+                    yield return (null, d.Dimension.FullName + " = " + Text(Math.Round(d.Dimension.Value * 1000, 3)) + " mm", box[2] + 0.003, box[3] - 0.005 * ++k);
+            }
+            foreach (var n in sheet.Notes.Concat(sheet.Views.SelectMany(v => v.Notes)))
+            {
+                var at = (double[])n.GetTextPoint2();
+                yield return (null, n.GetText(), at[0], at[1]);
+            }
+        }
+
+        /// <summary>A PDF of the drawing: a page a sheet, outlines as rectangles, text in Helvetica.</summary>
+        private static byte[] Pdf(HostDrawing drawing)
+        {
+            const double Pt = 72 / 0.0254;
+            string Esc(string t) => t.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
+            var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
+            var pages = new List<int>();
+            foreach (var sheet in drawing.Sheets)
+            {
+                var content = new StringBuilder("0.5 w\n");
+                foreach (var (box, text, x, y) in Marks(sheet))
+                {
+                    if (box != null) content.Append(string.Join(" ", new[] { box[0], box[1], box[2] - box[0], box[3] - box[1] }.Select(v => (v * Pt).ToString("F2", Inv))) + " re S\n");
+                    content.Append("BT /F1 8 Tf " + (x * Pt).ToString("F2", Inv) + " " + (y * Pt).ToString("F2", Inv) + " Td (" + Esc(text) + ") Tj ET\n");
+                }
+                objects.Add("<< /Length " + content.Length + " >>\nstream\n" + content + "endstream");
+                objects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + (sheet.Width * Pt).ToString("F2", Inv) + " " + (sheet.Height * Pt).ToString("F2", Inv) +
+                            "] /Resources << /Font << /F1 3 0 R >> >> /Contents " + (objects.Count) + " 0 R >>");
+                pages.Add(objects.Count);
+            }
+            objects[1] = "<< /Type /Pages /Kids [" + string.Join(" ", pages.Select(p => p + " 0 R")) + "] /Count " + pages.Count + " >>";
+            var pdf = new StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objects.Count; i++)
+            {
+                offsets.Add(Encoding.ASCII.GetByteCount(pdf.ToString()));
+                pdf.Append(i + 1).Append(" 0 obj\n").Append(objects[i]).Append("\nendobj\n");
+            }
+            int xref = Encoding.ASCII.GetByteCount(pdf.ToString());
+            pdf.Append("xref\n0 " + (objects.Count + 1) + "\n0000000000 65535 f \n");
+            foreach (var o in offsets) pdf.Append(o.ToString("D10") + " 00000 n \n");
+            pdf.Append("trailer\n<< /Size " + (objects.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
+            return Encoding.ASCII.GetBytes(pdf.ToString());
+        }
+
+        /// <summary>A DXF of the drawing's first sheet, in millimetres: outlines as lines, text as TEXT.</summary>
+        private static string Dxf(HostDrawing drawing)
+        {
+            var dxf = new StringBuilder("0\nSECTION\n2\nENTITIES\n");
+            string Mm(double v) => (v * 1000).ToString("0.###", Inv);
+            foreach (var (box, text, x, y) in drawing.Current == null ? Enumerable.Empty<(double[], string, double, double)>() : Marks(drawing.Current))
+            {
+                if (box != null)
+                {
+                    var corners = new[] { new[] { box[0], box[1] }, new[] { box[2], box[1] }, new[] { box[2], box[3] }, new[] { box[0], box[3] } };
+                    for (int i = 0; i < 4; i++)
+                    {
+                        var a = corners[i]; var b = corners[(i + 1) % 4];
+                        dxf.Append("0\nLINE\n8\n0\n10\n" + Mm(a[0]) + "\n20\n" + Mm(a[1]) + "\n11\n" + Mm(b[0]) + "\n21\n" + Mm(b[1]) + "\n");
+                    }
+                }
+                dxf.Append("0\nTEXT\n8\n0\n10\n" + Mm(x) + "\n20\n" + Mm(y) + "\n40\n2.5\n1\n" + text + "\n");
+            }
+            return dxf.Append("0\nENDSEC\n0\nEOF\n").ToString();
         }
 
         /// <summary>The document's own data, one line an item, as the exports carry it.</summary>

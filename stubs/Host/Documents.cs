@@ -166,14 +166,6 @@ namespace OblaRo.StandIn.Host
         public object GetSelectedObjectsComponent4(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Component : null;
     }
 
-    public class HostDrawing : HostDoc
-    {
-        public HostDrawing(HostApp app) : base(app) { }
-        public override swDocumentTypes_e Type => swDocumentTypes_e.swDocDRAWING;
-        public override string NativeExtension => ".SLDDRW";
-        public override double[] ModelBox() => null;
-    }
-
     /// <summary>The document's view: nothing renders, it keeps its settings as values.</summary>
     public sealed class HostView : ModelView
     {

@@ -40,7 +40,7 @@ namespace OblaRo.StandIn.Host
             Path.Combine(Path.GetDirectoryName(typeof(HostApp).Assembly.Location), "templates");
         public readonly List<HostDoc> Documents = new List<HostDoc>();
         public HostDoc Active;
-        private int _untitled;
+        private readonly Dictionary<string, int> _untitled = new Dictionary<string, int>();
 
         public IModelDoc2 IActiveDoc2 => Active;
         public object GetDocuments() => Documents.Cast<object>().ToArray();
@@ -125,7 +125,8 @@ namespace OblaRo.StandIn.Host
 
         public string GetUserPreferenceStringValue(int UserPreferenceValue)
         {
-            var template = UserPreferenceValue == (int)swUserPreferenceStringValue_e.swDefaultTemplatePart ? "Part.prtdot" : null;
+            var template = UserPreferenceValue == (int)swUserPreferenceStringValue_e.swDefaultTemplatePart ? "Part.prtdot"
+                : UserPreferenceValue == (int)swUserPreferenceStringValue_e.swDefaultTemplateDrawing ? "Drawing.drwdot" : null;
             return template == null ? "" : Path.Combine(TemplateFolder, template);
         }
 
@@ -135,7 +136,9 @@ namespace OblaRo.StandIn.Host
             if (!File.Exists(TemplateName)) return null;
             var doc = DocFile.Read(this, TemplateName);
             doc.Path = "";
-            doc.Title = (doc is HostPart ? "Part" : doc is HostAssembly ? "Assembly" : "Draw") + ++_untitled;
+            var stem = doc is HostPart ? "Part" : doc is HostAssembly ? "Assembly" : "Draw";
+            _untitled[stem] = _untitled.TryGetValue(stem, out var n) ? n + 1 : 1;
+            doc.Title = stem + _untitled[stem];
             Documents.Add(doc);
             Activate(doc);
             FileNewNotify2?.Invoke(doc, (int)doc.Type, TemplateName);

@@ -157,6 +157,50 @@ namespace SolidWorks.Interop.sldworks
         void SetMaterialPropertyName2(string Configuration, string Database, string Name);
     }
 
+    public interface IDrawingDoc
+    {
+        object GetSheetNames();
+        ISheet Sheet(string Name);
+        /// <summary>A view of the model file in a named orientation (such as *Front), placed at x, y (m) on the current sheet.</summary>
+        object CreateDrawViewFromModelView3(string ModelName, string ViewName, double X, double Y, double Z);
+        /// <summary>Makes the named view the one that notes go into; a blank name, the sheet.</summary>
+        bool ActivateView(string ViewName);
+        /// <summary>A note in the active view or on the sheet.</summary>
+        object InsertNote(string Text);
+        /// <summary>Brings the model's dimensions into the drawing's views; the dimensions added.</summary>
+        object InsertModelDimensions(bool AllViews);
+    }
+
+    public interface ISheet
+    {
+        string GetName();
+        /// <summary>Paper size, template, scale numerator and denominator, first angle, width and height (m).</summary>
+        object GetProperties2();
+        object GetViews();
+        object GetNotes();
+    }
+
+    public interface IView
+    {
+        string GetName2();
+        string GetOrientationName();
+        string GetReferencedModelName();
+        double ScaleDecimal { get; set; }
+        /// <summary>The view's centre on the sheet, x and y in metres.</summary>
+        object Position { get; set; }
+        /// <summary>The view's box on the sheet: x min, y min, x max, y max in metres.</summary>
+        object GetOutline();
+        object GetDisplayDimensions();
+        object GetNotes();
+    }
+
+    public interface INote
+    {
+        string GetText();
+        object GetTextPoint2();
+        bool SetTextPoint(double X, double Y, double Z);
+    }
+
     public interface IAssemblyDoc
     {
         object GetComponents(bool TopLevelOnly);
