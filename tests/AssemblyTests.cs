@@ -16,17 +16,12 @@ namespace OblaRo.Tests
         private string Rig => Path.Combine(_dir, "rig.SLDASM");
 
         /// <summary>Each test's files have the same names, so the host starts each test with none open.</summary>
-        public void Dispose() => _host.Host.OnUi(() => { _host.Host.Window.App.Documents.Clear(); _host.Host.Window.App.Active = null; return 0; });
+        public void Dispose() => _host.CloseAll();
 
         public AssemblyTests(HostFixture host)
         {
             _host = host;
-            Directory.CreateDirectory(_dir);
-            const string planes = "part\nfeature OriginProfileFeature Origin\nfeature RefPlane \"Front Plane\" 1 0 0 0 1 0 0 0 1 0 0 0\nfeature ProfileFeature Sketch1 1 0 0 0 1 0 0 0 1 0 0 0\n";
-            File.WriteAllText(Path.Combine(_dir, "plate.SLDPRT"), planes +
-                "point 0 0\npoint 0.04 0\npoint 0.04 0.04\npoint 0 0.04\nline 1 2 horizontal\nline 2 3 vertical\nline 3 4 horizontal\nline 4 1 vertical\n" +
-                "feature Extrusion Boss-Extrude1 Sketch1 0 0.01 0 0\nmaterial \"6061 Alloy\"\nproperty \"\" PartNo P-100\n");
-            File.WriteAllText(Path.Combine(_dir, "pin.SLDPRT"), planes + "point 0 0\ncircle 1 0.003\nfeature Extrusion Boss-Extrude1 Sketch1 0 0.02 0 0\n");
+            Files.PlateAndPin(_dir, "material \"6061 Alloy\"\nproperty \"\" PartNo P-100\n");
             File.WriteAllText(Path.Combine(_dir, "sub.SLDASM"), "assembly\ncomponent pin.SLDPRT pin-1 0.01 0 0\n");
             File.WriteAllText(Rig, "assembly\nproperty \"\" Project Rig\ncomponent plate.SLDPRT plate-1 0 0 0 fixed\ncomponent pin.SLDPRT pin-1 0.1 0 0\n" +
                 "component pin.SLDPRT pin-2 0.2 0 0 excluded\ncomponent sub.SLDASM sub-1 0 0.1 0\n");

@@ -176,5 +176,25 @@ namespace OblaRo.Tests
     {
         public RunningHost Host { get; } = new RunningHost();
         public void Dispose() => Host.Dispose();
+
+        /// <summary>Forgets every open document, for tests whose files share names.</summary>
+        public void CloseAll() => Host.OnUi(() => { Host.Window.App.Documents.Clear(); Host.Window.App.Active = null; return 0; });
+    }
+
+    /// <summary>Part files written by hand in the stand-in host's format (see stubs/Host/DocFile.cs).</summary>
+    public static class Files
+    {
+        private const string Planes = "part\nfeature OriginProfileFeature Origin\nfeature RefPlane \"Front Plane\" 1 0 0 0 1 0 0 0 1 0 0 0\n" +
+                                      "feature ProfileFeature Sketch1 1 0 0 0 1 0 0 0 1 0 0 0\n";
+
+        /// <summary>plate.SLDPRT, a 40 × 40 × 10 mm block, and pin.SLDPRT, a 6 mm pin 20 mm long, each with more records after.</summary>
+        public static void PlateAndPin(string dir, string plateMore = "", string pinMore = "")
+        {
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "plate.SLDPRT"), Planes +
+                "point 0 0\npoint 0.04 0\npoint 0.04 0.04\npoint 0 0.04\nline 1 2 horizontal\nline 2 3 vertical\nline 3 4 horizontal\nline 4 1 vertical\n" +
+                "feature Extrusion Boss-Extrude1 Sketch1 0 0.01 0 0\n" + plateMore);
+            File.WriteAllText(Path.Combine(dir, "pin.SLDPRT"), Planes + "point 0 0\ncircle 1 0.003\nfeature Extrusion Boss-Extrude1 Sketch1 0 0.02 0 0\n" + pinMore);
+        }
     }
 }

@@ -16,16 +16,12 @@ namespace OblaRo.Tests
         public MotionTests(HostFixture host)
         {
             _host = host;
-            Directory.CreateDirectory(_dir);
-            const string planes = "part\nfeature OriginProfileFeature Origin\nfeature RefPlane \"Front Plane\" 1 0 0 0 1 0 0 0 1 0 0 0\nfeature ProfileFeature Sketch1 1 0 0 0 1 0 0 0 1 0 0 0\n";
-            File.WriteAllText(Path.Combine(_dir, "plate.SLDPRT"), planes +
-                "point 0 0\npoint 0.04 0\npoint 0.04 0.04\npoint 0 0.04\nline 1 2 horizontal\nline 2 3 vertical\nline 3 4 horizontal\nline 4 1 vertical\nfeature Extrusion Boss-Extrude1 Sketch1 0 0.01 0 0\n");
-            File.WriteAllText(Path.Combine(_dir, "pin.SLDPRT"), planes + "point 0 0\ncircle 1 0.003\nfeature Extrusion Boss-Extrude1 Sketch1 0 0.02 0 0\n");
+            Files.PlateAndPin(_dir);
             File.WriteAllText(Path.Combine(_dir, "rig.SLDASM"), "assembly\ncomponent plate.SLDPRT plate-1 0 0 0 fixed\ncomponent pin.SLDPRT pin-1 0.02 0.02 0.01\n" +
                 "component pin.SLDPRT pin-2 0.1 0 0\nfeature MateGroup Mates\nmate 5 Distance1 2 0 0.01 plate-1 face \"Boss-Extrude1|1\" pin-1 face \"Boss-Extrude1|0\"\n");
         }
 
-        public void Dispose() => _host.Host.OnUi(() => { _host.Host.Window.App.Documents.Clear(); _host.Host.Window.App.Active = null; return 0; });
+        public void Dispose() => _host.CloseAll();
 
         private PipeClient Open()
         {

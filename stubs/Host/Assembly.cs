@@ -163,7 +163,6 @@ namespace OblaRo.StandIn.Host
 
         public override object CreateMassProperty2() => new AssemblyMass(this);
         public override MassProperty CreateMassProperty() => new AssemblyMass(this);
-        public override object CreateMeasure() => new HostMeasure(this);
 
         public object GetDragOperator() => new DragOp(this);
 

@@ -1,6 +1,6 @@
 // Stand-in for the host's documents: a part, assembly or drawing held in memory, with its title,
 // path, unsaved-changes and read-only flags, visibility, custom properties, feature tree and
-// selection. Members that a later piece of work fills throw NotImplementedException until then.
+// selection. What a kind of document lacks (a drawing's sketches or solids) answers as nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -46,8 +46,8 @@ namespace OblaRo.StandIn.Host
         public HostView View = new HostView();
         public object ActiveView => View;
         public object FirstFeature() => Features.FirstOrDefault(f => f.Owner == null);
-        public virtual object AddDimension2(double X, double Y, double Z) => throw new NotImplementedException();
-        public virtual void SketchAddConstraints(string Relation) => throw new NotImplementedException();
+        public virtual object AddDimension2(double X, double Y, double Z) => null;
+        public virtual void SketchAddConstraints(string Relation) { }
         public virtual object Parameter(string Name) => null;
         public void GraphicsRedraw2() => View.Redraws++;
 
@@ -151,12 +151,17 @@ namespace OblaRo.StandIn.Host
             return feature != null && Select(feature, Append);
         }
 
-        public virtual MassProperty CreateMassProperty() => throw new NotImplementedException();
-        public virtual object CreateMassProperty2() => throw new NotImplementedException();
-        public virtual object CreateMeasure() => throw new NotImplementedException();
-        public virtual bool DeleteSelection2(int Options) => throw new NotImplementedException();
-        public virtual object GetPersistReference3(object Entity) => throw new NotImplementedException();
-        public virtual object GetObjectByPersistReference3(object PersistId, out int ErrorCode) => throw new NotImplementedException();
+        public virtual MassProperty CreateMassProperty() => null;
+        public virtual object CreateMassProperty2() => null;
+        public object CreateMeasure() => new HostMeasure(this);
+        public virtual bool DeleteSelection2(int Options) => false;
+        public virtual object GetPersistReference3(object Entity) => null;
+
+        public virtual object GetObjectByPersistReference3(object PersistId, out int ErrorCode)
+        {
+            ErrorCode = (int)swPersistReferencedObjectStates_e.swPersistReferencedObject_Deleted;
+            return null;
+        }
 
         // --- the selection manager ---
 

@@ -91,7 +91,6 @@ namespace OblaRo.StandIn.Host
             return found;
         }
 
-        public override object CreateMeasure() => new HostMeasure(this);
 
         public override bool ForceRebuild3(bool TopOnly)
         {
