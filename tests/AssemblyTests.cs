@@ -24,7 +24,7 @@ namespace OblaRo.Tests
             Files.PlateAndPin(_dir, "material \"6061 Alloy\"\nproperty \"\" PartNo P-100\n");
             File.WriteAllText(Path.Combine(_dir, "sub.SLDASM"), "assembly\ncomponent pin.SLDPRT pin-1 0.01 0 0\n");
             File.WriteAllText(Rig, "assembly\nproperty \"\" Project Rig\ncomponent plate.SLDPRT plate-1 0 0 0 fixed\ncomponent pin.SLDPRT pin-1 0.1 0 0\n" +
-                "component pin.SLDPRT pin-2 0.2 0 0 excluded\ncomponent sub.SLDASM sub-1 0 0.1 0\n");
+                "component pin.SLDPRT pin-2 0.2 0 0 excluded lightweight\ncomponent sub.SLDASM sub-1 0 0.1 0\n");
         }
 
         private static List<Dictionary<string, object>> List(object value) => ((object[])value).Cast<Dictionary<string, object>>().ToList();
@@ -52,6 +52,8 @@ namespace OblaRo.Tests
                 Assert.Equal(true, Part(assembly, "sub-1")["subAssembly"]);
                 Assert.Equal(new object[] { 0, 0, 0, 40, 40, 10 }, (object[])Part(assembly, "plate-1")["bbox"]);
                 Assert.Empty((object[])assembly["rebuildErrors"]);
+                Assert.Equal(1, assembly["lightweightResolved"]);
+                Assert.Equal(0, client.Result("assembly.get")["lightweightResolved"]);
 
                 client.Result("document.open", P("path", Path.Combine(_dir, "pin.SLDPRT")));
                 Assert.Contains("not an assembly", string.Join(" ", (object[])client.Result("assembly.get")["warnings"]));

@@ -38,6 +38,7 @@ namespace OblaRo.Tests
                 Assert.All(List(two["views"]), v => Assert.Equal(0.5, Convert.ToDouble(v["scale"])));
 
                 Assert.Contains("drawing", (string)client.Error("drawing.create", P("document", made["drawing"]))["message"]);
+                Assert.Contains("never been saved", (string)client.Error("document.save", P("document", made["drawing"]))["message"]);
                 var template = Path.Combine(OblaRo.StandIn.Host.HostApp.TemplateFolder, "Part.prtdot");
                 var unsaved = _host.Host.OnUi(() => ((global::SolidWorks.Interop.sldworks.IModelDoc2)_host.Host.Window.App.NewDocument(template, 0, 0, 0)).GetTitle());
                 Assert.Contains("never been saved", (string)client.Error("drawing.create", P("document", unsaved))["message"]);

@@ -42,6 +42,9 @@ namespace OblaRo.Tests
                 var nearest = Items(edges);
                 Assert.Equal(3, nearest.Count);
                 Assert.Equal(5, Convert.ToDouble(nearest[0]["distance_to_near_mm"]));
+                var onFace = client.Result("sketch.create", P("face", Face(client, "normal", new object[] { 0, 0, 1 }),
+                    "entities", new object[] { P("type", "circle", "cx", 5, "cy", 5, "r", 1) }));
+                Assert.Equal(10, Convert.ToDouble(((object[])((Dictionary<string, object>)onFace["model_extent_mm"])["min"])[2]));
                 var circles = Items(client.Result("geometry.find", P("kind", "edge", "surface", "circle")));
                 Assert.Equal(2, circles.Count);
                 Assert.All(circles, c => Assert.Equal(4, Convert.ToDouble(c["radius_mm"])));
