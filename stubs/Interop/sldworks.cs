@@ -43,7 +43,6 @@ namespace SolidWorks.Interop.sldworks
 
     public interface IDocumentSpecification
     {
-        string FileName { get; }
         int DocumentType { get; set; }
         bool Silent { get; set; }
         bool ReadOnly { get; set; }
@@ -146,7 +145,6 @@ namespace SolidWorks.Interop.sldworks
         bool EnableGraphicsUpdate { get; set; }
         /// <summary>Rotation rows: the screen's right, up and towards-the-viewer directions in model coordinates.</summary>
         MathTransform Orientation3 { get; set; }
-        double Scale2 { get; set; }
     }
 
     public interface IPartDoc
@@ -188,8 +186,6 @@ namespace SolidWorks.Interop.sldworks
         double ScaleDecimal { get; set; }
         /// <summary>The view's centre on the sheet, x and y in metres.</summary>
         object Position { get; set; }
-        /// <summary>The view's box on the sheet: x min, y min, x max, y max in metres.</summary>
-        object GetOutline();
         object GetDisplayDimensions();
         object GetNotes();
     }
