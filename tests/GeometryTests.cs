@@ -48,6 +48,10 @@ namespace OblaRo.Tests
                 var circles = Items(client.Result("geometry.find", P("kind", "edge", "surface", "circle")));
                 Assert.Equal(2, circles.Count);
                 Assert.All(circles, c => Assert.Equal(4, Convert.ToDouble(c["radius_mm"])));
+
+                // A reference is gone once the feature that made it is deleted.
+                client.Result("feature.delete", P("name", "Cut-Extrude1"));
+                Assert.Contains("does not resolve", (string)client.Error("measure.distance", P("a", hole[0]["ref"], "b", top[0]["ref"]))["message"]);
             }
         }
 

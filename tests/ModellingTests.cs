@@ -57,6 +57,12 @@ namespace OblaRo.Tests
                 client.Result("part.new", P("name", Unique("refused")));
                 var open = client.Call("sketch.create", P("plane", "Front Plane", "entities", new object[] { P("type", "line", "x1", 0, "y1", 0, "x2", 5, "y2", 5) }));
                 Assert.Contains("no closed region", string.Join(" ", (object[])((Dictionary<string, object>)open["result"])["warnings"]));
+                var pinned = client.Call("sketch.create", P("plane", "Front Plane", "entities", new object[] { P("id", "p", "type", "polygon",
+                    "points", new object[] { new object[] { 0, 0 }, new object[] { 5, 0 }, new object[] { 5, 5 } }, "fix", new object[] { 1, 2, 3 }) },
+                    "dimensions", new object[] { P("of", "p.1") }));
+                var driven = (Dictionary<string, object>)((object[])((Dictionary<string, object>)pinned["result"])["dimensions"])[0];
+                Assert.Equal(false, driven["driving"]);
+                Assert.Contains("driven", string.Join(" ", (object[])((Dictionary<string, object>)pinned["result"])["warnings"]));
                 var before = Names(client.Result("tree.get"));
                 Assert.Contains("no width", (string)client.Error("sketch.create", P("plane", "Front Plane",
                     "entities", new object[] { P("type", "circle", "cx", 0, "cy", 0, "r", 3), P("type", "rect", "x1", 0, "y1", 0, "x2", 0, "y2", 10) }))["message"]);
