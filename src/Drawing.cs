@@ -158,18 +158,11 @@ namespace OblaRo.SolidWorks.AddIn
         {
             var doc = Modeler.Doc(sw, Modeler.Str(p, "document"));
             Drawn(doc);
-            var path = Modeler.Str(p, "path") ?? throw new ArgumentException("path is required");
-            string docFolder = string.IsNullOrEmpty(doc.GetPathName()) ? null : Path.GetDirectoryName(doc.GetPathName());
-            string full = Path.GetFullPath(Path.IsPathRooted(path) ? path
-                : Path.Combine(docFolder ?? Path.Combine(Path.GetTempPath(), "oblaro-scratch"), path));
+            string full = Exporter.Target(doc, Modeler.Str(p, "path") ?? throw new ArgumentException("path is required"));
             string format = Path.GetExtension(full).TrimStart('.').ToUpperInvariant();
             if (format != "PDF" && format != "DXF") throw new ArgumentException("path must end in .pdf or .dxf");
-            if (!ComponentEditor.IsInside(full, ComponentEditor.AllowedRoots()))
-                throw new InvalidOperationException("refused: " + full + " is outside the OblaRo scratch folders (OBLARO_SAVE_ROOTS adds more)");
-            int error = 0, warning = 0;
-            if (!doc.Extension.SaveAs3(full, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, null, ref error, ref warning))
-                throw new InvalidOperationException("SOLIDWORKS did not write " + full + " (error " + error + ")");
-            return new Dictionary<string, object> { ["path"] = full, ["format"] = format, ["bytes"] = new FileInfo(full).Length };
+            long bytes = Exporter.Write(doc, full, warnings);
+            return new Dictionary<string, object> { ["path"] = full, ["format"] = format, ["bytes"] = bytes };
         }
     }
 }

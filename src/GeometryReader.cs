@@ -13,6 +13,13 @@ namespace OblaRo.SolidWorks.AddIn
     {
         private const double M2Mm = 1000.0;
 
+        /// <summary>The box around boxes (min x, y, z, max x, y, z), or null for none.</summary>
+        internal static double[] Union(List<double[]> boxes)
+        {
+            return boxes.Count == 0 ? null
+                : new[] { boxes.Min(b => b[0]), boxes.Min(b => b[1]), boxes.Min(b => b[2]), boxes.Max(b => b[3]), boxes.Max(b => b[4]), boxes.Max(b => b[5]) };
+        }
+
         public static Dictionary<string, object> Read(ISldWorks sw, int maxTriangles, int maxFaces, List<string> warnings,
             string mode, HashSet<string> filter, HashSet<string> skip)
         {
@@ -77,19 +84,14 @@ namespace OblaRo.SolidWorks.AddIn
             else if (doc is IPartDoc part)
             {
                 var bodies = ((part.GetBodies2((int)swBodyType_e.swSolidBody, true) as object[]) ?? new object[0]).OfType<IBody2>().ToList();
-                var file = string.IsNullOrEmpty(doc.GetPathName()) ? doc.GetTitle() : doc.GetPathName();
+                var file = StateReader.PathOrTitle(doc);
                 var item = new Dictionary<string, object>
                 {
                     ["id"] = null, ["name"] = doc.GetTitle(), ["file"] = file,
                     ["rotation"] = new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 }, ["translationMm"] = new double[3],
                 };
-                if (!detail)
-                {
-                    var boxes = bodies.Select(b => b.GetBodyBox() as double[]).Where(b => b != null).ToList();
-                    if (boxes.Count > 0)
-                        item["boxMm"] = new[] { boxes.Min(b => b[0]), boxes.Min(b => b[1]), boxes.Min(b => b[2]), boxes.Max(b => b[3]), boxes.Max(b => b[4]), boxes.Max(b => b[5]) }
-                            .Select(v => Math.Round(v * M2Mm, 4)).ToArray();
-                }
+                if (!detail && Union(bodies.Select(b => b.GetBodyBox() as double[]).Where(b => b != null).ToList()) is double[] box)
+                    item["boxMm"] = box.Select(v => Math.Round(v * M2Mm, 4)).ToArray();
                 instances.Add(item);
                 AddPart(file, bodies);
             }
@@ -98,7 +100,7 @@ namespace OblaRo.SolidWorks.AddIn
             if (cut) warnings.Add("the geometry was cut at " + triangles + " triangles in " + faces + " faces (maxTriangles " + maxTriangles + ", maxFaces " + maxFaces + ")");
             return new Dictionary<string, object>
             {
-                ["document"] = string.IsNullOrEmpty(doc.GetPathName()) ? doc.GetTitle() : doc.GetPathName(),
+                ["document"] = StateReader.PathOrTitle(doc),
                 ["mode"] = detail ? "detail" : "boxes",
                 ["units"] = "mm",
                 ["components"] = instances,

@@ -13,13 +13,6 @@ namespace OblaRo.SolidWorks.AddIn
         // IDimension.GetType() of an angle, as AssemblyReader reads it.
         private const int AngleDimensionType = 1;
 
-        private static string Kind(IModelDoc2 doc)
-        {
-            int type = doc.GetType();
-            return type == (int)swDocumentTypes_e.swDocPART ? "part" : type == (int)swDocumentTypes_e.swDocASSEMBLY ? "assembly"
-                 : type == (int)swDocumentTypes_e.swDocDRAWING ? "drawing" : "other";
-        }
-
         private static Dictionary<string, object> Node(IFeature f)
         {
             var subs = new List<object>();
@@ -45,7 +38,7 @@ namespace OblaRo.SolidWorks.AddIn
             {
                 ["title"] = doc.GetTitle(),
                 ["path"] = doc.GetPathName(),
-                ["type"] = Kind(doc),
+                ["type"] = StateReader.Kind(doc.GetType()),
                 ["features"] = features,
             };
         }
@@ -111,7 +104,7 @@ namespace OblaRo.SolidWorks.AddIn
             var read = Describe(dim);
             return new Dictionary<string, object>
             {
-                ["document"] = string.IsNullOrEmpty(doc.GetPathName()) ? doc.GetTitle() : doc.GetPathName(),
+                ["document"] = StateReader.PathOrTitle(doc),
                 ["name"] = dim.FullName,
                 ["value"] = read["value"],
                 ["unit"] = read["unit"],

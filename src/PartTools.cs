@@ -35,7 +35,7 @@ namespace OblaRo.SolidWorks.AddIn
             {
                 ["title"] = doc.GetTitle(),
                 ["path"] = doc.GetPathName(),
-                ["type"] = type == (int)swDocumentTypes_e.swDocPART ? "part" : type == (int)swDocumentTypes_e.swDocASSEMBLY ? "assembly" : "drawing",
+                ["type"] = StateReader.Kind(type),
                 ["hidden"] = !doc.Visible,
                 ["errorCode"] = spec.Error,
                 ["warningCode"] = spec.Warning,
@@ -52,7 +52,7 @@ namespace OblaRo.SolidWorks.AddIn
                        ?? throw new InvalidOperationException("SOLIDWORKS gave no mass properties for " + doc.GetTitle());
             var result = new Dictionary<string, object>
             {
-                ["document"] = string.IsNullOrEmpty(doc.GetPathName()) ? doc.GetTitle() : doc.GetPathName(),
+                ["document"] = StateReader.PathOrTitle(doc),
                 ["massKg"] = Json.Finite(Math.Round(mass.Mass, 6)),
                 ["volumeMm3"] = Json.Finite(Math.Round(mass.Volume * 1e9, 3)),
                 ["surfaceAreaMm2"] = Json.Finite(Math.Round(mass.SurfaceArea * 1e6, 3)),
@@ -72,11 +72,8 @@ namespace OblaRo.SolidWorks.AddIn
             else if (doc is IAssemblyDoc asm)
                 foreach (var c in (asm.GetComponents(false) as object[] ?? new object[0]).OfType<IComponent2>())
                     if (!c.IsSuppressed() && !c.IsHidden(true) && c.GetBox(false, false) is double[] b && b.Length >= 6) boxes.Add(b);
-            result["boxMm"] = boxes.Count == 0 ? null : new Dictionary<string, object>
-            {
-                ["min"] = new[] { boxes.Min(b => b[0]), boxes.Min(b => b[1]), boxes.Min(b => b[2]) }.Select(v => Math.Round(v * M2Mm, 4)).ToArray(),
-                ["max"] = new[] { boxes.Max(b => b[3]), boxes.Max(b => b[4]), boxes.Max(b => b[5]) }.Select(v => Math.Round(v * M2Mm, 4)).ToArray(),
-            };
+            var box = GeometryReader.Union(boxes)?.Select(v => Math.Round(v * M2Mm, 4)).ToArray();
+            result["boxMm"] = box == null ? null : new Dictionary<string, object> { ["min"] = box.Take(3).ToArray(), ["max"] = box.Skip(3).ToArray() };
             return result;
         }
     }

@@ -9,14 +9,11 @@ namespace OblaRo.SolidWorks.AddIn
     /// <summary>Selecting in the active document by the ids that selection.get and assembly.get report.</summary>
     internal static class SelectionWriter
     {
-        /// <summary>The object an id names in the document, or null when it no longer resolves.</summary>
+        /// <summary>The object an id names in the document, or null when it no longer resolves or is no reference.</summary>
         internal static object Resolve(IModelDoc2 doc, string id)
         {
-            byte[] bytes;
-            try { bytes = Convert.FromBase64String(id); }
-            catch (FormatException) { return null; }
-            var obj = doc.Extension.GetObjectByPersistReference3(bytes, out int error);
-            return error == (int)swPersistReferencedObjectStates_e.swPersistReferencedObject_Ok ? obj : null;
+            try { return Modeler.Resolve(doc, id); }
+            catch (ArgumentException) { return null; }
         }
 
         private static bool SelectOne(object obj, bool append) =>

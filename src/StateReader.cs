@@ -32,16 +32,27 @@ namespace OblaRo.SolidWorks.AddIn
 
         private static Dictionary<string, object> Describe(IModelDoc2 doc)
         {
-            int type = doc.GetType();
             return new Dictionary<string, object>
             {
                 ["title"] = doc.GetTitle(),
                 ["path"] = doc.GetPathName(),
-                ["type"] = type == (int)swDocumentTypes_e.swDocPART ? "part"
-                         : type == (int)swDocumentTypes_e.swDocASSEMBLY ? "assembly"
-                         : type == (int)swDocumentTypes_e.swDocDRAWING ? "drawing" : "other",
+                ["type"] = Kind(doc.GetType()),
                 ["dirty"] = doc.GetSaveFlag(),
             };
+        }
+
+        /// <summary>A document type as the answers name it: part, assembly, drawing or other.</summary>
+        internal static string Kind(int type)
+        {
+            return type == (int)swDocumentTypes_e.swDocPART ? "part"
+                 : type == (int)swDocumentTypes_e.swDocASSEMBLY ? "assembly"
+                 : type == (int)swDocumentTypes_e.swDocDRAWING ? "drawing" : "other";
+        }
+
+        /// <summary>A document's path, or its title while it has never been saved.</summary>
+        internal static string PathOrTitle(IModelDoc2 doc)
+        {
+            return string.IsNullOrEmpty(doc.GetPathName()) ? doc.GetTitle() : doc.GetPathName();
         }
     }
 }

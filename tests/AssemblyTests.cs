@@ -27,7 +27,6 @@ namespace OblaRo.Tests
                 "component pin.SLDPRT pin-2 0.2 0 0 excluded lightweight\ncomponent sub.SLDASM sub-1 0 0.1 0\n");
         }
 
-        private static List<Dictionary<string, object>> List(object value) => ((object[])value).Cast<Dictionary<string, object>>().ToList();
         private static string Ref(PipeClient client, params object[] filter) => (string)List(client.Result("geometry.find", P(filter))["items"])[0]["ref"];
         private static Dictionary<string, object> Part(Dictionary<string, object> assembly, string name) => List(assembly["components"]).Single(c => (string)c["name"] == name);
         private static double[] At(Dictionary<string, object> component) => ((object[])component["translation"]).Select(Convert.ToDouble).ToArray();

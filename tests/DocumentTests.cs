@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static OblaRo.Tests.Req;
 
 namespace OblaRo.Tests
 {
     public class DocumentTests : IClassFixture<HostFixture>
     {
-        private static readonly string Scratch = Path.Combine(Path.GetTempPath(), "oblaro-scratch");
         private static readonly string Outside = Path.Combine(Path.GetTempPath(), "oblaro-outside");
 
         public DocumentTests()
@@ -17,11 +17,8 @@ namespace OblaRo.Tests
             Directory.CreateDirectory(Outside);
         }
 
-        private static string Unique(string stem) => Req.Unique(stem);
-        private static Dictionary<string, object> P(params object[] pairs) => Req.P(pairs);
-
         private static IEnumerable<string> Titles(Dictionary<string, object> state) =>
-            ((object[])state["documents"]).Cast<Dictionary<string, object>>().Select(d => (string)d["title"]);
+            List(state["documents"]).Select(d => (string)d["title"]);
 
         [Fact]
         public void PartNewSavesAPartWithItsPlanesAndRefusesClashesAndOtherFolders()

@@ -12,7 +12,6 @@ namespace OblaRo.Tests
         private readonly HostFixture _host;
         public DrawingTests(HostFixture host) { _host = host; }
 
-        private static List<Dictionary<string, object>> List(object value) => ((object[])value).Cast<Dictionary<string, object>>().ToList();
 
         /// <summary>A saved 40 × 20 × 10 mm block with a dimension on its sketch, and a drawing of it.</summary>
         private static Dictionary<string, object> Drawn(PipeClient client)

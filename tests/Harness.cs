@@ -156,6 +156,9 @@ namespace OblaRo.Tests
             return d;
         }
 
+        /// <summary>A JSON array of objects as dictionaries.</summary>
+        public static List<Dictionary<string, object>> List(object value) => ((object[])value).Cast<Dictionary<string, object>>().ToList();
+
         public static string Unique(string stem) => stem + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         /// <summary>A new part in the scratch folder holding a box of x by y (Front Plane) by z mm.</summary>

@@ -9,7 +9,6 @@ namespace OblaRo.Tests
 {
     public class ModellingTests : IClassFixture<HostFixture>
     {
-        private static List<Dictionary<string, object>> List(object value) => ((object[])value).Cast<Dictionary<string, object>>().ToList();
         private static List<string> Names(Dictionary<string, object> tree) => List(tree["features"]).Select(f => (string)f["name"]).ToList();
 
         [Fact]

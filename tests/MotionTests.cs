@@ -30,7 +30,6 @@ namespace OblaRo.Tests
             return client;
         }
 
-        private static List<Dictionary<string, object>> List(object value) => ((object[])value).Cast<Dictionary<string, object>>().ToList();
         private static double Z(PipeClient client, string component) =>
             Convert.ToDouble(((object[])List(client.Result("assembly.get")["components"]).Single(c => (string)c["name"] == component)["translation"])[2]);
 

@@ -30,7 +30,6 @@ namespace OblaRo.Tests
             return client;
         }
 
-        private static List<Dictionary<string, object>> List(object value) => ((object[])value).Cast<Dictionary<string, object>>().ToList();
 
         [Fact]
         public void SelectionIsSetFromIdsReadWithAxesAndPropertiesPickedByFaceAndCleared()

@@ -17,11 +17,7 @@ namespace OblaRo.StandIn.Host
         public override swDocumentTypes_e Type => swDocumentTypes_e.swDocASSEMBLY;
         public override string NativeExtension => ".SLDASM";
 
-        public override double[] ModelBox()
-        {
-            var boxes = Components.Where(c => !c.IsSuppressed()).Select(c => c.GetBox(false, false) as double[]).Where(b => b != null).ToList();
-            return boxes.Count == 0 ? null : new[] { boxes.Min(b => b[0]), boxes.Min(b => b[1]), boxes.Min(b => b[2]), boxes.Max(b => b[3]), boxes.Max(b => b[4]), boxes.Max(b => b[5]) };
-        }
+        public override double[] ModelBox() => Geo.Union(Components.Where(c => !c.IsSuppressed()).Select(c => c.GetBox(false, false) as double[]));
 
         public IEnumerable<HostComponent> All => Components.SelectMany(c => new[] { c }.Concat(c.Descendants));
         public HostComponent Component(string name) => All.FirstOrDefault(c => string.Equals(c.Name2, name, StringComparison.OrdinalIgnoreCase));
@@ -195,10 +191,10 @@ namespace OblaRo.StandIn.Host
         public bool AutoExplode(string View)
         {
             var boxes = Components.Select(c => c.GetBox(false, false) as double[]).ToList();
-            var all = boxes.Where(b => b != null).ToList();
-            if (!Explosions.ContainsKey(View ?? "") || all.Count == 0) return false;
-            var centre = new[] { (all.Min(b => b[0]) + all.Max(b => b[3])) / 2, (all.Min(b => b[1]) + all.Max(b => b[4])) / 2, (all.Min(b => b[2]) + all.Max(b => b[5])) / 2 };
-            double reach = Geo.Length(new[] { all.Max(b => b[3]) - all.Min(b => b[0]), all.Max(b => b[4]) - all.Min(b => b[1]), all.Max(b => b[5]) - all.Min(b => b[2]) });
+            var all = Geo.Union(boxes);
+            if (!Explosions.ContainsKey(View ?? "") || all == null) return false;
+            var centre = new[] { (all[0] + all[3]) / 2, (all[1] + all[4]) / 2, (all[2] + all[5]) / 2 };
+            double reach = Geo.Length(new[] { all[3] - all[0], all[4] - all[1], all[5] - all[2] });
             for (int i = 0; i < Components.Count; i++)
             {
                 if (Components[i].Fixed || boxes[i] == null) continue;
@@ -294,9 +290,7 @@ namespace OblaRo.StandIn.Host
         public object GetBox(bool IncludeRefGeometry, bool IncludeSketches)
         {
             var solids = Doc is HostPart ? new[] { WorldSolid } : Descendants.Where(c => !c.IsSuppressed()).Select(c => c.WorldSolid).ToArray();
-            var boxes = solids.Where(s => !s.IsEmpty).Select(s => s.Box()).ToList();
-            if (boxes.Count == 0) return null;
-            return new[] { boxes.Min(b => b[0]), boxes.Min(b => b[1]), boxes.Min(b => b[2]), boxes.Max(b => b[3]), boxes.Max(b => b[4]), boxes.Max(b => b[5]) };
+            return Geo.Union(solids.Where(s => !s.IsEmpty).Select(s => s.Box()));
         }
 
         /// <summary>The part's bodies in the part's own coordinates; their faces belong to this component.</summary>

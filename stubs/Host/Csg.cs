@@ -275,6 +275,14 @@ namespace OblaRo.StandIn.Host
         public static double Length(double[] a) => Math.Sqrt(Dot(a, a));
         public static double[] Unit(double[] a) { var l = Length(a); return l == 0 ? a : Scale(a, 1 / l); }
 
+        /// <summary>The box around boxes (min x, y, z, max x, y, z), or null for none.</summary>
+        public static double[] Union(IEnumerable<double[]> boxes)
+        {
+            var all = boxes.Where(b => b != null).ToList();
+            return all.Count == 0 ? null
+                : new[] { all.Min(b => b[0]), all.Min(b => b[1]), all.Min(b => b[2]), all.Max(b => b[3]), all.Max(b => b[4]), all.Max(b => b[5]) };
+        }
+
         public static double[] Newell(List<double[]> v)
         {
             var n = new double[3];

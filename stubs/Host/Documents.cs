@@ -63,8 +63,7 @@ namespace OblaRo.StandIn.Host
 
         public void ViewZoomToSelection()
         {
-            var boxes = Selection.Select(s => s.Item is Component2 c ? c.GetBox(false, false) as double[] : s.Item is HostFace f ? f.GetBox() : null).Where(b => b != null).ToList();
-            if (boxes.Count > 0) View.Fit(new[] { boxes.Min(b => b[0]), boxes.Min(b => b[1]), boxes.Min(b => b[2]), boxes.Max(b => b[3]), boxes.Max(b => b[4]), boxes.Max(b => b[5]) });
+            View.Fit(Geo.Union(Selection.Select(s => s.Item is Component2 c ? c.GetBox(false, false) as double[] : s.Item is HostFace f ? f.GetBox() : null)));
         }
 
         public bool Save3(int Options, ref int Errors, ref int Warnings)

@@ -262,4 +262,59 @@ namespace OblaRo.StandIn.Host
         public object GetPoint() => (double[])_point.Clone();
         public bool Select4(bool Append, object Data) => Edge.Topology.Owner.Select(this, Append, Edge.Topology.Component);
     }
+
+    /// <summary>A measurement between the two entities selected in the document: -1 where a value does not apply.</summary>
+    public sealed class HostMeasure : IMeasure
+    {
+        private readonly HostDoc _doc;
+        public HostMeasure(HostDoc doc) { _doc = doc; }
+        public int ArcOption { get; set; }
+        public double Distance { get; private set; } = -1;
+        public double NormalDistance { get; private set; } = -1;
+        public double CenterDistance { get; private set; } = -1;
+        public double Angle { get; private set; } = -1;
+        public bool IsParallel { get; private set; }
+        public bool IsPerpendicular { get; private set; }
+
+        /// <summary>Where a component's entity is placed in the assembly; a part's stays as it is.</summary>
+        private static Transform Placement(object e) =>
+            ((e as HostFace)?.Topology ?? (e as HostEdge)?.Topology ?? (e as HostVertex)?.Edge.Topology)?.Component is HostComponent c ? c.World : Transform.Identity;
+
+        private static List<double[]> Points(object e) =>
+            (e is HostFace f ? f.Polygons.SelectMany(p => p.Vertices).Concat(new[] { f.Centre() }).ToList()
+            : e is HostEdge g ? g.Points : e is HostVertex v ? new List<double[]> { (double[])v.GetPoint() } : null)
+            ?.Select(p => Placement(e).Apply(p)).ToList();
+
+        private static double[] Centre(object e) => Placement(e).Apply(
+            e is HostFace f ? f.Centre()
+            : e is HostEdge g ? (g.IsCircle() ? ((double[])g.CircleParams).Take(3).ToArray() : Geo.Scale(Geo.Add(g.Points[0], g.Points[g.Points.Count - 1]), 0.5))
+            : (double[])((HostVertex)e).GetPoint());
+
+        /// <summary>The direction that angles compare: a plane's normal or a line's direction.</summary>
+        private static double[] Direction(object e)
+        {
+            var d = e is HostFace f && !f.Tag.IsCylinder ? f.PlaneNormal : e is HostEdge g && g.IsLine() ? ((double[])g.LineParams).Skip(3).ToArray() : null;
+            return d == null ? null : Placement(e).Apply(d, true);
+        }
+
+        public bool Calculate(object Entities)
+        {
+            var items = _doc.Selection.Select(s => s.Item).ToList();
+            if (items.Count != 2 || Points(items[0]) == null || Points(items[1]) == null) return false;
+            var a = Points(items[0]); var b = Points(items[1]);
+            Distance = a.SelectMany(p => b.Select(q => Geo.Length(Geo.Sub(p, q)))).Min();
+            CenterDistance = Geo.Length(Geo.Sub(Centre(items[0]), Centre(items[1])));
+            var da = Direction(items[0]); var db = Direction(items[1]);
+            if (da != null && db != null)
+            {
+                double cos = Math.Abs(Geo.Dot(da, db));
+                Angle = Math.Acos(Math.Min(1, cos));
+                IsParallel = cos > 1 - 1e-9;
+                IsPerpendicular = cos < 1e-9;
+                if (IsParallel && items.All(i => i is HostFace))
+                    NormalDistance = Math.Abs(Geo.Dot(Geo.Sub(Centre(items[1]), Centre(items[0])), da));
+            }
+            return true;
+        }
+    }
 }
