@@ -19,6 +19,7 @@ namespace OblaRo.SolidWorks.AddIn
             var doc = sw.IActiveDoc2;
             if (doc == null) return items;
             var selection = doc.SelectionManager;
+            if (withProperties && doc is IAssemblyDoc assembly) AssemblyLoad.ResolveLightweight(assembly, warnings);
             int count = selection.GetSelectedObjectCount2(AnyMark);
             for (int i = 1; i <= count; i++)
             {
@@ -38,7 +39,9 @@ namespace OblaRo.SolidWorks.AddIn
                     if (axis != null) item["axis"] = axis;
                     if (withProperties)
                     {
-                        var owner = component?.GetModelDoc2() as IModelDoc2 ?? doc;
+                        // Only an item with no component (a face in a part) reads the active document.
+                        var owner = component == null ? doc : component.GetModelDoc2() as IModelDoc2;
+                        if (owner == null) throw new InvalidOperationException(component.Name2 + " has no model loaded (suppressed), so its properties were not read");
                         item["properties"] = BomReader.Properties(owner, component?.ReferencedConfiguration ?? "");
                     }
                     items.Add(item);

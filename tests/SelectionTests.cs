@@ -52,6 +52,14 @@ namespace OblaRo.Tests
                 var properties = (Dictionary<string, object>)List(client.Result("selection.properties")["items"])[0]["properties"];
                 Assert.Equal("Acme", properties["Vendor"]);
                 Assert.Equal("Zinc", properties["Finish"]);
+                var pin2 = _host.Host.OnUi(() => ((OblaRo.StandIn.Host.HostAssembly)_host.Host.Window.App.Active).Component("pin-2"));
+                pin2.Lightweight = true;
+                Assert.Equal("Acme", ((Dictionary<string, object>)List(client.Result("selection.properties")["items"])[0]["properties"])["Vendor"]);
+                pin2.Suppressed = true;
+                var suppressed = client.Result("selection.properties");
+                Assert.Single((object[])suppressed["items"]);
+                Assert.Contains("pin-2 has no model", string.Join(" ", (object[])suppressed["warnings"]));
+                pin2.Suppressed = false;
 
                 Assert.Equal(1, client.Result("selection.pick_face", P("component", "pin-1", "ordinal", 2))["selected"]);
                 Assert.Equal("face", Assert.Single(List(client.Result("selection.get")["items"]))["type"]);
