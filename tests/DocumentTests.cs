@@ -141,6 +141,27 @@ namespace OblaRo.Tests
                 var stl = client.Result("document.export", P("path", Unique("mesh"), "format", "stl"));
                 Assert.EndsWith(".stl", (string)stl["path"]);
 
+                // An assembly's exports carry its components as placed, the suppressed one left out.
+                var dir = Path.Combine(Scratch, Unique("export"));
+                Files.PlateAndPin(dir);
+                File.WriteAllText(Path.Combine(dir, "o'rig.SLDASM"), "assembly\ncomponent plate.SLDPRT plate-1 0 0 0 fixed\ncomponent pin.SLDPRT pin-1 0.1 0 0\ncomponent pin.SLDPRT pin-2 0.2 0 0 suppressed\n");
+                client.Result("document.open", P("path", Path.Combine(dir, "o'rig.SLDASM")));
+                var vertices = File.ReadAllLines((string)client.Result("document.export", P("path", Unique("rig") + ".stl"))["path"]).Select(l => l.Trim().Split(' '))
+                    .Where(t => t[0] == "vertex").Select(t => t.Skip(1).Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToList();
+                double enclosed = 0;
+                for (int i = 0; i < vertices.Count; i += 3)
+                {
+                    double[] a = vertices[i], b = vertices[i + 1], c = vertices[i + 2];
+                    enclosed += (a[0] * (b[1] * c[2] - b[2] * c[1]) - a[1] * (b[0] * c[2] - b[2] * c[0]) + a[2] * (b[0] * c[1] - b[1] * c[0])) / 6;
+                }
+                Assert.Equal(40 * 40 * 10 + Math.PI * 9 * 20, enclosed * 1e9, 0);
+                var rig = File.ReadAllText((string)client.Result("document.export", P("path", Unique("rig") + ".step"))["path"]);
+                Assert.Contains("FILE_DESCRIPTION(('o''rig", rig);
+                Assert.Contains("component plate-1", rig);
+                Assert.Contains("component pin-1", rig);
+                Assert.DoesNotContain("pin-2", rig);
+                Assert.All(File.ReadAllLines((string)client.Result("document.export", P("path", Unique("rig") + ".igs"))["path"]), line => Assert.Equal(80, line.Length));
+
                 Assert.Contains("refused", (string)client.Error("document.export", P("path", Path.Combine(Outside, "o.step")))["message"]);
                 Assert.Equal("ArgumentException", client.Error("document.export", P("path", "o.dwg"))["type"]);
                 Assert.Equal("ArgumentException", client.Error("document.export", P("path", "o.pdf"))["type"]);

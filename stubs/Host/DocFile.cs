@@ -254,7 +254,7 @@ namespace OblaRo.StandIn.Host
             switch (ext)
             {
                 case ".step": case ".stp":
-                    text = "ISO-10303-21;\nHEADER;\nFILE_DESCRIPTION(('" + doc.Title + "'),'2;1');\nFILE_NAME('" + Path.GetFileName(path) + "','" +
+                    text = "ISO-10303-21;\nHEADER;\nFILE_DESCRIPTION(('" + doc.Title.Replace("'", "''") + "'),'2;1');\nFILE_NAME('" + Path.GetFileName(path) + "','" +
                            DateTime.UtcNow.ToString("s", Inv) + "',(''),(''),'stand-in host','','');\nFILE_SCHEMA(('CONFIG_CONTROL_DESIGN'));\nENDSEC;\nDATA;\n" +
                            string.Concat(data.Select((d, i) => "#" + (i + 1) + "=DESCRIPTIVE_REPRESENTATION_ITEM('" + d.Replace("'", "''") + "','');\n")) +
                            "ENDSEC;\nEND-ISO-10303-21;\n";
@@ -262,12 +262,13 @@ namespace OblaRo.StandIn.Host
                 case ".igs": case ".iges":
                     var records = new[] { doc.Title }.Concat(data).ToList();
                     text = string.Concat(records.Select((d, i) => (d.Length > 72 ? d.Substring(0, 72) : d).PadRight(72) + "S" + (i + 1).ToString().PadLeft(7) + "\n")) +
-                           "S" + records.Count.ToString().PadLeft(7) + "G      0D      0P      0".PadRight(72) + "T      1\n";
+                           ("S" + records.Count.ToString().PadLeft(7) + "G      0D      0P      0").PadRight(72) + "T      1\n";
                     break;
                 case ".stl":
-                    var solid = (doc as HostPart)?.Body ?? Solid.Empty;
+                    // An assembly's facets are those of each component that is not suppressed, as placed.
+                    var solids = doc is HostAssembly assembly ? assembly.All.Where(c => !c.IsSuppressed()).Select(c => c.WorldSolid) : new[] { (doc as HostPart)?.Body ?? Solid.Empty };
                     var facets = new StringBuilder();
-                    foreach (var polygon in solid.Polygons)
+                    foreach (var polygon in solids.SelectMany(solid => solid.Polygons))
                         foreach (var tri in Solid.Fan(polygon))
                             facets.Append("  facet normal " + string.Join(" ", polygon.Normal.Select(Text)) + "\n    outer loop\n" +
                                           string.Concat(tri.Select(v => "      vertex " + string.Join(" ", v.Select(Text)) + "\n")) + "    endloop\n  endfacet\n");
@@ -366,6 +367,8 @@ namespace OblaRo.StandIn.Host
             foreach (var f in doc.Features) yield return f.TypeName + " " + f.Name;
             if (doc is HostPart part && !part.Body.IsEmpty)
                 yield return "body volume " + Text(part.Body.Volume()) + " m3, box " + string.Join(" ", part.Body.Box().Select(Text)) + " m";
+            if (doc is HostAssembly assembly)
+                foreach (var c in assembly.All.Where(c => !c.IsSuppressed())) yield return "component " + c.Name2 + " " + c.GetPathName();
             foreach (var scope in doc.Properties)
                 foreach (var p in scope.Value) yield return "property " + scope.Key + " " + p.Key + "=" + p.Value;
         }
