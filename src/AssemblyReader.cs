@@ -19,8 +19,8 @@ namespace OblaRo.SolidWorks.AddIn
         private const double M2Mm = 1000;
         private const double MinInterferenceMm3 = 0.001;
         private const int MaxInterferencePairs = 20000;
-        // IDimension.GetType value the mate readers treat as an angle.
-        private const int AngleDimensionType = 1;
+        // IDimension.GetType value of an angle (1 is a length).
+        private const int AngleDimensionType = 2;
         // Drag operator settings used to turn a component.
         private const int DragTransformRotation = 1;
         private const int DragSolveMode = 2;

@@ -142,7 +142,7 @@ namespace OblaRo.StandIn.Host
     /// that geometry; the next rebuild follows.</summary>
     public sealed class HostDimension : IDimension
     {
-        public const int Linear = 2;
+        public const int Linear = 1;
         public readonly HostFeature Owner;
         public readonly string Name;
         public readonly string Kind;     // length, diameter, distance, centres, depth
@@ -156,7 +156,7 @@ namespace OblaRo.StandIn.Host
             Display = new DisplayDim(this);
         }
 
-        public const int Angular = 1;
+        public const int Angular = 2;
         public new int GetType() => Kind == "angle" ? Angular : Linear;
         public string FullName => Name + "@" + Owner.Name;
         public int DrivenState => (int)(Driving ? swDimensionDrivenState_e.swDimensionDriving : swDimensionDrivenState_e.swDimensionDriven);
