@@ -93,7 +93,8 @@ namespace OblaRo.SolidWorks.AddIn
 
         /// <summary>
         /// Resolution order: blank means the active document; then an exact full path; then title,
-        /// stem or file name. More than one name match throws rather than picking one.
+        /// stem or file name, unless a full path was given. More than one name match throws rather
+        /// than picking one.
         /// </summary>
         internal static IModelDoc2 Doc(ISldWorks sw, string which)
         {
@@ -105,10 +106,10 @@ namespace OblaRo.SolidWorks.AddIn
             var exact = docs.FirstOrDefault(d => string.Equals(d.GetPathName(), want, StringComparison.OrdinalIgnoreCase));
             if (exact != null) return exact;
             // BareTitle trims the trailing marker, so "Part1 *" matches "Part1". Stems compare
-            // "Part1.SLDPRT" with "Part1".
-            var byName = docs.Where(d => string.Equals(BareTitle(d), want, StringComparison.OrdinalIgnoreCase)
+            // "Part1.SLDPRT" with "Part1". A full path names one file, never another folder's.
+            var byName = docs.Where(d => !Path.IsPathRooted(want) && (string.Equals(BareTitle(d), want, StringComparison.OrdinalIgnoreCase)
                                       || string.Equals(Stem(BareTitle(d)), Stem(want), StringComparison.OrdinalIgnoreCase)
-                                      || string.Equals(Path.GetFileName(d.GetPathName()), want, StringComparison.OrdinalIgnoreCase)).ToList();
+                                      || string.Equals(Path.GetFileName(d.GetPathName()), want, StringComparison.OrdinalIgnoreCase))).ToList();
             if (byName.Count == 1) return byName[0];
             if (byName.Count > 1)
                 throw new InvalidOperationException("more than one open document is called " + want + "; give the full path");
@@ -982,8 +983,9 @@ namespace OblaRo.SolidWorks.AddIn
                         if (c.IsLine())
                         {
                             // Edge filters use line and circle. Face filters use plane and
-                            // cylinder, and any non-empty surface drops other face types.
-                            if (surface == "circle") continue;
+                            // cylinder, and any non-empty surface drops other face types. A radius
+                            // keeps only circles and cylinders.
+                            if (surface == "circle" || radius != null) continue;
                             var prm = (double[])c.LineParams;
                             var d = Dir(new[] { prm[3], prm[4], prm[5] });
                             item["curve"] = "line";
@@ -1002,7 +1004,7 @@ namespace OblaRo.SolidWorks.AddIn
                             // 0.05 mm tolerance. Rejected radii are kept for the hint.
                             if (radius != null && Math.Abs(prm[6] / MM - radius.Value) > 0.05) { foundRadii.Add(Math.Round(prm[6] / MM, 3)); continue; }
                         }
-                        else if (surface == "line" || surface == "circle") continue;
+                        else if (surface == "line" || surface == "circle" || radius != null) continue;
                         else item["curve"] = "other";
                         if (start != null) item["start_mm"] = Mm(start);
                         if (end != null) item["end_mm"] = Mm(end);
@@ -1034,7 +1036,7 @@ namespace OblaRo.SolidWorks.AddIn
                     double[] centre = { (box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2 };
                     if (s.IsPlane())
                     {
-                        if (surface == "cylinder") continue;
+                        if (surface == "cylinder" || radius != null) continue;
                         var n = Dir((double[])f.Normal);
                         item["surface"] = "plane";
                         item["normal"] = n.Select(x => Math.Round(x, 4)).ToArray();
@@ -1055,7 +1057,7 @@ namespace OblaRo.SolidWorks.AddIn
                     }
                     else
                     {
-                        if (surface.Length > 0) continue;
+                        if (surface.Length > 0 || radius != null) continue;
                         item["surface"] = "other";
                     }
                     item["centre_mm"] = Mm(centre);

@@ -75,6 +75,7 @@ namespace OblaRo.Tests
                 File.Copy(path, outside);
                 client.Result("document.open", P("path", outside));
                 Assert.Contains("refused", (string)client.Error("document.save")["message"]);
+                Assert.Contains("no open document", (string)client.Error("document.save", P("document", Path.Combine(Scratch, Path.GetFileName(outside))))["message"]);
 
                 var locked = Path.Combine(Scratch, Unique("locked") + ".SLDPRT");
                 File.Copy(path, locked);

@@ -34,6 +34,8 @@ namespace OblaRo.Tests
                 var none = client.Result("geometry.find", P("surface", "cylinder", "radius", 7));
                 Assert.Equal(0, none["matches"]);
                 Assert.Contains("4", (string)none["hint"]);
+                Assert.Contains("4", (string)client.Result("geometry.find", P("radius", 7))["hint"]);
+                Assert.Equal(2, client.Result("geometry.find", P("kind", "edge", "diameter", 8))["matches"]);
                 var top = Items(client.Result("geometry.find", P("surface", "plane", "normal", new object[] { 0, 1, 0 })));
                 Assert.Equal(400, Convert.ToDouble(Assert.Single(top)["area_mm2"]), 3);
 
