@@ -17,6 +17,8 @@ namespace OblaRo.SolidWorks.AddIn
     internal static class Modeler
     {
         private const double MM = 0.001;   // the skills speak mm, SOLIDWORKS speaks metres
+        private const double Degree = Math.PI / 180;   // and degrees, where SOLIDWORKS speaks radians
+        private const int AngleDimensionType = 2;   // IDimension.GetType() of an angle (1 is a length)
 
         // --- loose argument reading ---
 
@@ -84,11 +86,11 @@ namespace OblaRo.SolidWorks.AddIn
         }
 
         /// <summary>
-        /// Metres to mm, 4 decimals: 0.0254 becomes 25.4.
+        /// Metres to mm, 4 decimals: 0.0254 becomes 25.4. With the unit Degree, radians to degrees.
         /// </summary>
-        private static double[] Mm(double[] metres)
+        private static double[] Mm(double[] metres, double unit = MM)
         {
-            return metres.Select(x => Math.Round(x / MM, 4)).ToArray();
+            return metres.Select(x => Math.Round(x / unit, 4)).ToArray();
         }
 
         /// <summary>
@@ -553,22 +555,23 @@ namespace OblaRo.SolidWorks.AddIn
                 // dimensions still run.
                 if (dim == null) { warnings.Add(label + ": SOLIDWORKS did not add the dimension"); continue; }
                 var dname = dim.FullName;
-                // val[0] is the value in mm.
-                var val = Mm(dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) as double[]);
+                // val[0] is the value in mm, or in degrees for an angle (two lines that are not parallel).
+                double unit = dim.GetType() == AngleDimensionType ? Degree : MM;
+                var val = Mm(dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) as double[], unit);
                 object setTo;
                 if (d.TryGetValue("value", out setTo) && setTo != null)
                 {
-                    // The value is taken in mm, set in metres, then read back so the report shows
-                    // what SOLIDWORKS accepted.
-                    dim.SetSystemValue3(Num(setTo, label + ".value") * MM, (int)swInConfigurationOpts_e.swThisConfiguration, null);
-                    val = Mm(dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) as double[]);
+                    // The value is taken in mm (degrees), set in metres (radians), then read back so
+                    // the report shows what SOLIDWORKS accepted.
+                    dim.SetSystemValue3(Num(setTo, label + ".value") * unit, (int)swInConfigurationOpts_e.swThisConfiguration, null);
+                    val = Mm(dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) as double[], unit);
                 }
                 var drivenState = dim.DrivenState;
                 bool driving = drivenState == (int)swDimensionDrivenState_e.swDimensionDriving;
                 if (!driving)
                     warnings.Add(label + ": SOLIDWORKS made this a driven (reference) dimension because the sketch was already defined there; it cannot be set. Dimension another edge instead.");
                 createdDims.Add(new Dictionary<string, object> {
-                    { "label", label }, { "name", dname }, { "value_mm", val[0] }, { "driving", driving } });
+                    { "label", label }, { "name", dname }, { "value_mm", val[0] }, { "unit", unit == MM ? "mm" : "deg" }, { "driving", driving } });
             }
 
             doc.ClearSelection2(true);

@@ -24,6 +24,7 @@ namespace OblaRo.Tests
                     P("id", "h", "type", "circle", "cx", 10, "cy", 10, "d", 5),
                     P("id", "k", "type", "circle", "cx", 30, "cy", 10, "r", 2),
                     P("id", "l", "type", "line", "x1", 0, "y1", 30, "x2", 10, "y2", 30),
+                    P("id", "m", "type", "line", "x1", 0, "y1", 30, "x2", 10, "y2", 40),
                     P("id", "p", "type", "polygon", "points", new object[] { new object[] { 80, 0 }, new object[] { 90, 0 }, new object[] { 90, 10 }, new object[] { 80, 10 }, new object[] { 80, 0 } },
                       "orthogonal", true, "fix", new object[] { 1 }),
                 }, "dimensions", new object[]
@@ -31,6 +32,7 @@ namespace OblaRo.Tests
                     P("of", "r.bottom"),
                     P("between", new object[] { "h", "k" }, "value", 25),
                     P("between", new object[] { "p.1", "p.3" }),
+                    P("between", new object[] { "l", "m" }, "value", 90),
                 }));
                 Assert.Equal(5, sketch["closed_regions"]);
                 var dims = List(sketch["dimensions"]);
@@ -38,7 +40,10 @@ namespace OblaRo.Tests
                 Assert.Equal("D2@" + sketch["sketch"], dims[1]["name"]);
                 Assert.Equal(25, Convert.ToDouble(dims[1]["value_mm"]));
                 Assert.Equal(10, Convert.ToDouble(dims[2]["value_mm"]));
+                Assert.Equal(90, Convert.ToDouble(dims[3]["value_mm"]));
+                Assert.Equal("deg", dims[3]["unit"]);
                 var extent = (Dictionary<string, object>)sketch["model_extent_mm"];
+                Assert.Equal(30 + Math.Sqrt(200), Convert.ToDouble(((object[])extent["max"])[1]), 3);
                 Assert.Equal(new object[] { 0, 0, 0 }, (object[])extent["min"]);
                 Assert.Equal(90, Convert.ToDouble(((object[])extent["max"])[0]));
                 Assert.Equal("under defined", sketch["constrained"]);

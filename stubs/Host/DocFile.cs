@@ -17,7 +17,7 @@
 //     point <x> <y> [fixed]                   a sketch point in metres, numbered from 1
 //     line <point> <point> [horizontal] [vertical]
 //     circle <centre point> <radius>          lines and circles are segments, numbered from 1
-//     dimension <name> <length|diameter|distance|centres> <segment> [<segment>] [driven]
+//     dimension <name> <length|diameter|distance|centres|angle> <segment> [<segment>] [driven]
 //   feature Extrusion|Cut <name> <sketch> <end type> <depth> <reverse> <both directions>
 //                                             end type 0 blind, 1 through all, 6 mid-plane; depth
 //                                             in metres; the flags 0 or 1

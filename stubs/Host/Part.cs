@@ -149,13 +149,14 @@ namespace OblaRo.StandIn.Host
             else
             {
                 if (items[0] is SketchCircle) items.Reverse();
+                kind = "distance";
                 if (items[1] is SketchLine second)
                 {
                     var first = (SketchLine)items[0];
                     double cross = (first.End.X - first.Start.X) * (second.End.Y - second.Start.Y) - (first.End.Y - first.Start.Y) * (second.End.X - second.Start.X);
-                    if (Math.Abs(cross) > 1e-9 * first.Length * second.Length) return null;
+                    // Two lines that are not parallel take the angle between them.
+                    if (Math.Abs(cross) > 1e-9 * first.Length * second.Length) kind = "angle";
                 }
-                kind = "distance";
             }
             var sketch = items[0].Sketch;
             bool driving = sketch.FreeDegrees() > 0 && !items.SelectMany(i => i.Points).All(p => p.Fixed);

@@ -145,7 +145,7 @@ namespace OblaRo.StandIn.Host
         public const int Linear = 1;
         public readonly HostFeature Owner;
         public readonly string Name;
-        public readonly string Kind;     // length, diameter, distance, centres, depth
+        public readonly string Kind;     // length, diameter, distance, centres, depth, angle (of two sketch lines or a mate), mate
         public readonly object[] Items;
         public bool Driving;
         public readonly DisplayDim Display;
@@ -170,6 +170,7 @@ namespace OblaRo.StandIn.Host
                     case "length": return ((SketchLine)Items[0]).Length;
                     case "diameter": return ((SketchCircle)Items[0]).Radius * 2;
                     case "depth": return ((HostExtrusion)Owner).Depth;
+                    case "angle" when Owner is HostSketch: return Math.Abs(Turn());
                     case "angle": case "mate": return ((HostMate)Owner).Value;
                     case "centres":
                         var a = ((SketchCircle)Items[0]).Centre; var b = ((SketchCircle)Items[1]).Centre;
@@ -192,6 +193,13 @@ namespace OblaRo.StandIn.Host
             return (n, (p.X - line.Start.X) * n[0] + (p.Y - line.Start.Y) * n[1]);
         }
 
+        /// <summary>For an angle of two lines: the signed turn in radians, -pi to pi, from the first line's direction to the second's.</summary>
+        private double Turn()
+        {
+            double Direction(SketchLine l) => Math.Atan2(l.End.Y - l.Start.Y, l.End.X - l.Start.X);
+            return Math.IEEERemainder(Direction((SketchLine)Items[1]) - Direction((SketchLine)Items[0]), 2 * Math.PI);
+        }
+
         public object GetSystemValue3(int WhichConfigurations, object ConfigNames) => new[] { Value };
 
         public int SetSystemValue3(double Value, int WhichConfigurations, object ConfigNames)
@@ -211,6 +219,14 @@ namespace OblaRo.StandIn.Host
                     break;
                 case "depth":
                     ((HostExtrusion)Owner).Depth = Value;
+                    break;
+                case "angle" when sketch != null:
+                    // The second line turns about its start (its end when that is fixed).
+                    var second = (SketchLine)Items[1];
+                    var (pivot, moving) = second.End.Fixed ? (second.End, second.Start) : (second.Start, second.End);
+                    double turn = Turn(), by = (turn < 0 ? -Value : Value) - turn;
+                    double vx = moving.X - pivot.X, vy = moving.Y - pivot.Y;
+                    sketch.Move(moving, vx * Math.Cos(by) - vy * Math.Sin(by) - vx, vx * Math.Sin(by) + vy * Math.Cos(by) - vy);
                     break;
                 case "angle": case "mate":
                     ((HostMate)Owner).Value = Value;
