@@ -240,7 +240,7 @@ namespace OblaRo.SolidWorks.AddIn
                 ["name"] = prefix + feature.Name,
                 ["type"] = Enum.GetName(typeof(swMateType_e), mate.Type)?.Replace("swMate", "").ToLowerInvariant() ?? mate.Type.ToString(),
                 ["alignment"] = (Enum.GetName(typeof(swMateAlign_e), mate.Alignment)
-                    ?? mate.Alignment.ToString()).Replace("swMateAlign", "").Replace("swAlign", "").Replace("none", "closest").ToLowerInvariant(),
+                    ?? mate.Alignment.ToString()).Replace("swMateAlign", "").Replace("swAlign", "").ToLowerInvariant().Replace("none", "closest"),
                 ["suppressed"] = SafeBool(() => feature.IsSuppressed()),
                 ["scope"] = prefix.TrimEnd('/'),
             };

@@ -221,7 +221,11 @@ namespace OblaRo.SolidWorks.AddIn
             int error = 0, warning = 0;
             if (!doc.Extension.SaveAs3(path, (int)swSaveAsVersion_e.swSaveAsCurrentVersion,
                                        (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, null, ref error, ref warning))
+            {
+                // The unsaved new part is closed, so a failed save leaves nothing behind.
+                sw.CloseDoc(doc.GetTitle());
                 throw new InvalidOperationException("the new part could not be saved as " + path + " (error " + error + ")");
+            }
 
             var info = DocInfo(doc);
             // Plane names and normals let the next step choose a plane and know which way an
