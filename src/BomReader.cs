@@ -143,8 +143,18 @@ namespace OblaRo.SolidWorks.AddIn
                             row["featureHistory"] = HasHistory(model);
                         }
 
+                        string shown = null;
                         try
                         {
+                            // The mass is the row's configuration's: when another one is shown,
+                            // the row's is shown while it is measured, and the mass is left out
+                            // when it cannot be.
+                            string active = (model.GetActiveConfiguration() as Configuration)?.Name;
+                            if (config.Length > 0 && active != null && !string.Equals(active, config, StringComparison.OrdinalIgnoreCase))
+                            {
+                                if (!model.ShowConfiguration2(config)) throw new InvalidOperationException(config + " cannot be shown");
+                                shown = active;
+                            }
                             MassProperty mp = model.Extension.CreateMassProperty();
                             if (mp != null)
                             {
@@ -155,6 +165,10 @@ namespace OblaRo.SolidWorks.AddIn
                         catch
                         {
                             // Some component types have no geometry to measure.
+                        }
+                        finally
+                        {
+                            if (shown != null) model.ShowConfiguration2(shown);
                         }
                     }
 

@@ -21,7 +21,7 @@ namespace OblaRo.Tests
         public AssemblyTests(HostFixture host)
         {
             _host = host;
-            Files.PlateAndPin(_dir, "material \"6061 Alloy\"\nproperty \"\" PartNo P-100\n");
+            Files.PlateAndPin(_dir, "material \"6061 Alloy\"\nmaterial Brass Heavy\nproperty \"\" PartNo P-100\n");
             File.WriteAllText(Path.Combine(_dir, "sub.SLDASM"), "assembly\ncomponent pin.SLDPRT pin-1 0.01 0 0\n");
             File.WriteAllText(Rig, "assembly\nproperty \"\" Project Rig\ncomponent plate.SLDPRT plate-1 0 0 0 fixed\ncomponent pin.SLDPRT pin-1 0.1 0 0\n" +
                 "component pin.SLDPRT pin-2 0.2 0 0 excluded lightweight\ncomponent sub.SLDASM sub-1 0 0.1 0\n");
@@ -78,6 +78,11 @@ namespace OblaRo.Tests
                 Assert.Equal(1, top.Single(r => (string)r["file"] == "pin.SLDPRT")["quantity"]);
                 client.Result("component.set_suppression", P("components", new object[] { "pin-1" }));
                 Assert.Equal(1, List(client.Result("assembly.bom")["rows"]).Single(r => (string)r["file"] == "pin.SLDPRT")["quantity"]);
+
+                // A plate used in its Heavy configuration (brass) weighs as brass.
+                File.WriteAllText(Path.Combine(_dir, "heavy.SLDASM"), "assembly\ncomponent plate.SLDPRT plate-1 0 0 0 fixed config=Heavy\n");
+                client.Result("document.open", P("path", Path.Combine(_dir, "heavy.SLDASM")));
+                Assert.Equal(0.136, Convert.ToDouble(Assert.Single(List(client.Result("assembly.bom")["rows"]))["massKg"]), 4);
             }
         }
 

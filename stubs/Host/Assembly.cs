@@ -546,7 +546,7 @@ namespace OblaRo.StandIn.Host
     public sealed class AssemblyMass : IMassProperty2, MassProperty
     {
         private readonly List<(Solid Solid, double Density)> _parts;
-        public AssemblyMass(HostAssembly assembly) { _parts = assembly.PlacedParts.Select(c => (c.WorldSolid, ((HostPart)c.Doc).Density)).ToList(); }
+        public AssemblyMass(HostAssembly assembly) { _parts = assembly.PlacedParts.Select(c => (c.WorldSolid, ((HostPart)c.Doc).DensityOf(c.ReferencedConfiguration))).ToList(); }
         public double Volume => _parts.Sum(p => p.Solid.Volume());
         public double Mass => _parts.Sum(p => p.Solid.Volume() * p.Density);
         public double SurfaceArea => _parts.Sum(p => p.Solid.Area());

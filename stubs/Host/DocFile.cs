@@ -23,7 +23,7 @@
 //                                             in metres; the flags 0 or 1
 //   feature Fillet|Chamfer <name> <size> <edge...>
 //                                             size in metres; each edge as its reference names it
-//   material <name>                           a part's material
+//   material <name> [<configuration>]         a part's material, or another configuration's
 //   component <file> <name> <numbers> [flags] an assembly's component: the part or assembly file
 //                                             (relative to the assembly's folder, or absolute), its
 //                                             instance name (<file stem>-<n>), then 3 numbers (its
@@ -168,7 +168,8 @@ namespace OblaRo.StandIn.Host
                         (sheet.Views.FirstOrDefault(v => v.Name == t[1])?.Notes ?? sheet.Notes).Add(note);
                         break;
                     case "material":
-                        ((HostPart)doc).Material = t[1];
+                        if (t.Count > 2) ((HostPart)doc).ConfigurationMaterials[t[2]] = t[1];
+                        else ((HostPart)doc).Material = t[1];
                         break;
                     default:
                         throw new InvalidDataException(path + ": unknown record " + t[0]);
@@ -188,6 +189,7 @@ namespace OblaRo.StandIn.Host
             foreach (var scope in doc.Properties)
                 foreach (var p in scope.Value) lines.Add(Line("property", scope.Key, p.Key, p.Value));
             if (doc is HostPart part && part.Material.Length > 0) lines.Add(Line("material", part.Material));
+            foreach (var m in (doc as HostPart)?.ConfigurationMaterials ?? new Dictionary<string, string>()) lines.Add(Line("material", m.Value, m.Key));
             if (doc is HostDrawing drawingDoc)
                 foreach (var sheet in drawingDoc.Sheets)
                 {

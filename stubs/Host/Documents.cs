@@ -44,6 +44,17 @@ namespace OblaRo.StandIn.Host
         public FeatureManager FeatureManager => _features ?? (_features = new FeatureMgr(this));
         public virtual SketchManager SketchManager => null;
         public HostView View = new HostView();
+        /// <summary>The configuration shown, one of Configurations.</summary>
+        public string Configuration = "Default";
+        public virtual IEnumerable<string> Configurations => new[] { "Default" };
+        public object GetActiveConfiguration() => new HostConfiguration(Configuration);
+
+        public bool ShowConfiguration2(string ConfigurationName)
+        {
+            if (!Configurations.Contains(ConfigurationName, StringComparer.OrdinalIgnoreCase)) return false;
+            Configuration = ConfigurationName;
+            return true;
+        }
         public object ActiveView => View;
         public object FirstFeature() => Features.FirstOrDefault(f => f.Owner == null);
         public virtual object AddDimension2(double X, double Y, double Z) => null;
@@ -236,6 +247,12 @@ namespace OblaRo.StandIn.Host
             Value = Value ?? "";
             return WasResolved ? 0 : 1;
         }
+    }
+
+    public sealed class HostConfiguration : Configuration
+    {
+        public HostConfiguration(string name) { Name = name; }
+        public string Name { get; }
     }
 
     /// <summary>What to open and how; the host fills in the error and warning codes.</summary>

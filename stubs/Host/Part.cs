@@ -24,6 +24,8 @@ namespace OblaRo.StandIn.Host
         public HostSketch OpenSketch;
         public Solid Body = Solid.Empty;
         public string Material = "";
+        /// <summary>The materials of configurations other than Default that differ from Material; they name the part's other configurations.</summary>
+        public readonly Dictionary<string, string> ConfigurationMaterials = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private SketchMgr _sketches;
 
         public HostPart(HostApp app) : base(app) { }
@@ -31,7 +33,12 @@ namespace OblaRo.StandIn.Host
         public override string NativeExtension => ".SLDPRT";
         public override double[] ModelBox() => Body.IsEmpty ? null : Body.Box();
         public override SketchManager SketchManager => _sketches ?? (_sketches = new SketchMgr(this));
-        public double Density => Materials.TryGetValue(Material, out var d) ? d : DefaultDensity;
+        public override IEnumerable<string> Configurations => base.Configurations.Concat(ConfigurationMaterials.Keys);
+        /// <summary>A configuration's material; "" names the one shown.</summary>
+        public string MaterialOf(string configuration) =>
+            ConfigurationMaterials.TryGetValue(string.IsNullOrEmpty(configuration) ? Configuration : configuration, out var m) ? m : Material;
+        public double DensityOf(string configuration) => Materials.TryGetValue(MaterialOf(configuration), out var d) ? d : DefaultDensity;
+        public double Density => DensityOf("");
 
         public object FeatureByName(string Name) => Features.FirstOrDefault(f => f.Name == Name);
         public object GetBodies2(int BodyType, bool VisibleOnly) => Body.IsEmpty ? null : new object[] { new HostBody(Body, this) };
@@ -42,8 +49,9 @@ namespace OblaRo.StandIn.Host
 
         public string GetMaterialPropertyName2(string Configuration, out string Database)
         {
-            Database = Material.Length > 0 ? MaterialDatabase : "";
-            return Material;
+            var material = MaterialOf(Configuration);
+            Database = material.Length > 0 ? MaterialDatabase : "";
+            return material;
         }
 
         public void SetMaterialPropertyName2(string Configuration, string Database, string Name)

@@ -77,6 +77,13 @@ namespace SolidWorks.Interop.sldworks
         void ShowNamedView2(string ViewName, int ViewId);
         void ViewZoomtofit2();
         void ViewZoomToSelection();
+        object GetActiveConfiguration();
+        bool ShowConfiguration2(string ConfigurationName);
+    }
+
+    public interface Configuration
+    {
+        string Name { get; }
     }
 
     public interface ModelDoc2 : IModelDoc2
