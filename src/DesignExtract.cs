@@ -183,7 +183,7 @@ namespace OblaRo.SolidWorks.AddIn {
                         var cm = it.comp.GetModelDoc2() as IModelDoc2;
                         string db;
                         if (cm is IPartDoc cp_)
-                            c["material"] = cp_.GetMaterialPropertyName2("", out db);
+                            c["material"] = cp_.GetMaterialPropertyName2(it.comp.ReferencedConfiguration ?? "", out db);
                     }
                     catch { /* material not available */ }
                 }

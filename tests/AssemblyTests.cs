@@ -14,6 +14,7 @@ namespace OblaRo.Tests
         private readonly string _dir = Path.Combine(Scratch, Unique("rig"));
         private readonly HostFixture _host;
         private string Rig => Path.Combine(_dir, "rig.SLDASM");
+        private string Heavy => Path.Combine(_dir, "heavy.SLDASM");
 
         /// <summary>Each test's files have the same names, so the host starts each test with none open.</summary>
         public void Dispose() => _host.CloseAll();
@@ -25,6 +26,7 @@ namespace OblaRo.Tests
             File.WriteAllText(Path.Combine(_dir, "sub.SLDASM"), "assembly\ncomponent pin.SLDPRT pin-1 0.01 0 0\n");
             File.WriteAllText(Rig, "assembly\nproperty \"\" Project Rig\ncomponent plate.SLDPRT plate-1 0 0 0 fixed\ncomponent pin.SLDPRT pin-1 0.1 0 0\n" +
                 "component pin.SLDPRT pin-2 0.2 0 0 excluded lightweight\ncomponent sub.SLDASM sub-1 0 0.1 0\n");
+            File.WriteAllText(Heavy, "assembly\ncomponent plate.SLDPRT plate-1 0 0 0 fixed config=Heavy\n");
         }
 
         private static string Ref(PipeClient client, params object[] filter) => (string)List(client.Result("geometry.find", P(filter))["items"])[0]["ref"];
@@ -80,8 +82,7 @@ namespace OblaRo.Tests
                 Assert.Equal(1, List(client.Result("assembly.bom")["rows"]).Single(r => (string)r["file"] == "pin.SLDPRT")["quantity"]);
 
                 // A plate used in its Heavy configuration (brass) weighs as brass.
-                File.WriteAllText(Path.Combine(_dir, "heavy.SLDASM"), "assembly\ncomponent plate.SLDPRT plate-1 0 0 0 fixed config=Heavy\n");
-                client.Result("document.open", P("path", Path.Combine(_dir, "heavy.SLDASM")));
+                client.Result("document.open", P("path", Heavy));
                 Assert.Equal(0.136, Convert.ToDouble(Assert.Single(List(client.Result("assembly.bom")["rows"]))["massKg"]), 4);
             }
         }
@@ -245,6 +246,8 @@ namespace OblaRo.Tests
                 Assert.Equal("6061 Alloy", plate["material"]);
                 var frame = (Dictionary<string, object>)components.Single(c => (string)c["name"] == "pin-1")["frame"];
                 Assert.Equal(new object[] { 100, 0, 0 }, (object[])frame["origin"]);
+                client.Result("document.open", P("path", Heavy));
+                Assert.Equal("Brass", List(client.Result("design.extract")["components"]).Single()["material"]);
             }
         }
     }
