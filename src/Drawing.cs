@@ -12,6 +12,7 @@ namespace OblaRo.SolidWorks.AddIn
     internal static class Drawing
     {
         private const double MM = 0.001;
+        private const int AngleDimensionType = 2;   // IDimension.GetType() of an angle, given in degrees
         private static readonly string[] StandardViews = { "*Front", "*Top", "*Right", "*Isometric" };
         // Where each standard view sits on the sheet, as a share of its width and height: third-angle
         // projection, top above front, right beside it, the isometric view at the upper right.
@@ -108,7 +109,9 @@ namespace OblaRo.SolidWorks.AddIn
                         .Select(d => d.GetDimension2(0)).Select(d => (object)new Dictionary<string, object>
                         {
                             ["name"] = d.FullName,
-                            ["valueMm"] = Math.Round(((double[])d.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null))[0] / MM, 4),
+                            ["valueMm"] = Math.Round(((double[])d.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null))[0]
+                                                     / (d.GetType() == AngleDimensionType ? Math.PI / 180 : MM), 4),
+                            ["unit"] = d.GetType() == AngleDimensionType ? "deg" : "mm",
                         }).ToList();
                     view["notes"] = Notes(v.GetNotes());
                     views.Add(view);
