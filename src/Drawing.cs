@@ -12,7 +12,6 @@ namespace OblaRo.SolidWorks.AddIn
     internal static class Drawing
     {
         private const double MM = 0.001;
-        private const int AngleDimensionType = 2;   // IDimension.GetType() of an angle, given in degrees
         private static readonly string[] StandardViews = { "*Front", "*Top", "*Right", "*Isometric" };
         // Where each standard view sits on the sheet, as a share of its width and height: third-angle
         // projection, top above front, right beside it, the isometric view at the upper right.
@@ -110,8 +109,8 @@ namespace OblaRo.SolidWorks.AddIn
                         {
                             ["name"] = d.FullName,
                             ["valueMm"] = Math.Round(((double[])d.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null))[0]
-                                                     / (d.GetType() == AngleDimensionType ? Math.PI / 180 : MM), 4),
-                            ["unit"] = d.GetType() == AngleDimensionType ? "deg" : "mm",
+                                                     / (d.GetType() == ModelReader.AngleDimensionType ? Math.PI / 180 : MM), 4),
+                            ["unit"] = d.GetType() == ModelReader.AngleDimensionType ? "deg" : "mm",
                         }).ToList();
                     view["notes"] = Notes(v.GetNotes());
                     views.Add(view);

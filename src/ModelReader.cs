@@ -11,7 +11,7 @@ namespace OblaRo.SolidWorks.AddIn
     {
         private const double M2Mm = 1000.0;
         // IDimension.GetType() of an angle, as AssemblyReader reads it.
-        private const int AngleDimensionType = 2;
+        internal const int AngleDimensionType = 2;
 
         private static Dictionary<string, object> Node(IFeature f)
         {

@@ -18,7 +18,6 @@ namespace OblaRo.SolidWorks.AddIn
     {
         private const double MM = 0.001;   // the skills speak mm, SOLIDWORKS speaks metres
         private const double Degree = Math.PI / 180;   // and degrees, where SOLIDWORKS speaks radians
-        private const int AngleDimensionType = 2;   // IDimension.GetType() of an angle (1 is a length)
 
         // --- loose argument reading ---
 
@@ -560,7 +559,7 @@ namespace OblaRo.SolidWorks.AddIn
                 if (dim == null) { warnings.Add(label + ": SOLIDWORKS did not add the dimension"); continue; }
                 var dname = dim.FullName;
                 // val[0] is the value in mm, or in degrees for an angle (two lines that are not parallel).
-                double unit = dim.GetType() == AngleDimensionType ? Degree : MM;
+                double unit = dim.GetType() == ModelReader.AngleDimensionType ? Degree : MM;
                 var val = Mm(dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) as double[], unit);
                 object setTo;
                 if (d.TryGetValue("value", out setTo) && setTo != null)
