@@ -94,7 +94,6 @@ namespace OblaRo.SolidWorks.AddIn
 
         private void CreatePane()
         {
-            var sw = _sw;
             var addinDir = System.IO.Path.GetDirectoryName(typeof(AddIn).Assembly.Location);
             // Icon paths pair by index with sizes; index 0 is the 20-pixel file under the icons
             // folder.
@@ -102,7 +101,7 @@ namespace OblaRo.SolidWorks.AddIn
             var sizes = new[] { 20, 32, 40, 64, 96, 128 };
             for (var i = 0; i < sizes.Length; i++)
                 icons[i] = System.IO.Path.Combine(addinDir, "icons", "oblaro-" + sizes[i] + ".png");
-            _taskpane = sw.CreateTaskpaneView3(icons, "OblaRo");
+            _taskpane = _sw.CreateTaskpaneView3(icons, "OblaRo");
             // A blank or whitespace value falls back to DefaultWebUrl.
             var url = Environment.GetEnvironmentVariable("OBLARO_WEB_URL");
             _pane = new PaneControl(string.IsNullOrWhiteSpace(url) ? DefaultWebUrl : url,
@@ -125,14 +124,6 @@ namespace OblaRo.SolidWorks.AddIn
         private object Handle(string method, Dictionary<string, object> parameters)
         {
             double[] Floats(string key)
-            {
-                if (parameters.TryGetValue(key, out var v) && v is IEnumerable<object> numbers)
-                    return numbers.Select(Convert.ToDouble).ToArray();
-                throw new ArgumentException(key + " must be three numbers");
-            }
-
-            // Same conversion as Floats, used by joint.sweep.
-            double[] Floats2(string key)
             {
                 if (parameters.TryGetValue(key, out var v) && v is IEnumerable<object> numbers)
                     return numbers.Select(Convert.ToDouble).ToArray();
@@ -164,7 +155,7 @@ namespace OblaRo.SolidWorks.AddIn
                 {
                     var url = parameters.TryGetValue("url", out var u) ? u as string : null;
                     if (_pane == null || url == null) throw new InvalidOperationException("the pane is not open");
-                    _pane.NavigateWithLaunch(url);
+                    _pane.Navigate(url);
                     return new Dictionary<string, object> { ["ok"] = true };
                 }
                 // Every case below needs a live host session.
@@ -348,8 +339,8 @@ namespace OblaRo.SolidWorks.AddIn
                         AssemblyReader.ShowMotion = parameters.TryGetValue("show", out var jSh) && jSh is bool jsh2 && jsh2;
                         try
                         {
-                            var jResult = AssemblyReader.JointSweep(sw, jComponent, jKind, Floats2("origin"),
-                                Floats2("direction"), jValues, jInterference, jWarn, jMethod);
+                            var jResult = AssemblyReader.JointSweep(sw, jComponent, jKind, Floats("origin"),
+                                Floats("direction"), jValues, jInterference, jWarn, jMethod);
                             jResult["warnings"] = jWarn;
                             return jResult;
                         }
@@ -724,7 +715,7 @@ namespace OblaRo.SolidWorks.AddIn
             {
                 try
                 {
-                    var name = new System.Reflection.AssemblyName(args.Name).Name + ".dll";
+                    var name = new AssemblyName(args.Name).Name + ".dll";
                     var path = System.IO.Path.Combine(
                         System.IO.Path.GetDirectoryName(typeof(AddIn).Assembly.Location), name);
                     return System.IO.File.Exists(path) ? Assembly.LoadFrom(path) : null;

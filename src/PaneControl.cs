@@ -31,7 +31,7 @@ namespace OblaRo.SolidWorks.AddIn
             if (Parent != null) Bounds = Parent.ClientRectangle;
         }
 
-        public void NavigateWithLaunch(string url)
+        public void Navigate(string url)
         {
             _browser.Navigate(url);
         }
