@@ -43,12 +43,11 @@ namespace OblaRo.SolidWorks.AddIn
             var doc = (ModelDoc2)sw.IActiveDoc2;
             if (doc == null) return result;
 
-            // iDocType: 1 part, 2 assembly, 3 drawing.
             var path = doc.GetPathName();
             result["document"] = string.IsNullOrEmpty(path) ? doc.GetTitle() : path;
-            if (doc.GetType() != 2)
+            if (doc.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY)
             {
-                result["documentType"] = doc.GetType() == 1 ? "part" : "drawing";
+                result["documentType"] = doc.GetType() == (int)swDocumentTypes_e.swDocPART ? "part" : "drawing";
                 warnings.Add("this document is not an assembly");
                 return result;
             }
@@ -208,7 +207,7 @@ namespace OblaRo.SolidWorks.AddIn
             if (component == null || SafeBool(() => component.IsSuppressed())) return;
             var child = component.GetModelDoc2() as ModelDoc2;
             // Parts hold no mates, so only assembly documents are read.
-            if (child == null || child.GetType() != 2) return;
+            if (child == null || child.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY) return;
             // Prefixes nest. "Sub-1/" becomes "Sub-1/Inner-1/", and scope is that with the
             // trailing slash trimmed.
             ReadMates(child, prefix + component.Name2 + "/", depth + 1, into, warnings);
@@ -336,7 +335,7 @@ namespace OblaRo.SolidWorks.AddIn
         {
             var doc = (ModelDoc2)sw.IActiveDoc2
                 ?? throw new InvalidOperationException("no active document");
-            if (doc.GetType() != 2)
+            if (doc.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY)
                 throw new InvalidOperationException("the active document is not an assembly");
             // Written as !(max > min) so that equal limits and a NaN on either side are both
             // rejected, since any comparison with NaN is false.
@@ -431,7 +430,7 @@ namespace OblaRo.SolidWorks.AddIn
             string method = "manager")
         {
             var doc = (ModelDoc2)sw.IActiveDoc2 ?? throw new InvalidOperationException("no active document");
-            if (doc.GetType() != 2) throw new InvalidOperationException("the active document is not an assembly");
+            if (doc.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY) throw new InvalidOperationException("the active document is not an assembly");
             var asm = (AssemblyDoc)doc;
             // "bodies" is the body path below; anything else is SOLIDWORKS's
             // interference detection.
@@ -468,11 +467,11 @@ namespace OblaRo.SolidWorks.AddIn
                 bool kept = false;
                 try
                 {
-                    // Only visible, unsuppressed components whose document is a part (type 1) are
+                    // Only visible, unsuppressed components whose document is a part are
                     // kept. Since every level is listed, the parts inside sub-assemblies are
                     // checked rather than the sub-assemblies themselves.
                     if (!SafeBool(() => c.IsSuppressed()) && c.Visible != 0
-                        && (c.GetModelDoc2() as ModelDoc2) is ModelDoc2 m && m.GetType() == 1
+                        && (c.GetModelDoc2() as ModelDoc2) is ModelDoc2 m && m.GetType() == (int)swDocumentTypes_e.swDocPART
                         && c.GetBox(false, false) is double[] box && box.Length >= 6)
                     {
                         comps.Add(new CompBodies { Component = c, Name = c.Name2, Box = box });
@@ -759,7 +758,7 @@ namespace OblaRo.SolidWorks.AddIn
             List<string> warnings, string interferenceMethod = "bodies")
         {
             var doc = (ModelDoc2)sw.IActiveDoc2 ?? throw new InvalidOperationException("no active document");
-            if (doc.GetType() != 2) throw new InvalidOperationException("the active document is not an assembly");
+            if (doc.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY) throw new InvalidOperationException("the active document is not an assembly");
             var asm = (AssemblyDoc)doc;
             AssemblyLoad.ResolveLightweight(asm, warnings);
             var comp = asm.GetComponents(false) is object[] all
@@ -1030,7 +1029,7 @@ namespace OblaRo.SolidWorks.AddIn
             bool stopAtNew, List<string> warnings)
         {
             var doc = (ModelDoc2)sw.IActiveDoc2 ?? throw new InvalidOperationException("no active document");
-            if (doc.GetType() != 2) throw new InvalidOperationException("the active document is not an assembly");
+            if (doc.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY) throw new InvalidOperationException("the active document is not an assembly");
             var asm = (AssemblyDoc)doc;
             AssemblyLoad.ResolveLightweight(asm, warnings);
             var all = (asm.GetComponents(false) as object[])?.OfType<Component2>().ToList() ?? new List<Component2>();
@@ -1182,7 +1181,7 @@ namespace OblaRo.SolidWorks.AddIn
             string interferenceMethod = "manager")
         {
             var doc = (ModelDoc2)sw.IActiveDoc2 ?? throw new InvalidOperationException("no active document");
-            if (doc.GetType() != 2) throw new InvalidOperationException("the active document is not an assembly");
+            if (doc.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY) throw new InvalidOperationException("the active document is not an assembly");
             // Between 1 and 60 values are accepted; 0 or 61 throws before anything changes.
             if (values.Count == 0 || values.Count > 60) throw new ArgumentException("give 1 to 60 values");
             var asm = (AssemblyDoc)doc;

@@ -38,7 +38,7 @@ namespace OblaRo.SolidWorks.AddIn
             return false;
         }
 
-        private static IAssemblyDoc ActiveAssembly(ISldWorks sw, out IModelDoc2 doc)
+        internal static IAssemblyDoc ActiveAssembly(ISldWorks sw, out IModelDoc2 doc)
         {
             doc = sw.IActiveDoc2 ?? throw new InvalidOperationException("no active document");
             if (doc.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY)

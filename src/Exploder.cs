@@ -11,13 +11,6 @@ namespace OblaRo.SolidWorks.AddIn
     {
         private const double M2Mm = 1000.0;
 
-        private static IAssemblyDoc ActiveAssembly(ISldWorks sw, out IModelDoc2 doc)
-        {
-            doc = sw.IActiveDoc2 ?? throw new InvalidOperationException("no active document");
-            if (doc.GetType() != 2) throw new InvalidOperationException("the active document is not an assembly");
-            return (IAssemblyDoc)doc;
-        }
-
         /// <summary>Each component's translation in mm, by name.</summary>
         private static Dictionary<string, double[]> Places(IAssemblyDoc asm) =>
             ((asm.GetComponents(false) as object[]) ?? new object[0]).OfType<IComponent2>()
@@ -28,7 +21,7 @@ namespace OblaRo.SolidWorks.AddIn
         public static Dictionary<string, object> Explode(ISldWorks sw, List<Dictionary<string, object>> steps, bool auto,
             string name, bool check, List<string> warnings)
         {
-            var asm = ActiveAssembly(sw, out var doc);
+            var asm = ComponentEditor.ActiveAssembly(sw, out var doc);
             if (steps.Count == 0 && !auto) throw new ArgumentException("give steps (components, direction, distance) or auto");
             var before = Places(asm);
             // Every step is read and checked before anything changes.
@@ -79,7 +72,7 @@ namespace OblaRo.SolidWorks.AddIn
         /// <summary>Collapse the exploded view of the active assembly, putting every component back.</summary>
         public static Dictionary<string, object> Collapse(ISldWorks sw, List<string> warnings)
         {
-            var asm = ActiveAssembly(sw, out var doc);
+            var asm = ComponentEditor.ActiveAssembly(sw, out var doc);
             var view = asm.ExplodedView;
             if (view == null)
             {

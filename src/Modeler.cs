@@ -118,7 +118,7 @@ namespace OblaRo.SolidWorks.AddIn
         }
 
         /// <summary>
-        /// Type 1 is reported as part, 2 as assembly, anything else as other.
+        /// A part is reported as part, an assembly as assembly, anything else as other.
         /// </summary>
         private static Dictionary<string, object> DocInfo(IModelDoc2 d)
         {
@@ -126,7 +126,7 @@ namespace OblaRo.SolidWorks.AddIn
             {
                 { "title", d.GetTitle() },
                 { "path", d.GetPathName() },
-                { "type", d.GetType() == 1 ? "part" : d.GetType() == 2 ? "assembly" : "other" }
+                { "type", d.GetType() == (int)swDocumentTypes_e.swDocPART ? "part" : d.GetType() == (int)swDocumentTypes_e.swDocASSEMBLY ? "assembly" : "other" }
             };
         }
 
@@ -252,7 +252,7 @@ namespace OblaRo.SolidWorks.AddIn
             // "out.txt.SLDPRT".
             if (!full.EndsWith(".SLDPRT", StringComparison.OrdinalIgnoreCase) &&
                 !full.EndsWith(".SLDASM", StringComparison.OrdinalIgnoreCase))
-                full += doc.GetType() == 2 ? ".SLDASM" : ".SLDPRT";
+                full += doc.GetType() == (int)swDocumentTypes_e.swDocASSEMBLY ? ".SLDASM" : ".SLDPRT";
             if (!ComponentEditor.IsInside(full, ComponentEditor.AllowedRoots()))
                 throw new InvalidOperationException("refused: " + full + " is outside the OblaRo scratch folders");
             // The document itself is excluded, so saving under its own stem in another allowed
