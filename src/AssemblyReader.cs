@@ -19,8 +19,6 @@ namespace OblaRo.SolidWorks.AddIn
         private const double M2Mm = 1000;
         private const double MinInterferenceMm3 = 0.001;
         private const int MaxInterferencePairs = 20000;
-        // IDimension.GetType value of an angle (1 is a length).
-        private const int AngleDimensionType = 2;
         // Drag operator settings used to turn a component.
         private const int DragTransformRotation = 1;
         private const int DragSolveMode = 2;
@@ -53,7 +51,7 @@ namespace OblaRo.SolidWorks.AddIn
             }
             result["documentType"] = "assembly";
             var assembly = (AssemblyDoc)doc;
-            var install = doc.Extension;
+            var extension = doc.Extension;
 
             // Lightweight components are resolved before the tree is read.
             result["lightweightResolved"] = AssemblyLoad.ResolveLightweight(assembly, warnings);
@@ -65,7 +63,7 @@ namespace OblaRo.SolidWorks.AddIn
             int count = 0;
             // count is passed by ref, so MaxComponents caps the whole tree rather than each
             // branch. Once it is reached, every remaining call returns at once.
-            foreach (var root in tree) AddComponent(install, root as Component2, null, 0, into, ref count, warnings);
+            foreach (var root in tree) AddComponent(extension, root as Component2, null, 0, into, ref count, warnings);
             result["componentCount"] = into.Count;
 
             // What SOLIDWORKS itself reports as wrong, per open document, so
@@ -283,7 +281,7 @@ namespace OblaRo.SolidWorks.AddIn
                 if (feature.GetFirstDisplayDimension() is IDisplayDimension dd)
                 {
                     var dim = (IDimension)dd.GetDimension2(0);
-                    var isAngle = dim.GetType() == AngleDimensionType;
+                    var isAngle = dim.GetType() == ModelReader.AngleDimensionType;
                     // GetSystemValue3 returns an array; only the first entry, this configuration's
                     // value, is used.
                     if (dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) is double[] v && v.Length > 0)
@@ -456,7 +454,7 @@ namespace OblaRo.SolidWorks.AddIn
         /// bodies intersected. With involving, only pairs that contain one of
         /// those components are checked.
         public static List<object> BodyInterference(AssemblyDoc asm, List<string> warnings,
-            System.Collections.Generic.ISet<string> involving)
+            ISet<string> involving)
         {
             var items = new List<object>();
             var comps = new List<CompBodies>();
@@ -1194,7 +1192,7 @@ namespace OblaRo.SolidWorks.AddIn
             var display = feature.GetFirstDisplayDimension() as IDisplayDimension
                 ?? throw new InvalidOperationException(mateName + " has no dimension to drive (only distance and angle mates can be swept)");
             var dim = (IDimension)display.GetDimension2(0);
-            bool isAngle = dim.GetType() == AngleDimensionType;
+            bool isAngle = dim.GetType() == ModelReader.AngleDimensionType;
             var current = dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) as double[]
                 ?? throw new InvalidOperationException("could not read the mate value");
 
@@ -1268,7 +1266,7 @@ namespace OblaRo.SolidWorks.AddIn
                             // With no moved component, the baseline stands as it is and no body
                             // intersection runs for this step. Pairs holding a moved component are
                             // dropped from the baseline and checked again here.
-                            if (swept.Count > 0) kept.AddRange((System.Collections.Generic.IEnumerable<object>)BodyInterference(asm, warnings, swept));
+                            if (swept.Count > 0) kept.AddRange(BodyInterference(asm, warnings, swept));
                             step["interferences"] = kept;
                         }
                         else step["interferences"] = DetectInterference(asm, warnings);
@@ -1365,7 +1363,7 @@ namespace OblaRo.SolidWorks.AddIn
         private static void Release(object com)
         {
             if (com == null) return;
-            try { if (System.Runtime.InteropServices.Marshal.IsComObject(com)) System.Runtime.InteropServices.Marshal.ReleaseComObject(com); }
+            try { if (Marshal.IsComObject(com)) Marshal.ReleaseComObject(com); }
             catch { /* already released, or not a COM object */ }
         }
 
@@ -1375,8 +1373,8 @@ namespace OblaRo.SolidWorks.AddIn
         {
             // WaitForPendingFinalizers lets the finalizers of the dropped COM wrappers run before
             // the next step starts.
-            System.GC.Collect();
-            System.GC.WaitForPendingFinalizers();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
         private static bool Same(double[] a, double[] b)

@@ -10,7 +10,7 @@ namespace OblaRo.SolidWorks.AddIn
     internal static class ModelReader
     {
         private const double M2Mm = 1000.0;
-        // IDimension.GetType() of an angle, as AssemblyReader reads it.
+        // IDimension.GetType value of an angle (1 is a length).
         internal const int AngleDimensionType = 2;
 
         private static Dictionary<string, object> Node(IFeature f)
