@@ -278,7 +278,7 @@ namespace OblaRo.SolidWorks.AddIn
             if (doc.GetType() != (int)swDocumentTypes_e.swDocPART)
                 throw new InvalidOperationException(doc.GetTitle() + " is not a part; sketches for new features are made in a part document");
             Activate(sw, doc);
-            var model = doc.Extension;
+            var extension = doc.Extension;
             // InsertSketch(true) toggles the sketch. With one still open, the call below would
             // close it instead of opening a new one.
             if (doc.SketchManager.ActiveSketch != null)
@@ -294,7 +294,7 @@ namespace OblaRo.SolidWorks.AddIn
             IFace2 selectedFace = null;    // kept for the face extent reported below
             if (!string.IsNullOrEmpty(plane))
             {
-                if (!model.SelectByID2(plane, "PLANE", 0, 0, 0, false, 0, null, 0))
+                if (!extension.SelectByID2(plane, "PLANE", 0, 0, 0, false, 0, null, 0))
                     throw new ArgumentException("no plane called " + plane + " in " + doc.GetTitle());
             }
             else if (!string.IsNullOrEmpty(faceRef))
@@ -340,7 +340,7 @@ namespace OblaRo.SolidWorks.AddIn
             }
 
             var made = new Dictionary<string, object>();   // id -> created object(s)
-            var mergePairs = new List<(string id, bool orth, List<int> fix)>();   // per polygon: orthogonal flag and fixed corners
+            var outlineRelations = new List<(string id, bool orth, List<int> fix)>();   // per polygon: orthogonal flag and fixed corners
             var createdDims = new List<object>();
             var entities = new List<object>();
 
@@ -457,7 +457,7 @@ namespace OblaRo.SolidWorks.AddIn
                         if (e.TryGetValue("fix", out var fv) && fv is object[] fa)
                             foreach (var one in fa) fix.Add((int)Num(one, id + ".fix"));
                         // Shared corners are joined after every entity exists (below).
-                        if (ortho || fix.Count > 0) mergePairs.Add((id, ortho, fix));
+                        if (ortho || fix.Count > 0) outlineRelations.Add((id, ortho, fix));
                         entities.Add(new Dictionary<string, object> {
                             { "id", id }, { "type", "polygon" }, { "edges", pts.Count + " edges, closed (use id.1 .. id." + pts.Count + " in dimensions)" } });
                         break;
@@ -498,14 +498,14 @@ namespace OblaRo.SolidWorks.AddIn
             if (joined > 0) warnings.Add(joined + " pairs of end points were joined into corners");
 
             // --- outline relations: orthogonal links, anchor corners ---
-            foreach (var (polId, ortho, fix) in mergePairs)
+            foreach (var (polId, ortho, fix) in outlineRelations)
             {
                 // Segments read their end points live, so they reflect the merges above.
                 var segs = ((object[])made[polId]).OfType<ISketchLine>().ToList();
                 if (ortho)
                     foreach (var seg in segs)
                     {
-                        var st = ((ISketchPoint)seg.GetStartPoint2()); var en = ((ISketchPoint)seg.GetEndPoint2());
+                        var st = (ISketchPoint)seg.GetStartPoint2(); var en = (ISketchPoint)seg.GetEndPoint2();
                         // Only edges that are already level (same Y) or plumb (same X) within 1e-9
                         // m get a relation. Slanted edges get none.
                         string relation = Math.Abs(st.Y - en.Y) < 1e-9 ? "sgHORIZONTAL2D" : Math.Abs(st.X - en.X) < 1e-9 ? "sgVERTICAL2D" : null;
@@ -569,8 +569,7 @@ namespace OblaRo.SolidWorks.AddIn
                     dim.SetSystemValue3(Num(setTo, label + ".value") * unit, (int)swInConfigurationOpts_e.swThisConfiguration, null);
                     val = Mm(dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) as double[], unit);
                 }
-                var drivenState = dim.DrivenState;
-                bool driving = drivenState == (int)swDimensionDrivenState_e.swDimensionDriving;
+                bool driving = dim.DrivenState == (int)swDimensionDrivenState_e.swDimensionDriving;
                 if (!driving)
                     warnings.Add(label + ": SOLIDWORKS made this a driven (reference) dimension because the sketch was already defined there; it cannot be set. Dimension another edge instead.");
                 createdDims.Add(new Dictionary<string, object> {
@@ -597,9 +596,8 @@ namespace OblaRo.SolidWorks.AddIn
                 throw;
             }
 
-            string skName = sketchFeature.Name;
             var info = DocInfo(doc);
-            info["sketch"] = skName;
+            info["sketch"] = sketchFeature.Name;
             // A correct closed outline has exactly one region. Zero means an open path or lines that
             // do not meet to close; an extrusion from it is refused.
             int regions = 0;
@@ -785,9 +783,9 @@ namespace OblaRo.SolidWorks.AddIn
             var sk = skF?.GetSpecificFeature2() as ISketch;
             if (sk != null)
             {
-                int sk_regions;
-                try { sk_regions = sk.GetSketchRegionCount(); } catch { sk_regions = -1; }
-                if (sk_regions == 0)
+                int regions;
+                try { regions = sk.GetSketchRegionCount(); } catch { regions = -1; }
+                if (regions == 0)
                     throw new InvalidOperationException(sketch + " has no closed region (an open outline or lines that do not meet), so nothing can be extruded or cut from it");
                 // Any feature other than the sketch that lists it as a parent counts as a use.
                 if (Walk(doc).Any(x => x.Name != sketch && IsParentOf(sketch, x)))
@@ -852,7 +850,7 @@ namespace OblaRo.SolidWorks.AddIn
         {
             var doc = Doc(sw, Str(p, "document"));
             var part = doc as IPartDoc;
-            if (!(doc is IPartDoc)) throw new InvalidOperationException(doc.GetTitle() + " is not a part");
+            if (part == null) throw new InvalidOperationException(doc.GetTitle() + " is not a part");
             string name = Str(p, "material") ?? throw new ArgumentException("material is required, for example 6061 Alloy");
             string database = Str(p, "database") ?? "SOLIDWORKS Materials";
             string before, dbBefore;
@@ -972,9 +970,9 @@ namespace OblaRo.SolidWorks.AddIn
                 {
                     if (xf == null) return b6;
                     var pts = new List<double[]>();
-                    foreach (double X in new[] { b6[0], b6[3] })
-                        foreach (double Y in new[] { b6[1], b6[4] })
-                            foreach (double Z in new[] { b6[2], b6[5] }) pts.Add(Pt(new[] { X, Y, Z }));
+                    foreach (double x in new[] { b6[0], b6[3] })
+                        foreach (double y in new[] { b6[1], b6[4] })
+                            foreach (double z in new[] { b6[2], b6[5] }) pts.Add(Pt(new[] { x, y, z }));
                     return new[] { pts.Min(q => q[0]), pts.Min(q => q[1]), pts.Min(q => q[2]), pts.Max(q => q[0]), pts.Max(q => q[1]), pts.Max(q => q[2]) };
                 }
                 if (kind == "edge")
@@ -1104,7 +1102,7 @@ namespace OblaRo.SolidWorks.AddIn
                           : align == "anti" || align == "anti-aligned" ? (int)swMateAlign_e.swMateAlignANTI_ALIGNED : (int)swMateAlign_e.swMateAlignCLOSEST;
             double dist = (OptNum(p, "distance") ?? 0) * MM;
             // Degrees to radians: 90 becomes about 1.5708.
-            double ang = (OptNum(p, "angle") ?? 0) * Math.PI / 180;
+            double ang = (OptNum(p, "angle") ?? 0) * Degree;
             bool flip = Bool(p, "flip", false);
 
             doc.ClearSelection2(true);
@@ -1234,7 +1232,7 @@ namespace OblaRo.SolidWorks.AddIn
         private static Dictionary<string, object> MeasureIn(ISldWorks sw, IModelDoc2 doc, Dictionary<string, object> p)
         {
             // results come back in metres and radians; reported in mm and degrees, -1 where not measured
-            Func<double, object> V = x => x < 0 ? (object)-1.0 : Math.Round(x / MM, 4);
+            Func<double, object> LengthMm = x => x < 0 ? (object)-1.0 : Math.Round(x / MM, 4);
             var a = Resolve(doc, Str(p, "a") ?? throw new ArgumentException("a is required")) as IEntity ?? throw new ArgumentException("reference a does not resolve");
             var b = Resolve(doc, Str(p, "b") ?? throw new ArgumentException("b is required")) as IEntity ?? throw new ArgumentException("reference b does not resolve");
             doc.ClearSelection2(true);
@@ -1247,11 +1245,11 @@ namespace OblaRo.SolidWorks.AddIn
             if (!ok) throw new InvalidOperationException("SOLIDWORKS could not measure between these two");
 
             var info = DocInfo(doc);
-            info["distance_mm"] = V(m.Distance);
-            info["normal_distance_mm"] = V(m.NormalDistance);
-            info["centre_distance_mm"] = V(m.CenterDistance);
+            info["distance_mm"] = LengthMm(m.Distance);
+            info["normal_distance_mm"] = LengthMm(m.NormalDistance);
+            info["centre_distance_mm"] = LengthMm(m.CenterDistance);
             // A negative angle reports null. Radians to degrees: 1.5708 becomes 90.
-            info["angle_deg"] = m.Angle < 0 ? (object)null : Math.Round(m.Angle * 180 / Math.PI, 4);
+            info["angle_deg"] = m.Angle < 0 ? (object)null : Math.Round(m.Angle / Degree, 4);
             info["is_parallel"] = m.IsParallel;
             info["is_perpendicular"] = m.IsPerpendicular;
             return info;
