@@ -35,7 +35,7 @@ namespace OblaRo.SolidWorks.AddIn {
             MathUtility mu = (MathUtility)sw.GetMathUtility();
 
             var comps = new List<object>();
-            int truncated = 0, totalFaces = 0;
+            int listedFaces = 0, totalFaces = 0;
 
             // Each component carries its name, file, body collection, and the
             // placement that maps its local coordinates into document space.
@@ -150,7 +150,7 @@ namespace OblaRo.SolidWorks.AddIn {
                 totalFaces += total;
                 // This counts faces actually described, while faces_total includes the dropped
                 // ones.
-                truncated += faces.Count;
+                listedFaces += faces.Count;
 
                 var c = new Dictionary<string, object>
                 {
@@ -180,10 +180,10 @@ namespace OblaRo.SolidWorks.AddIn {
                         };
                     try
                     {
-                        var cm = it.comp.GetModelDoc2() as IModelDoc2;
+                        var componentModel = it.comp.GetModelDoc2() as IModelDoc2;
                         string db;
-                        if (cm is IPartDoc cp_)
-                            c["material"] = cp_.GetMaterialPropertyName2(it.comp.ReferencedConfiguration ?? "", out db);
+                        if (componentModel is IPartDoc componentPart)
+                            c["material"] = componentPart.GetMaterialPropertyName2(it.comp.ReferencedConfiguration ?? "", out db);
                     }
                     catch { /* material not available */ }
                 }
@@ -198,7 +198,7 @@ namespace OblaRo.SolidWorks.AddIn {
                 ["units"] = "mm, document coordinates",
                 ["components"] = comps,
                 ["faces_total"] = totalFaces,
-                ["faces_listed"] = truncated,
+                ["faces_listed"] = listedFaces,
                 ["min_face_area_mm2"] = minArea,
             };
         }

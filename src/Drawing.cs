@@ -20,7 +20,7 @@ namespace OblaRo.SolidWorks.AddIn
             ["*Front"] = new[] { 0.3, 0.35 }, ["*Top"] = new[] { 0.3, 0.75 }, ["*Right"] = new[] { 0.7, 0.35 }, ["*Isometric"] = new[] { 0.7, 0.75 },
         };
 
-        private static IDrawingDoc Drawn(IModelDoc2 doc) =>
+        private static IDrawingDoc AsDrawing(IModelDoc2 doc) =>
             doc.GetType() == (int)swDocumentTypes_e.swDocDRAWING ? (IDrawingDoc)doc
                 : throw new InvalidOperationException(doc.GetTitle() + " is not a drawing");
 
@@ -68,7 +68,7 @@ namespace OblaRo.SolidWorks.AddIn
             if (string.IsNullOrEmpty(template)) throw new InvalidOperationException("no default drawing template is set in SOLIDWORKS");
             var doc = sw.NewDocument(template, (int)swDwgPaperSizes_e.swDwgPaperAsize, 0, 0) as IModelDoc2
                       ?? throw new InvalidOperationException("SOLIDWORKS did not create the drawing");
-            var drawing = Drawn(doc);
+            var drawing = AsDrawing(doc);
             var sheet = drawing.Sheet(((object[])drawing.GetSheetNames())[0] as string);
             var size = (double[])sheet.GetProperties2();
 
@@ -94,7 +94,7 @@ namespace OblaRo.SolidWorks.AddIn
         public static Dictionary<string, object> Read(ISldWorks sw, Dictionary<string, object> p, List<string> warnings)
         {
             var doc = Modeler.Doc(sw, Modeler.Str(p, "document"));
-            var drawing = Drawn(doc);
+            var drawing = AsDrawing(doc);
             var sheets = new List<object>();
             foreach (var name in ((object[])drawing.GetSheetNames()).OfType<string>())
             {
@@ -127,7 +127,7 @@ namespace OblaRo.SolidWorks.AddIn
         public static Dictionary<string, object> Annotate(ISldWorks sw, Dictionary<string, object> p, List<string> warnings)
         {
             var doc = Modeler.Doc(sw, Modeler.Str(p, "document"));
-            var drawing = Drawn(doc);
+            var drawing = AsDrawing(doc);
             var sheet = drawing.Sheet(((object[])drawing.GetSheetNames())[0] as string);
             var views = ((sheet.GetViews() as object[]) ?? new object[0]).OfType<IView>().ToList();
             var added = new List<object>();
@@ -159,7 +159,7 @@ namespace OblaRo.SolidWorks.AddIn
         public static Dictionary<string, object> Export(ISldWorks sw, Dictionary<string, object> p, List<string> warnings)
         {
             var doc = Modeler.Doc(sw, Modeler.Str(p, "document"));
-            Drawn(doc);
+            AsDrawing(doc);
             string full = Exporter.Target(doc, Modeler.Str(p, "path") ?? throw new ArgumentException("path is required"));
             string format = Path.GetExtension(full).TrimStart('.').ToUpperInvariant();
             if (format != "PDF" && format != "DXF") throw new ArgumentException("path must end in .pdf or .dxf");

@@ -49,7 +49,7 @@ namespace OblaRo.SolidWorks.AddIn
                     list.Add(new Dictionary<string, object>
                     {
                         ["triangles"] = corners.Select(v => Math.Round(v * M2Mm, 4)).ToArray(),
-                        ["normals"] = ((face.GetTessNorms() as float[]) ?? new float[0]).Select(v => Math.Round((double)v, 4)).ToArray(),
+                        ["normals"] = ((face.GetTessNorms() as float[]) ?? new float[0]).Select(v => Math.Round(v, 4)).ToArray(),
                     });
                 }
                 parts[file] = new Dictionary<string, object> { ["faces"] = list };
