@@ -28,7 +28,7 @@ namespace OblaRo.StandIn.Client
                 var reader = new StreamReader(pipe, utf8);
                 var writer = new StreamWriter(pipe, utf8) { AutoFlush = true, NewLine = "\n" };
                 int sent = 0, answered = 0;
-                bool inputDone = false;
+                bool pipeClosed = false;
                 var gate = new object();
                 var listener = new Thread(() =>
                 {
@@ -41,7 +41,7 @@ namespace OblaRo.StandIn.Client
                         if (message != null && (message.ContainsKey("result") || message.ContainsKey("error")))
                             lock (gate) { answered++; Monitor.PulseAll(gate); }
                     }
-                    lock (gate) { inputDone = true; answered = int.MaxValue; Monitor.PulseAll(gate); }
+                    lock (gate) { pipeClosed = true; answered = int.MaxValue; Monitor.PulseAll(gate); }
                 }) { IsBackground = true };
                 listener.Start();
                 string request;
@@ -55,8 +55,8 @@ namespace OblaRo.StandIn.Client
                 lock (gate)
                     while (answered < sent && DateTime.UtcNow < until)
                         Monitor.Wait(gate, until - DateTime.UtcNow);
-                if (inputDone) Console.Error.WriteLine("the add-in closed the pipe");
-                return answered >= sent && !inputDone ? 0 : 1;
+                if (pipeClosed) Console.Error.WriteLine("the add-in closed the pipe");
+                return answered >= sent && !pipeClosed ? 0 : 1;
             }
         }
     }

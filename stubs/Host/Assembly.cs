@@ -46,7 +46,7 @@ namespace OblaRo.StandIn.Host
         public Component2 AddComponent5(string FileName, int ConfigOption, string NewConfigName, bool UseConfigForPartReferences,
             string ConfigName, double X, double Y, double Z)
         {
-            if (!File.Exists(FileName) || DocFile.TypeOf(FileName) == 0 || DocFile.TypeOf(FileName) == (int)swDocumentTypes_e.swDocDRAWING) return null;
+            if (!File.Exists(FileName) || DocFile.TypeOf(FileName) == (int)swDocumentTypes_e.swDocNONE || DocFile.TypeOf(FileName) == (int)swDocumentTypes_e.swDocDRAWING) return null;
             var place = Transform.Identity;
             place.Data[9] = X; place.Data[10] = Y; place.Data[11] = Z;
             var component = new HostComponent(this, null, App.Load(FileName), NextName(FileName), place);

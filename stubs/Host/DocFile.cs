@@ -62,7 +62,7 @@ namespace OblaRo.StandIn.Host
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        /// <summary>The document type that a file's extension names, or 0.</summary>
+        /// <summary>The document type that a file's extension names, or swDocNONE.</summary>
         public static int TypeOf(string path)
         {
             switch (Path.GetExtension(path).ToUpperInvariant())
@@ -70,7 +70,7 @@ namespace OblaRo.StandIn.Host
                 case ".SLDPRT": case ".PRTDOT": return (int)swDocumentTypes_e.swDocPART;
                 case ".SLDASM": case ".ASMDOT": return (int)swDocumentTypes_e.swDocASSEMBLY;
                 case ".SLDDRW": case ".DRWDOT": return (int)swDocumentTypes_e.swDocDRAWING;
-                default: return 0;
+                default: return (int)swDocumentTypes_e.swDocNONE;
             }
         }
 
@@ -133,10 +133,10 @@ namespace OblaRo.StandIn.Host
                     case "component":
                         var assembly = (HostAssembly)doc;
                         var file = Path.IsPathRooted(t[1]) ? t[1] : Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), t[1]);
-                        var numbers2 = t.Skip(3).TakeWhile(v => double.TryParse(v, NumberStyles.Float, Inv, out _)).Select(Num).ToArray();
-                        var place = numbers2.Length == 3 ? Transform.Identity : new Transform(numbers2.Concat(new double[] { 1 }).ToArray());
-                        if (numbers2.Length == 3) { place.Data[9] = numbers2[0]; place.Data[10] = numbers2[1]; place.Data[11] = numbers2[2]; }
-                        var flags = t.Skip(3 + numbers2.Length).ToList();
+                        var placeNumbers = t.Skip(3).TakeWhile(v => double.TryParse(v, NumberStyles.Float, Inv, out _)).Select(Num).ToArray();
+                        var place = placeNumbers.Length == 3 ? Transform.Identity : new Transform(placeNumbers.Concat(new double[] { 1 }).ToArray());
+                        if (placeNumbers.Length == 3) { place.Data[9] = placeNumbers[0]; place.Data[10] = placeNumbers[1]; place.Data[11] = placeNumbers[2]; }
+                        var flags = t.Skip(3 + placeNumbers.Length).ToList();
                         assembly.Components.Add(new HostComponent(assembly, null, app.Load(file), t[2], place)
                         {
                             Fixed = flags.Contains("fixed"), Suppressed = flags.Contains("suppressed"), Hidden = flags.Contains("hidden"),

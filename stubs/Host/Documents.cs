@@ -177,7 +177,7 @@ namespace OblaRo.StandIn.Host
 
         public int GetSelectedObjectCount2(int Mark) => Selection.Count;
         public object GetSelectedObject6(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Item : null;
-        public int GetSelectedObjectType3(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Type : 0;
+        public int GetSelectedObjectType3(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Type : (int)swSelectType_e.swSelNOTHING;
         public object GetSelectedObjectsComponent4(int Index, int Mark) => Index >= 1 && Index <= Selection.Count ? Selection[Index - 1].Component : null;
     }
 

@@ -91,7 +91,7 @@ namespace OblaRo.StandIn.Host
             bool opened = false;
             if (doc != null) spec.Warning = (int)swFileLoadWarning_e.swFileLoadWarning_AlreadyOpen;
             else if (!File.Exists(full)) spec.Error = (int)swFileLoadError_e.swFileNotFoundError;
-            else if (DocFile.TypeOf(full) == 0 || spec.DocumentType != DocFile.TypeOf(full)) spec.Error = (int)swFileLoadError_e.swInvalidFileTypeError;
+            else if (DocFile.TypeOf(full) == (int)swDocumentTypes_e.swDocNONE || spec.DocumentType != DocFile.TypeOf(full)) spec.Error = (int)swFileLoadError_e.swInvalidFileTypeError;
             else
             {
                 try { doc = DocFile.Read(this, full); }

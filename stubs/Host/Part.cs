@@ -254,14 +254,14 @@ namespace OblaRo.StandIn.Host
             var holes = Solid.Empty;
             for (int r = 0; r < regions.Count; r++)
             {
-                int depth = regions.Where((o, k) => k != r && o.Inside(regions[r].Probe)).Count();
+                int nesting = regions.Where((o, k) => k != r && o.Inside(regions[r].Probe)).Count();
                 var circle = r >= outlines.Count ? circles[r - outlines.Count] : null;
                 int first = index;
                 index += regions[r].Outline.Count + 2;
                 var cylinder = circle == null ? null : new FaceTag(this, first + 2, Sketch.ToModel.Apply(new[] { circle.Centre.X, circle.Centre.Y, 0 }), Sketch.Normal, circle.Radius);
                 var prism = Solid.Prism(Sketch.Origin, Sketch.XAxis, Sketch.YAxis, Sketch.Normal, regions[r].Outline, z0, z1,
                     k => k < 0 ? new FaceTag(this, first - k - 1) : (object)cylinder ?? new FaceTag(this, first + 2 + k));
-                if (depth % 2 == 0) solid = solid.Union(prism); else holes = holes.Union(prism);
+                if (nesting % 2 == 0) solid = solid.Union(prism); else holes = holes.Union(prism);
             }
             return solid.Subtract(holes);
         }

@@ -176,8 +176,7 @@ namespace OblaRo.StandIn.Host
                         var a = ((SketchCircle)Items[0]).Centre; var b = ((SketchCircle)Items[1]).Centre;
                         return Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2));
                     default:
-                        var (n, offset) = Across();
-                        return Math.Abs(offset);
+                        return Math.Abs(Across().Offset);
                 }
             }
         }
