@@ -29,7 +29,6 @@ namespace OblaRo.Tests
             File.WriteAllText(Heavy, "assembly\ncomponent plate.SLDPRT plate-1 0 0 0 fixed config=Heavy\n");
         }
 
-        private static string Ref(PipeClient client, params object[] filter) => (string)List(client.Result("geometry.find", P(filter))["items"])[0]["ref"];
         private static Dictionary<string, object> Part(Dictionary<string, object> assembly, string name) => List(assembly["components"]).Single(c => (string)c["name"] == name);
         private static double[] At(Dictionary<string, object> component) => ((object[])component["translation"]).Select(Convert.ToDouble).ToArray();
 

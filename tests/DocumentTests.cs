@@ -29,7 +29,7 @@ namespace OblaRo.Tests
                 var part = client.Result("part.new", P("name", name));
                 Assert.Equal(Path.Combine(Scratch, name + ".SLDPRT"), part["path"]);
                 Assert.True(File.Exists((string)part["path"]));
-                var planes = ((object[])part["planes"]).Cast<Dictionary<string, object>>().ToList();
+                var planes = List(part["planes"]);
                 Assert.Equal(new[] { "Front Plane", "Top Plane", "Right Plane" }, planes.Select(p => (string)p["name"]));
                 Assert.Equal(new object[] { 0, 1, 0 }, (object[])planes[1]["normal"]);
 
@@ -65,7 +65,7 @@ namespace OblaRo.Tests
                 Assert.Equal(true, result["saved"]);
                 Assert.True(File.Exists(path));
 
-                var other = Req.Box(client, 10, 10, 10);
+                var other = Box(client, 10, 10, 10);
                 client.Result("part.new", P("name", Unique("active")));
                 var both = client.Result("document.save");
                 Assert.Contains(Path.GetFileName(other), ((object[])both["documentsSaved"]).Cast<string>());

@@ -8,9 +8,6 @@ namespace OblaRo.Tests
 {
     public class GeometryTests : IClassFixture<HostFixture>
     {
-        private static List<Dictionary<string, object>> Items(Dictionary<string, object> found) =>
-            ((object[])found["items"]).Cast<Dictionary<string, object>>().ToList();
-
         /// <summary>A 40 × 20 × 10 mm block with an 8 mm hole through it along z.</summary>
         private static void Block(PipeClient client)
         {
@@ -19,15 +16,13 @@ namespace OblaRo.Tests
             client.Result("feature.cut", P("sketch", "Sketch2", "throughAll", true, "bothDirections", true));
         }
 
-        private static string Face(PipeClient client, params object[] filter) => (string)Items(client.Result("geometry.find", P(filter)))[0]["ref"];
-
         [Fact]
         public void FindFiltersFacesAndEdgesBySurfaceSizeNormalAndNearness()
         {
             using (var client = new PipeClient())
             {
                 Block(client);
-                var hole = Items(client.Result("geometry.find", P("surface", "cylinder", "diameter", 8)));
+                var hole = List(client.Result("geometry.find", P("surface", "cylinder", "diameter", 8))["items"]);
                 Assert.Single(hole);
                 Assert.Equal(4, Convert.ToDouble(hole[0]["radius_mm"]));
                 Assert.Equal(new object[] { 0, 0, 1 }, (object[])hole[0]["axis"]);
@@ -36,18 +31,18 @@ namespace OblaRo.Tests
                 Assert.Contains("4", (string)none["hint"]);
                 Assert.Contains("4", (string)client.Result("geometry.find", P("radius", 7))["hint"]);
                 Assert.Equal(2, client.Result("geometry.find", P("kind", "edge", "diameter", 8))["matches"]);
-                var top = Items(client.Result("geometry.find", P("surface", "plane", "normal", new object[] { 0, 1, 0 })));
+                var top = List(client.Result("geometry.find", P("surface", "plane", "normal", new object[] { 0, 1, 0 }))["items"]);
                 Assert.Equal(400, Convert.ToDouble(Assert.Single(top)["area_mm2"]), 3);
 
                 var edges = client.Result("geometry.find", P("kind", "edge", "surface", "line", "near", new object[] { 40, 20, 10 }, "limit", 3));
                 Assert.Equal(12, edges["matches"]);
-                var nearest = Items(edges);
+                var nearest = List(edges["items"]);
                 Assert.Equal(3, nearest.Count);
                 Assert.Equal(5, Convert.ToDouble(nearest[0]["distance_to_near_mm"]));
-                var onFace = client.Result("sketch.create", P("face", Face(client, "normal", new object[] { 0, 0, 1 }),
+                var onFace = client.Result("sketch.create", P("face", Ref(client, "normal", new object[] { 0, 0, 1 }),
                     "entities", new object[] { P("type", "circle", "cx", 5, "cy", 5, "r", 1) }));
                 Assert.Equal(10, Convert.ToDouble(((object[])((Dictionary<string, object>)onFace["model_extent_mm"])["min"])[2]));
-                var circles = Items(client.Result("geometry.find", P("kind", "edge", "surface", "circle")));
+                var circles = List(client.Result("geometry.find", P("kind", "edge", "surface", "circle"))["items"]);
                 Assert.Equal(2, circles.Count);
                 Assert.All(circles, c => Assert.Equal(4, Convert.ToDouble(c["radius_mm"])));
 
@@ -63,7 +58,7 @@ namespace OblaRo.Tests
             using (var client = new PipeClient())
             {
                 Box(client, 40, 20, 10);
-                var edges = Items(client.Result("geometry.find", P("kind", "edge", "normal", new object[] { 1, 0, 0 })));
+                var edges = List(client.Result("geometry.find", P("kind", "edge", "normal", new object[] { 1, 0, 0 }))["items"]);
                 var fillet = client.Result("feature.fillet", P("edges", new object[] { edges[0]["ref"] }, "radius", 2));
                 Assert.InRange(Convert.ToDouble(fillet["volume_mm3"]), 8000 - 40 * 4 * (1 - Math.PI / 4) - 0.5, 8000 - 40 * 4 * (1 - Math.PI / 4) + 0.5);
                 var chamfer = client.Call("feature.chamfer", P("edges", new object[] { edges[0]["ref"], edges[1]["ref"] }, "distance", 1));
@@ -95,8 +90,8 @@ namespace OblaRo.Tests
             using (var client = new PipeClient())
             {
                 Box(client, 40, 20, 10);
-                string front = Face(client, "normal", new object[] { 0, 0, 1 }), back = Face(client, "normal", new object[] { 0, 0, -1 });
-                string side = Face(client, "normal", new object[] { 1, 0, 0 });
+                string front = Ref(client, "normal", new object[] { 0, 0, 1 }), back = Ref(client, "normal", new object[] { 0, 0, -1 });
+                string side = Ref(client, "normal", new object[] { 1, 0, 0 });
                 var parallel = client.Result("measure.distance", P("a", front, "b", back));
                 Assert.Equal(10, Convert.ToDouble(parallel["distance_mm"]));
                 Assert.Equal(10, Convert.ToDouble(parallel["normal_distance_mm"]));
@@ -115,7 +110,7 @@ namespace OblaRo.Tests
             {
                 Block(client);
                 var part = ((object[])client.Result("design.extract")["components"]).Cast<Dictionary<string, object>>().Single();
-                var faces = ((object[])part["faces"]).Cast<Dictionary<string, object>>().ToList();
+                var faces = List(part["faces"]);
                 Assert.Equal(6, faces.Count(f => (string)f["t"] == "plane"));
                 var hole = faces.Single(f => (string)f["t"] == "cyl");
                 Assert.Equal(true, hole["hole"]);

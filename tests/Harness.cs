@@ -147,7 +147,7 @@ namespace OblaRo.Tests
     /// <summary>Request parameters and scratch names.</summary>
     public static class Req
     {
-        public static readonly string Scratch = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "oblaro-scratch");
+        public static readonly string Scratch = Path.Combine(Path.GetTempPath(), "oblaro-scratch");
 
         public static Dictionary<string, object> P(params object[] pairs)
         {
@@ -158,6 +158,9 @@ namespace OblaRo.Tests
 
         /// <summary>A JSON array of objects as dictionaries.</summary>
         public static List<Dictionary<string, object>> List(object value) => ((object[])value).Cast<Dictionary<string, object>>().ToList();
+
+        /// <summary>The reference of the first face or edge that geometry.find gives for the filter.</summary>
+        public static string Ref(PipeClient client, params object[] filter) => (string)List(client.Result("geometry.find", P(filter))["items"])[0]["ref"];
 
         public static string Unique(string stem) => stem + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
