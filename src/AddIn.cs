@@ -333,10 +333,10 @@ namespace OblaRo.SolidWorks.AddIn
                         var jKind = parameters.TryGetValue("kind", out var jK) ? jK as string ?? "revolute" : "revolute";
                         var jValues = parameters.TryGetValue("values", out var jV) && jV is IEnumerable<object> jN
                             ? jN.Select(Convert.ToDouble).ToList() : new List<double>();
-                        var jInterference = parameters.TryGetValue("interference", out var jI) && jI is bool jo2 && jo2;
+                        var jInterference = parameters.TryGetValue("interference", out var jI) && jI is bool jib && jib;
                         var jMethod = parameters.TryGetValue("method", out var jM) && jM is string jms
                             ? jms : "bodies";
-                        AssemblyReader.ShowMotion = parameters.TryGetValue("show", out var jSh) && jSh is bool jsh2 && jsh2;
+                        AssemblyReader.ShowMotion = parameters.TryGetValue("show", out var jSh) && jSh is bool jshb && jshb;
                         try
                         {
                             var jResult = AssemblyReader.JointSweep(sw, jComponent, jKind, Floats("origin"),
@@ -358,8 +358,8 @@ namespace OblaRo.SolidWorks.AddIn
                         var xAuto = parameters.TryGetValue("auto", out var xAm) && xAm is bool xab && xab;
                         var xCheck = parameters.TryGetValue("check", out var xCk)
                                      && xCk is bool xkb && xkb;
-                        AssemblyReader.ShowMotion = parameters.TryGetValue("show", out var cSh2)
-                                                    && cSh2 is bool cs2 && cs2;
+                        AssemblyReader.ShowMotion = parameters.TryGetValue("show", out var xSh)
+                                                    && xSh is bool xshb && xshb;
                         try
                         {
                             var xResult = Exploder.Explode(sw, xSteps, xAuto,
@@ -391,10 +391,10 @@ namespace OblaRo.SolidWorks.AddIn
                         // Only numeric element types are kept and strings are skipped. So ["1", 2,
                         // 3] keeps two values and fails the count check below.
                         if (parameters.TryGetValue("delta", out var yD)
-                            && yD is System.Collections.IEnumerable yIds)
-                            foreach (var yId in yIds)
-                                if (yId is int || yId is long || yId is double || yId is decimal)
-                                    yDelta.Add(Convert.ToDouble(yId));
+                            && yD is System.Collections.IEnumerable yItems)
+                            foreach (var yItem in yItems)
+                                if (yItem is int || yItem is long || yItem is double || yItem is decimal)
+                                    yDelta.Add(Convert.ToDouble(yItem));
                         if (yDelta.Count != 3) throw new ArgumentException("delta must be [dx, dy, dz] in mm");
                         var yResult = ComponentEditor.Move(sw, yComponent, yDelta.ToArray(), yWarn);
                         yResult["warnings"] = yWarn;
@@ -411,10 +411,10 @@ namespace OblaRo.SolidWorks.AddIn
                         // Same numeric filtering as component.move, but an empty or missing list
                         // is passed on as it is.
                         if (parameters.TryGetValue("values", out var sV)
-                            && sV is System.Collections.IEnumerable sIds)
-                            foreach (var sId in sIds)
-                                if (sId is int || sId is long || sId is double || sId is decimal)
-                                    sValues.Add(Convert.ToDouble(sId));
+                            && sV is System.Collections.IEnumerable sItems)
+                            foreach (var sItem in sItems)
+                                if (sItem is int || sItem is long || sItem is double || sItem is decimal)
+                                    sValues.Add(Convert.ToDouble(sItem));
                         var sInterference = parameters.TryGetValue("interference", out var sI)
                                             && sI is bool sb && sb;
                         var sMethod = parameters.TryGetValue("method", out var sMet) && sMet is string sMetText

@@ -405,11 +405,11 @@ namespace OblaRo.SolidWorks.AddIn
                 const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.InvokeMethod;
                 // A missing member throws from InvokeMember and ends in the catch below as a
                 // warning with an empty list.
-                object subMgr = ext.GetType().InvokeMember("GetMotionStudyManager", flags, null, ext, null);
-                if (subMgr == null) return list;
+                object studyManager = ext.GetType().InvokeMember("GetMotionStudyManager", flags, null, ext, null);
+                if (studyManager == null) return list;
                 // A names array of any type other than string[] gives null here, and so an empty
                 // list.
-                string[] names = subMgr.GetType().InvokeMember("GetMotionStudyNames", flags, null, subMgr, null) as string[];
+                string[] names = studyManager.GetType().InvokeMember("GetMotionStudyNames", flags, null, studyManager, null) as string[];
                 if (names == null) return list;
                 foreach (var n in names) list.Add(new Dictionary<string, object> { ["name"] = n });
             }
