@@ -16,6 +16,7 @@ namespace OblaRo.Tests
         /// <summary>A saved 40 × 20 × 10 mm block with a dimension on its sketch, and a drawing of it.</summary>
         private static Dictionary<string, object> Drawn(PipeClient client)
         {
+            Directory.CreateDirectory(Scratch);
             var path = (string)client.Result("part.new", P("name", Unique("drawn")))["path"];
             client.Result("sketch.create", P("plane", "Front Plane", "entities", new object[] { P("id", "r", "type", "rect", "x1", 0, "y1", 0, "x2", 40, "y2", 20) },
                 "dimensions", new object[] { P("of", "r.bottom") }));
